@@ -584,9 +584,9 @@ namespace TORLERO
         /// </summary>
         internal static void DisableMouseWheel(System.Windows.Forms.NumericUpDown n)
         {
-            n.MouseWheel += (s, e) => ((System.ComponentModel.HandledMouseEventArgs)e).Handled = true;
+            n.MouseWheel += (s, e) => ((System.Windows.Forms.HandledMouseEventArgs)e).Handled = true;
             foreach (System.Windows.Forms.Control child in n.Controls)
-                child.MouseWheel += (s, e) => ((System.ComponentModel.HandledMouseEventArgs)e).Handled = true;
+                child.MouseWheel += (s, e) => ((System.Windows.Forms.HandledMouseEventArgs)e).Handled = true;
         }
 
         private RectInfo PickSpace(string prompt)

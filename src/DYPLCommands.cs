@@ -11,6 +11,7 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace TORLERO
 {

@@ -7,6 +7,8 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace TORLERO;
 

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Polyline = Autodesk.AutoCAD.DatabaseServices.Polyline;
 
 namespace TORLERO
 {

@@ -11,6 +11,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Newtonsoft.Json.Linq;
+using FlowDirection = System.Windows.Forms.FlowDirection;
 
 namespace TORLERO
 {

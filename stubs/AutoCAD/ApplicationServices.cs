@@ -1,0 +1,90 @@
+// Stand-in for the CAD host's application and documents (Autodesk.AutoCAD.ApplicationServices and
+// .Core): the active document, Idle, system variables, modal and modeless WinForms windows and the
+// queue of text sent for execution. Not the host: the example program plays the host's part.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    /// <summary>The host's console: where prompts read their answers and messages go (stand-in only).</summary>
+    public static class HostIO
+    {
+        public static TextReader In { get; set; } = Console.In;
+        public static TextWriter Out { get; set; } = Console.Out;
+    }
+
+    public class DocumentLock : IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public sealed class Document
+    {
+        public Database Database { get; }
+        public Editor Editor { get; }
+        public string Name { get; set; } = "Drawing1.dwg";
+        /// <summary>Text queued by SendStringToExecute, run by the host after the current command (stand-in only).</summary>
+        public Queue<string> PendingInput { get; } = new Queue<string>();
+        public Dictionary<object, object> UserData { get; } = new Dictionary<object, object>();
+
+        public Document(Database db)
+        {
+            Database = db;
+            Editor = new Editor(this);
+        }
+
+        public DocumentLock LockDocument() => new DocumentLock();
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => PendingInput.Enqueue(command);
+    }
+
+    public sealed class DocumentCollection
+    {
+        Document _active;
+        public Document MdiActiveDocument
+        {
+            get => _active;
+            set { _active = value; HostApplicationServices.WorkingDatabase = value?.Database; }
+        }
+        public int Count => _active == null ? 0 : 1;
+    }
+
+    public static class Application
+    {
+        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
+        public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
+        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
+        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
+        public static DialogResult ShowModalDialog(Form form) => Core.Application.ShowModalDialog(form);
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => Core.Application.ShowModalDialog(form);
+        public static void ShowModelessDialog(Form form) => Core.Application.ShowModelessDialog(form);
+        public static IWin32Window MainWindow => null;
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core
+{
+    public static class Application
+    {
+        static readonly Dictionary<string, object> _vars = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "ACAD", "" }, { "BACKGROUNDPLOT", 2 }, { "DIMSCALE", 1.0 }, { "FILEDIA", 1 }, { "CMDECHO", 1 }, { "OSMODE", 0 },
+        };
+
+        public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
+        public static event EventHandler Idle;
+
+        /// <summary>Raises Idle once, as the host does when it has nothing to do (stand-in only).</summary>
+        public static void RaiseIdle() => Idle?.Invoke(null, EventArgs.Empty);
+
+        public static object GetSystemVariable(string name) => _vars.TryGetValue(name, out var v) ? v : null;
+        public static void SetSystemVariable(string name, object value) { _vars[name] = value; }
+        public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => form.ShowDialog();
+        public static void ShowModelessDialog(Form form) => form.Show();
+        public static IWin32Window MainWindow => null;
+    }
+}
