@@ -250,6 +250,53 @@ namespace TORLERO
         }
 
         /// <summary>
+        /// Draws what CalcTjgsPreview shows (without the red space outline); mode 1 takes the
+        /// orientation from _tjgsVertical. Each slat gets the hatch when _tjgsFill.
+        /// </summary>
+        private void GenTjgs(RectInfo r)
+        {
+            var ents = new List<Entity>();
+            int slatStart = 0;
+            if (_tjgsMode == 0)
+            {
+                double gridH = _tjgsDepth - r.H + _tjgsSlotDepth;
+                double gridTop = r.MinY + _tjgsSlotDepth;
+                double gridY = gridTop - gridH;
+                ents.Add(MakeRect(r.MinX, gridY, r.MaxX, gridTop, 256));
+                slatStart = 1;
+                CalcTjgsRects(r.MinX, gridY, r.MaxX, gridTop, r.W, true, ents);
+            }
+            else if (_tjgsVertical)
+                CalcTjgsRects(r.MinX, r.MinY, r.MaxX, r.MaxY, r.W, true, ents);
+            else
+                CalcTjgsRects(r.MinX, r.MinY, r.MaxX, r.MaxY, r.H, false, ents);
+
+            using (Transaction tr = _db.TransactionManager.StartTransaction())
+            {
+                BlockTable bt = tr.GetObject(_db.BlockTableId, OpenMode.ForRead) as BlockTable;
+                BlockTableRecord btr = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+                for (int i = 0; i < ents.Count; i++)
+                {
+                    ents[i].ColorIndex = 256;
+                    AddEntity(ents[i], btr, tr);
+                    if (!_tjgsFill || i < slatStart) continue;
+                    Hatch hatch = new Hatch();
+                    hatch.SetDatabaseDefaults(_db);
+                    hatch.HatchStyle = HatchStyle.Normal;
+                    hatch.SetHatchPattern(HatchPatternType.PreDefined, _tjgsPattern);
+                    hatch.PatternScale = _tjgsPatternScale;
+                    hatch.Associative = false;
+                    AddEntity(hatch, btr, tr);
+                    // The fill colour chosen in the form wins over the layer config colour.
+                    hatch.ColorIndex = _tjgsFillColor;
+                    hatch.AppendLoop(HatchLoopTypes.Default, new ObjectIdCollection { ents[i].ObjectId });
+                    hatch.EvaluateHatch(true);
+                }
+                tr.Commit();
+            }
+        }
+
+        /// <summary>
         /// Slats run the full opposite extent; pos is an offset along the span from x1 or y1.
         /// </summary>
         private void CalcTjgsRects(double x1, double y1, double x2, double y2, double totalSpan, bool isHorizontal, List<Entity> pv)

@@ -265,7 +265,7 @@ namespace TORLERO
                 File.AppendAllText(diagPath, string.Format("[{0:HH:mm:ss.fff}] bjOffset={1} (Status==5100?{2}) -> LastBoardOffset={3}\n", DateTime.Now, bjOffset, (offsetResult.Status == PromptStatus.OK), bjOffset));
                 // The chosen offset is saved before placement, so it becomes the default for the
                 // next LX_BJBF even if picking fails.
-                LXSettings.LastBoardOffset = bjOffset;
+                LXSettings.LastBoardOffset = bjOffset; LXSettings.SaveConfig();
 
                 double bjThick = LXSettings.BoardThick;
 
@@ -334,6 +334,40 @@ namespace TORLERO
 
                 ClearPreview();
                 _ed.WriteMessage("\n错误: " + ex.Message);
+            }
+        }
+
+        // 板件预览: 距参考线 offset 起, 厚 thick, 沿该边贯通整个空间
+        private List<Entity> CalcBoardPreview(RectInfo r, string edge, double refPos, double offset, double thick)
+        {
+            var pv = new List<Entity>();
+            // An empty RectInfo (cursor outside any space) shows nothing.
+            if (r.W < 1 || r.H < 1) return pv;
+            switch (edge)
+            {
+                case "L": pv.Add(MakeRect(refPos + offset, r.MinY, refPos + offset + thick, r.MaxY, 3)); break;
+                case "R": pv.Add(MakeRect(refPos - offset - thick, r.MinY, refPos - offset, r.MaxY, 3)); break;
+                case "T": pv.Add(MakeRect(r.MinX, refPos - offset - thick, r.MaxX, refPos - offset, 3)); break;
+                default:  pv.Add(MakeRect(r.MinX, refPos + offset, r.MaxX, refPos + offset + thick, 3)); break;
+            }
+            return pv;
+        }
+
+        // 生成板件: 与 CalcBoardPreview 同一位置, 超长时 warnColor=1
+        private void GenBoard(RectInfo r, string edge, double refPos, double offset, double thick, int warnColor)
+        {
+            using (Transaction tr = _db.TransactionManager.StartTransaction())
+            {
+                BlockTable bt = tr.GetObject(_db.BlockTableId, OpenMode.ForRead) as BlockTable;
+                BlockTableRecord btr = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+                switch (edge)
+                {
+                    case "L": DrawRect(btr, tr, refPos + offset, r.MinY, refPos + offset + thick, r.MaxY, warnColor); break;
+                    case "R": DrawRect(btr, tr, refPos - offset - thick, r.MinY, refPos - offset, r.MaxY, warnColor); break;
+                    case "T": DrawRect(btr, tr, r.MinX, refPos - offset - thick, r.MaxX, refPos - offset, warnColor); break;
+                    default:  DrawRect(btr, tr, r.MinX, refPos + offset, r.MaxX, refPos + offset + thick, warnColor); break;
+                }
+                tr.Commit();
             }
         }
 
@@ -472,6 +506,40 @@ namespace TORLERO
                 _ed.PointMonitor -= MonitorMidBoardPreview;
                 ClearPreview();
                 _ed.WriteMessage("\n错误: " + ex.Message);
+            }
+        }
+
+        // 中立板预览: 以光标为中心, 左右(上下)各半板厚, 贯通光标所在空间
+        private void MonitorMidBoardPreview(object sender, PointMonitorEventArgs e)
+        {
+            try
+            {
+                Point3d cursor = e.Context.ComputedPoint;
+                _lastCursor = cursor;
+                RectInfo r = FindRectByRaycast(cursor);
+                if (r == null) { ClearPreview(); return; }
+                double halfT = LXSettings.BoardThick / 2.0;
+                var pv = new List<Entity>();
+                if (_midVertical)
+                    pv.Add(MakeRect(cursor.X - halfT, r.MinY, cursor.X + halfT, r.MaxY, 3));
+                else
+                    pv.Add(MakeRect(r.MinX, cursor.Y - halfT, r.MaxX, cursor.Y + halfT, 3));
+                ShowPreview(pv);
+            }
+            catch { }
+        }
+
+        private void GenMidBoardAt(RectInfo r, Point3d p, bool vertical, double halfT, int warnColor)
+        {
+            using (Transaction tr = _db.TransactionManager.StartTransaction())
+            {
+                BlockTable bt = tr.GetObject(_db.BlockTableId, OpenMode.ForRead) as BlockTable;
+                BlockTableRecord btr = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
+                if (vertical)
+                    DrawRect(btr, tr, p.X - halfT, r.MinY, p.X + halfT, r.MaxY, warnColor);
+                else
+                    DrawRect(btr, tr, r.MinX, p.Y - halfT, r.MaxX, p.Y + halfT, warnColor);
+                tr.Commit();
             }
         }
     }

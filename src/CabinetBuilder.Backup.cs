@@ -118,6 +118,28 @@ namespace TORLERO
             }
         }
 
+        // 层板预览: 与 GenShelves 同样的间距与取整
+        private List<Entity> CalcShelfPreview(RectInfo r, int count, double board, bool vertical)
+        {
+            var pv = new List<Entity>();
+            // An empty RectInfo (cursor outside any space) shows nothing.
+            if (r.W < 1 || r.H < 1) return pv;
+            double spacing = ((vertical ? r.W : r.H) - count * board) / (count + 1);
+            if (LXSettings.ShelfRoundMode == 1)
+                spacing = Math.Round(spacing, 0);
+            else if (LXSettings.ShelfRoundMode == 2)
+                spacing = Math.Floor(spacing);
+            for (int i = 1; i <= count; i++)
+            {
+                double pos = spacing * i + board * (i - 1);
+                if (vertical)
+                    pv.Add(MakeRect(r.MinX + pos, r.MinY, r.MinX + pos + board, r.MaxY, 3));
+                else
+                    pv.Add(MakeRect(r.MinX, r.MinY + pos, r.MaxX, r.MinY + pos + board, 3));
+            }
+            return pv;
+        }
+
         // =====================
         // 工具函数
         // =====================

@@ -43,7 +43,8 @@ namespace TORLERO
         }
 
         // ---- 账号/版本 ----
-        [ConfigItem(NoLoad = true)] static string AuthServer = "";
+        // 与随插件发布的 lx_config.txt 相同，配置文件丢失时授权检查照常进行
+        [ConfigItem(NoLoad = true)] static string AuthServer = "http://127.0.0.1:8765";
         /// <summary>账号与更新服务器地址，空表示不做授权检查。</summary>
         public static string AuthServerUrl { get { return AuthServer; } }
         // 服务器可在运行时改成它认定的版本 (Plugin.Initialize)
@@ -188,7 +189,7 @@ namespace TORLERO
         [ConfigItem(Format = "0.##")] public static double YjggLastHeight = 0;
 
         // ---- 上次输入 ----
-        // LX_BJBF 只改内存不存盘，RunTime 使它不被 CheckAuth 的定时重读冲掉
+        // LX_BJBF 每次选定即存盘作下次默认，RunTime 使它不被 CheckAuth 的定时重读冲掉
         [ConfigItem(RunTime = true, Format = "0.###")] public static double LastBoardOffset = 0;
         [ConfigItem(Format = "0.###")] public static double LastPylineOffset = 18;
         [ConfigItem(Min = 1, Max = 50)] public static int LastShelfCount = 2;

@@ -34,7 +34,8 @@ namespace TORLERO
                 LXSettings.LoadConfig();
                 LXSettings.LoadParams();
                 string url = LXSettings.AuthServerUrl;
-                if (string.IsNullOrWhiteSpace(url)) return;
+                // With no server address the update check is skipped; LX_INIT is still queued below.
+                if (string.IsNullOrWhiteSpace(url)) throw new InvalidOperationException("auth_server");
                 string clientMd5 = LXSettings.GetCurrentDllMd5();
                 var req = System.Net.WebRequest.CreateHttp(url.TrimEnd('/') + "/api/update/check?client_md5=" + clientMd5 + "&target=net8");
                 req.Method = "GET";
