@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
@@ -6,11 +7,61 @@ namespace TORLERO.Tests
 {
     public class StartTests
     {
+        static string ConfigFile => Path.Combine(AddIn.Dir, "lx_config.txt");
+
         [Fact]
-        public void LoadRunsInitBehindTheLicenceCheck()
+        public void InitMakesStylesAndRegistersAliases()
         {
-            var (host, output) = AddIn.Run(null);
-            Assert.Contains("命令: LX_INIT", output);
+            string saved = File.ReadAllText(ConfigFile);
+            try
+            {
+                LXSettings.Aliases["LX_XX"] = "XX";
+                LXSettings.SaveConfig();
+                var (host, output) = AddIn.Run(null, "LX_INIT", "XX", "ESC");
+                Assert.Contains("板厚=18.0", output);
+                Assert.Contains("XX -> LX_XX", output);
+                // The alias file LX_INIT queued was loaded, so typing the alias ran the command.
+                Assert.Contains("命令: LX_XX", output);
+                var db = host.Database;
+                var dst = (DimStyleTable)db.DimStyleTableId.GetObject(OpenMode.ForRead);
+                foreach (var name in new[] { "TORLERO-带小数", "TORLERO-无小数", "TORLERO-带小数-2", "TORLERO-无小数-2" })
+                {
+                    var style = (DimStyleTableRecord)dst[name].GetObject(OpenMode.ForRead);
+                    Assert.Equal("宋体", ((TextStyleTableRecord)style.Dimtxsty.GetObject(OpenMode.ForRead)).Name);
+                }
+                Assert.Equal(3, ((DimStyleTableRecord)dst["TORLERO-带小数"].GetObject(OpenMode.ForRead)).Dimdec);
+                Assert.Equal(7.0, ((DimStyleTableRecord)dst["TORLERO-无小数-2"].GetObject(OpenMode.ForRead)).Dimtxt);
+            }
+            finally
+            {
+                LXSettings.Aliases.Remove("LX_XX");
+                File.WriteAllText(ConfigFile, saved);
+                LXSettings.LoadParams();
+            }
+        }
+
+        [Fact]
+        public void SettingsSurviveAReloadAndAreClamped()
+        {
+            string saved = File.ReadAllText(ConfigFile);
+            try
+            {
+                LXSettings.BoardThick = 25;
+                LXSettings.SaveConfig();
+                LXSettings.BoardThick = 18;
+                LXSettings.LoadParams();
+                Assert.Equal(25, LXSettings.BoardThick);
+
+                File.WriteAllText(ConfigFile, saved.Replace("board_thick=18", "board_thick=500").Replace("frame_mode=0", "frame_mode=9"));
+                LXSettings.LoadParams();
+                Assert.Equal(100, LXSettings.BoardThick);
+                Assert.Equal(1, LXSettings.FrameMode);
+            }
+            finally
+            {
+                File.WriteAllText(ConfigFile, saved);
+                LXSettings.LoadParams();
+            }
         }
     }
 }
