@@ -88,7 +88,7 @@ namespace TORLERO
         /// Settings dialog for the grille strip. The public fields hold the result only after OK;
         /// on Cancel they keep their initial defaults, not the constructor arguments.
         /// </summary>
-        private class TjgsSettingsForm : Form
+        internal class TjgsSettingsForm : Form
         {
             public int Mode;
             public int Type;
@@ -231,7 +231,7 @@ namespace TORLERO
             /// Maps an AutoCAD Color Index to a display colour. Indices 1–9 and 250–255 have fixed
             /// values, 10–249 are computed, and anything else falls back to light grey.
             /// </summary>
-            private Color GetLayerColor(int aci)
+            internal static Color GetLayerColor(int aci)
             {
                 if (aci == 1) return Color.FromArgb(255, 0, 0);
                 if (aci == 2) return Color.FromArgb(255, 255, 0);
@@ -318,6 +318,50 @@ namespace TORLERO
             public InnerLineInfo(Point3d s, Point3d e) { Start = s; End = e; }
         }
         private class SectionScanResult { public bool IsVertical; public List<double> Coords = new List<double>(); }
+        /// <summary>
+        /// 框内的横线/竖线位置 → 间距。HIntervals 是竖线之间的 X 间距, VIntervals 是横线之间的 Y
+        /// 间距; TopH/BottomH 只取伸到框上半/下半的竖线, LeftV/RightV 只取伸到框左半/右半的横线,
+        /// 这样从某一侧标注时只标这一侧看得到的分格。ignoreLayers 中图层(大写)上的线不计。
+        /// </summary>
+        private SpaceDims ExtractLineDims(double minX, double minY, double maxX, double maxY, HashSet<string> ignoreLayers)
+        {
+            var hLines = new List<InnerLineInfo>();
+            var vLines = new List<InnerLineInfo>();
+            // 两端都在框内(容差 TOL)的水平/竖直线段才算, 斜线不计
+            Action<Point3d, Point3d> addSeg = (a, b) =>
+            {
+                if (Math.Min(a.X, b.X) < minX - TOL || Math.Max(a.X, b.X) > maxX + TOL || Math.Min(a.Y, b.Y) < minY - TOL || Math.Max(a.Y, b.Y) > maxY + TOL) return;
+                if (Math.Abs(a.Y - b.Y) < 1.0) hLines.Add(new InnerLineInfo(a, b));
+                else if (Math.Abs(a.X - b.X) < 1.0) vLines.Add(new InnerLineInfo(a, b));
+            };
+            using (var tr = _db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(_db.CurrentSpaceId, OpenMode.ForRead);
+                foreach (ObjectId id in ms)
+                {
+                    Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                    if (ent == null || ignoreLayers.Contains((ent.Layer ?? "").ToUpperInvariant())) continue;
+                    if (ent is Line ln) addSeg(ln.StartPoint, ln.EndPoint);
+                    else if (ent is Polyline pl)
+                    {
+                        int n = pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1;
+                        for (int i = 0; i < n; i++) addSeg(pl.GetPoint3dAt(i), pl.GetPoint3dAt((i + 1) % pl.NumberOfVertices));
+                    }
+                }
+                tr.Commit();
+            }
+            double midX = (minX + maxX) / 2.0, midY = (minY + maxY) / 2.0;
+            return new SpaceDims
+            {
+                Space = new RectInfo { MinX = minX, MinY = minY, MaxX = maxX, MaxY = maxY },
+                HIntervals = CalcLineGaps(vLines, false),
+                VIntervals = CalcLineGaps(hLines, true),
+                TopH = CalcLineGaps(vLines.Where(l => Math.Max(l.Start.Y, l.End.Y) > midY).ToList(), false),
+                BottomH = CalcLineGaps(vLines.Where(l => Math.Min(l.Start.Y, l.End.Y) < midY).ToList(), false),
+                LeftV = CalcLineGaps(hLines.Where(l => Math.Min(l.Start.X, l.End.X) < midX).ToList(), true),
+                RightV = CalcLineGaps(hLines.Where(l => Math.Max(l.Start.X, l.End.X) > midX).ToList(), true)
+            };
+        }
         private class SpaceDims
         {
             public RectInfo Space;

@@ -398,5 +398,34 @@ namespace TORLERO
             public Point3d Position;
         }
 
+        /// <summary>
+        /// 框内(容差 TOL)的动态块: Position 是块外形的中心, Width/Height 是外形尺寸, ModelName 是动态块名。
+        /// </summary>
+        private List<BlockDimInfo> ExtractBlockDims(double minX, double minY, double maxX, double maxY)
+        {
+            var result = new List<BlockDimInfo>();
+            using (var tr = _db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(_db.CurrentSpaceId, OpenMode.ForRead);
+                foreach (ObjectId id in ms)
+                {
+                    var br = tr.GetObject(id, OpenMode.ForRead) as BlockReference;
+                    if (br == null || !br.IsDynamicBlock) continue;
+                    Extents3d ex = br.GeometricExtents;
+                    if (ex.MinPoint.X < minX - TOL || ex.MinPoint.Y < minY - TOL || ex.MaxPoint.X > maxX + TOL || ex.MaxPoint.Y > maxY + TOL) continue;
+                    var btr = (BlockTableRecord)tr.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead);
+                    result.Add(new BlockDimInfo
+                    {
+                        Width = ex.MaxPoint.X - ex.MinPoint.X,
+                        Height = ex.MaxPoint.Y - ex.MinPoint.Y,
+                        ModelName = btr.Name,
+                        Position = new Point3d((ex.MinPoint.X + ex.MaxPoint.X) / 2.0, (ex.MinPoint.Y + ex.MaxPoint.Y) / 2.0, 0)
+                    });
+                }
+                tr.Commit();
+            }
+            return result;
+        }
+
     }
 }

@@ -2,7 +2,6 @@
 using System; using System.Collections.Generic; using System.Windows.Forms; using Autodesk.AutoCAD.DatabaseServices; using Autodesk.AutoCAD.Geometry;
 namespace TORLERO
 {
-    internal class TukuForm : Form { public string SelectedDwgPath = ""; public string InsertMode = "block"; }
     internal class BatchPlotForm : Form { public static BatchPlotForm ActiveInstance; public BatchPlotForm(List<FrameInfo> frames, List<ObjectId> transientIds) => throw new NotImplementedException(); }
 
 }
