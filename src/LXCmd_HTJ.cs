@@ -160,7 +160,7 @@ namespace TORLERO
         /// in the drawing, then a drawn placeholder. Any failure at one step falls through to the
         /// next, so this method never throws and never returns null.
         /// </summary>
-        private Bitmap GetDwgPreview(string dwgPath)
+        internal static Bitmap GetDwgPreview(string dwgPath)
         {
             string pngPath = Path.ChangeExtension(dwgPath, ".png");
             if (File.Exists(pngPath))

@@ -246,6 +246,10 @@ namespace TORLERO
                 BlockReference br = (BlockReference)tr.GetObject(brId, OpenMode.ForWrite);
                 ObjectId shellBlockId = br.BlockTableRecord;
 
+                // 炸开前已有的对象（壳块引用除外），下面炸开、擦除、设图层都跳过
+                var preExisting = new HashSet<ObjectId>();
+                foreach (ObjectId id in curSpace) if (id != brId) preExisting.Add(id);
+
                 // 炸开壳块
                 try
                 {
@@ -272,7 +276,7 @@ namespace TORLERO
 
                     foreach (ObjectId id in curSpace)
                     {
-                        if (tr.GetObject(id, OpenMode.ForRead) is BlockReference newBr && !newBr.IsErased
+                        if (!preExisting.Contains(id) && tr.GetObject(id, OpenMode.ForRead) is BlockReference newBr && !newBr.IsErased
                             && !explodedBlockIds.Contains(newBr.BlockTableRecord))
                         {
                             BlockTableRecord btr = (BlockTableRecord)tr.GetObject(newBr.BlockTableRecord, OpenMode.ForRead);
@@ -314,12 +318,11 @@ namespace TORLERO
 
                 // 擦除已炸开的块引用
                 var residualIds = new List<ObjectId>();
-                // Explode leaves the source reference in place, so every reference to an exploded
-                // definition is erased here, including ones in the current space from before this
-                // command.
+                // Explode leaves the source reference in place, so every new reference to an
+                // exploded definition is erased here.
                 foreach (ObjectId id in curSpace)
                 {
-                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference resBr && !resBr.IsErased
+                    if (!preExisting.Contains(id) && tr.GetObject(id, OpenMode.ForRead) is BlockReference resBr && !resBr.IsErased
                         && explodedBlockIds.Contains(resBr.BlockTableRecord))
                     {
                         residualIds.Add(id);
@@ -344,11 +347,10 @@ namespace TORLERO
                 if (LXSettings.LayerConfigs.TryGetValue("LX_TUKU", out cfg) && cfg != null && !string.IsNullOrEmpty(cfg.LayerName)
                     && ((LayerTable)tr.GetObject(_db.LayerTableId, OpenMode.ForRead)).Has(cfg.LayerName))
                 {
-                    // Once the layer is found, every entity in the current space is moved onto it,
-                    // including those drawn before this command.
+                    // Once the layer is found, every entity this insert brought out is moved onto it.
                     foreach (ObjectId id in curSpace)
                     {
-                        if (tr.GetObject(id, OpenMode.ForWrite) is Entity ent && !ent.IsErased)
+                        if (!preExisting.Contains(id) && tr.GetObject(id, OpenMode.ForWrite) is Entity ent && !ent.IsErased)
                         {
                             ent.Layer = cfg.LayerName;
                         }
