@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.IO;
@@ -7,6 +8,300 @@ namespace TORLERO
 {
     internal partial class SettingsForm : Form
     {
+        // 两个标签页 (BuildParamsTab / BuildLayersTab 创建)，顶部两个按钮切换
+        internal Panel tabParams, tabLayers;
+        private Button btnTabParams, btnTabLayers;
+
+        // 参数页
+        internal NumericUpDown numBoardThick, numBoardMaxLength, numDrawerGap;
+        internal NumericUpDown numHandleHang, numHandleHeight, numBevelHandleHeight, numHandleBackInset, numHandleDepth;
+        internal NumericUpDown numLightTextHeight, numLightOffset;
+        internal NumericUpDown numBackThick, numBackSlotWidth, numBackSlotDepth, numBackSlotOffset;
+        internal NumericUpDown numClothRodWidth, numClothRodHeight, numInnerDrawerGap, numInnerDrawerAvoid, numWallWidth;
+        internal NumericUpDown numActiveShelfDia, numActiveShelfTextH, numActiveShelfTextOff, numBreakSize, numDoorThick;
+        internal NumericUpDown numHoleDia, numHoleSpacingX, numHoleSpacingY, numHoleMinEdge;
+        internal NumericUpDown numGlassDoorInset, numGlassDoorAngle, numGlassDoorScale, numGlassDoorColor;
+        internal NumericUpDown numFrameGap, numCutDepth, numCutWidth, numPageColor, numPageTextHeight, numTTTextHeight, numHBBZPrecision;
+        internal ComboBox cboDoorMode, cboShelfMode, cboWallMode, cmbActiveShelfTextStyle, cmbGlassDoorPattern;
+        internal ComboBox cmbFrameName, cmbFrameOffsetDir, cmbPageOrder, txtPageTextStyle, cmbTTTextStyle;
+        internal TextBox txtHandleGap, txtLightText, txtActiveShelfText, txtPageKeywords;
+        internal CheckBox chkActiveShelfText, chkPmFollowLayer;
+
+        // 图层页：每个命令一行，各列表同一下标属于同一命令
+        internal List<TextBox> layerTextBoxes = new List<TextBox>();
+        internal List<NumericUpDown> layerColorNums = new List<NumericUpDown>();
+        internal List<Panel> layerColorPanels = new List<Panel>();
+        internal List<ComboBox> layerLTCombos = new List<ComboBox>();
+        internal List<NumericUpDown> layerLTScaleNums = new List<NumericUpDown>();
+
+        public SettingsForm()
+        {
+            AutoScaleMode = AutoScaleMode.None; Text = "LX 参数设置"; ClientSize = new Size(640, 600); StartPosition = FormStartPosition.CenterScreen;
+            FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; Font = new Font("Microsoft YaHei UI", 9f); BackColor = Color.White;
+
+            BuildParamsTab();
+            BuildLayersTab();
+
+            var pnlTabs = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = Color.FromArgb(240, 244, 250) };
+            btnTabParams = new Button { Text = "参数设置", Location = new Point(10, 6), Size = new Size(100, 30), FlatStyle = FlatStyle.Flat };
+            btnTabLayers = new Button { Text = "图层设置", Location = new Point(114, 6), Size = new Size(100, 30), FlatStyle = FlatStyle.Flat };
+            btnTabParams.Click += (a, b) => ShowTab(false);
+            btnTabLayers.Click += (a, b) => ShowTab(true);
+            pnlTabs.Controls.Add(btnTabParams); pnlTabs.Controls.Add(btnTabLayers);
+
+            var pnlButtons = new Panel { Dock = DockStyle.Bottom, Height = 50, BackColor = Color.FromArgb(240, 244, 250) };
+            var btnOk = new Button { Text = "确定", Size = new Size(90, 30), Location = new Point(440, 10), BackColor = Color.FromArgb(66, 139, 237), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            btnOk.Click += (a, b) => { SaveSettings(); DialogResult = DialogResult.OK; Close(); };
+            var btnCancel = new Button { Text = "取消", Size = new Size(90, 30), Location = new Point(536, 10), FlatStyle = FlatStyle.Flat };
+            btnCancel.Click += (a, b) => { DialogResult = DialogResult.Cancel; Close(); };
+            pnlButtons.Controls.Add(btnOk); pnlButtons.Controls.Add(btnCancel);
+            AcceptButton = btnOk; CancelButton = btnCancel;
+
+            // 停靠按添加的逆序排布：两个 Fill 页先加，最后排，占上下两条之间的空间
+            Controls.Add(tabParams); Controls.Add(tabLayers); Controls.Add(pnlTabs); Controls.Add(pnlButtons);
+            ShowTab(false);
+            Win32.EnableAutoScroll(this);
+            Win32.ClampFormToCadWindow(this);
+        }
+
+        /// <summary>切换标签页，当前页的按钮高亮</summary>
+        private void ShowTab(bool layers)
+        {
+            tabParams.Visible = !layers;
+            tabLayers.Visible = layers;
+            btnTabParams.BackColor = layers ? Color.White : Color.FromArgb(66, 139, 237);
+            btnTabParams.ForeColor = layers ? Color.FromArgb(60, 70, 90) : Color.White;
+            btnTabLayers.BackColor = layers ? Color.FromArgb(66, 139, 237) : Color.White;
+            btnTabLayers.ForeColor = layers ? Color.White : Color.FromArgb(60, 70, 90);
+        }
+
+        /// <summary>确定：两页的值全部写回 LXSettings / LayerConfigs 并存盘</summary>
+        private void SaveSettings()
+        {
+            LXSettings.BoardThick = (double)numBoardThick.Value;
+            LXSettings.BoardMaxLength = (double)numBoardMaxLength.Value;
+            LXSettings.DrawerGap = (double)numDrawerGap.Value;
+            LXSettings.DoorRoundMode = cboDoorMode.SelectedIndex;
+            LXSettings.ShelfRoundMode = cboShelfMode.SelectedIndex;
+            LXSettings.HandleGap = txtHandleGap.Text.Trim();
+            LXSettings.HandleHang = (double)numHandleHang.Value;
+            LXSettings.HandleHeight = (double)numHandleHeight.Value;
+            LXSettings.BevelHandleHeight = (double)numBevelHandleHeight.Value;
+            LXSettings.HandleBackInset = (double)numHandleBackInset.Value;
+            LXSettings.HandleDepth = (double)numHandleDepth.Value;
+            LXSettings.LightText = txtLightText.Text;
+            LXSettings.LightTextHeight = (double)numLightTextHeight.Value;
+            LXSettings.LightOffset = (double)numLightOffset.Value;
+            LXSettings.BackThick = (double)numBackThick.Value;
+            LXSettings.BackSlotWidth = (double)numBackSlotWidth.Value;
+            LXSettings.BackSlotDepth = (double)numBackSlotDepth.Value;
+            LXSettings.BackSlotOffset = (double)numBackSlotOffset.Value;
+            LXSettings.ClothRodWidth = (double)numClothRodWidth.Value;
+            LXSettings.ClothRodHeight = (double)numClothRodHeight.Value;
+            LXSettings.InnerDrawerGap = (double)numInnerDrawerGap.Value;
+            LXSettings.InnerDrawerAvoid = (double)numInnerDrawerAvoid.Value;
+            LXSettings.WallWidth = (double)numWallWidth.Value;
+            LXSettings.WallMode = cboWallMode.SelectedIndex;
+            LXSettings.ActiveShelfCircleDiameter = (double)numActiveShelfDia.Value;
+            LXSettings.ActiveShelfShowText = chkActiveShelfText.Checked;
+            LXSettings.ActiveShelfText = txtActiveShelfText.Text;
+            LXSettings.ActiveShelfTextHeight = (double)numActiveShelfTextH.Value;
+            LXSettings.ActiveShelfTextOffset = (double)numActiveShelfTextOff.Value;
+            LXSettings.BreakSize = (double)numBreakSize.Value;
+            LXSettings.DoorThick = (double)numDoorThick.Value;
+            LXSettings.PmFollowLayer = chkPmFollowLayer.Checked;
+            LXSettings.HoleDiameter = (double)numHoleDia.Value;
+            LXSettings.HoleSpacingX = (double)numHoleSpacingX.Value;
+            LXSettings.HoleSpacingY = (double)numHoleSpacingY.Value;
+            LXSettings.HoleMinEdge = (double)numHoleMinEdge.Value;
+            LXSettings.GlassDoorInset = (double)numGlassDoorInset.Value;
+            LXSettings.GlassDoorPattern = cmbGlassDoorPattern.SelectedItem.ToString();
+            LXSettings.GlassDoorPatternAngle = (double)numGlassDoorAngle.Value;
+            LXSettings.GlassDoorPatternScale = (double)numGlassDoorScale.Value;
+            LXSettings.GlassDoorFillColor = (int)numGlassDoorColor.Value;
+            // 没有图框文件时下拉框为空，保留原来的图框名
+            if (cmbFrameName.SelectedItem != null) LXSettings.CurrentFrameName = cmbFrameName.SelectedItem.ToString();
+            LXSettings.FrameGap = (double)numFrameGap.Value;
+            LXSettings.FrameOffsetDir = cmbFrameOffsetDir.SelectedIndex;
+            LXSettings.CutDepth = (double)numCutDepth.Value;
+            LXSettings.CutWidth = (double)numCutWidth.Value;
+            LXSettings.PageKeywords = txtPageKeywords.Text.Trim();
+            LXSettings.PageColor = (int)numPageColor.Value;
+            LXSettings.PageOrder = cmbPageOrder.SelectedIndex;
+            LXSettings.PageTextStyle = txtPageTextStyle.Text.Trim();
+            // 界面显示百分数，存为比例：60 → 0.6
+            LXSettings.PageTextHeight = (double)numPageTextHeight.Value / 100.0;
+            LXSettings.TTTextStyle = cmbTTTextStyle.Text.Trim();
+            LXSettings.TTTextHeight = (double)numTTTextHeight.Value;
+            LXSettings.HBBZPrecision = (int)numHBBZPrecision.Value;
+
+            for (int i = 0; i < layerTextBoxes.Count; i++)
+            {
+                LXSettings.LayerConfig cfg = LXSettings.LayerConfigs[(string)layerTextBoxes[i].Tag];
+                cfg.LayerName = layerTextBoxes[i].Text.Trim();
+                cfg.ColorIndex = (int)layerColorNums[i].Value;
+                // 下拉框的下标即 LineTypeNames 的行号，存英文线型名
+                cfg.LineType = LXSettings.LineTypeNames[layerLTCombos[i].SelectedIndex, 0];
+                cfg.LineTypeScale = (double)layerLTScaleNums[i].Value;
+            }
+            LXSettings.SaveConfig();
+        }
+
+        // ---- 控件小工具 ----
+        private static NumericUpDown NewNum(int x, int y, int w, decimal min, decimal max, decimal inc, decimal val) { return CabinetBuilder.NewNum(x, y, w, min, max, inc, val); }
+        private static void DisableMouseWheel(NumericUpDown n) { CabinetBuilder.DisableMouseWheel(n); }
+        private static Color GetLayerColor(int aci) { return CabinetBuilder.TjgsSettingsForm.GetLayerColor(aci); }
+
+        private static TextBox NewTxt(int x, int y, int w, string text, int maxLen)
+        {
+            return new TextBox { Location = new Point(x, y), Size = new Size(w, 22), Text = text, MaxLength = maxLen, BorderStyle = BorderStyle.FixedSingle };
+        }
+
+        private static CheckBox NewChk(string text, int x, int y, bool chk)
+        {
+            return new CheckBox { Text = text, Location = new Point(x, y), AutoSize = true, Checked = chk };
+        }
+
+        private static void AddSectionLabel(Control parent, string text, int x, int y)
+        {
+            parent.Controls.Add(new Label { Text = text, Location = new Point(x, y), AutoSize = true, Font = new Font("Microsoft YaHei UI", 10f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) });
+        }
+
+        private static void AddSeparator(Control parent, int x, int y, int w)
+        {
+            parent.Controls.Add(new Label { Location = new Point(x, y), Size = new Size(w, 1), BackColor = Color.FromArgb(220, 225, 235) });
+        }
+
+        private static void AddParamLabel(Control parent, string text, int x, int y)
+        {
+            parent.Controls.Add(new Label { Text = text, Location = new Point(x, y), AutoSize = true, ForeColor = Color.FromArgb(60, 70, 90) });
+        }
+
+        private static void AddUnitLabel(Control parent, string text, int x, int y)
+        {
+            parent.Controls.Add(new Label { Text = text, Location = new Point(x, y), AutoSize = true, ForeColor = Color.FromArgb(120, 130, 150) });
+        }
+
+        private static void AddDescLabel(Control parent, string text, int x, int y)
+        {
+            parent.Controls.Add(new Label { Text = text, Location = new Point(x, y), AutoSize = true, Font = new Font("Microsoft YaHei UI", 8f), ForeColor = Color.FromArgb(150, 155, 170) });
+        }
+    }
+
+    /// <summary>选择门缝方案：确定后 ActiveDoorGapScheme 指向所选方案。</summary>
+    internal class DoorGapSchemeSelectForm : Form
+    {
+        internal ListBox lstSchemes;
+
+        public DoorGapSchemeSelectForm()
+        {
+            AutoScaleMode = AutoScaleMode.None; Text = "选择门缝方案"; ClientSize = new Size(300, 250); StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; Font = new Font("Microsoft YaHei", 9f);
+            // CurrentDoorGap 在列表为空时补一个默认方案，先取它再列出
+            LXSettings.DoorGapScheme cur = LXSettings.CurrentDoorGap;
+            lstSchemes = new ListBox { Location = new Point(10, 10), Size = new Size(280, 190) };
+            foreach (LXSettings.DoorGapScheme s in LXSettings.DoorGapSchemes) lstSchemes.Items.Add(SchemeText(s));
+            lstSchemes.SelectedIndex = LXSettings.DoorGapSchemes.IndexOf(cur);
+            var btnOk = new Button { Text = "确定", Size = new Size(80, 30), Location = new Point(110, 210), BackColor = Color.FromArgb(66, 139, 237), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            btnOk.Click += (a, b) => { if (lstSchemes.SelectedIndex < 0) return; LXSettings.ActiveDoorGapScheme = lstSchemes.SelectedIndex; DialogResult = DialogResult.OK; Close(); };
+            var btnCancel = new Button { Text = "取消", Size = new Size(80, 30), Location = new Point(200, 210), FlatStyle = FlatStyle.Flat };
+            btnCancel.Click += (a, b) => { DialogResult = DialogResult.Cancel; Close(); };
+            lstSchemes.DoubleClick += (a, b) => btnOk.PerformClick();
+            Controls.AddRange(new Control[] { lstSchemes, btnOk, btnCancel }); AcceptButton = btnOk; CancelButton = btnCancel;
+            Win32.EnableAutoScroll(this);
+            Win32.ClampFormToCadWindow(this);
+        }
+
+        /// <summary>列表中的一行，如 "标准  上2.0 下2.0 左2.0 右2.0"。</summary>
+        internal static string SchemeText(LXSettings.DoorGapScheme s)
+        {
+            return s.Name + "  上" + s.Top.ToString("F1") + " 下" + s.Bottom.ToString("F1") + " 左" + s.Left.ToString("F1") + " 右" + s.Right.ToString("F1");
+        }
+    }
+
+    /// <summary>
+    /// 编辑门缝方案：新增、修改、删除直接改 LXSettings.DoorGapSchemes，LX_SET 确定时存盘。
+    /// </summary>
+    internal class DoorGapSchemeEditForm : Form
+    {
+        internal ListBox lstSchemes;
+        internal TextBox txtName;
+        internal NumericUpDown numTop, numBottom, numLeft, numRight;
+
+        public DoorGapSchemeEditForm()
+        {
+            AutoScaleMode = AutoScaleMode.None; Text = "编辑门缝方案"; ClientSize = new Size(470, 260); StartPosition = FormStartPosition.CenterParent;
+            FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; Font = new Font("Microsoft YaHei", 9f);
+            lstSchemes = new ListBox { Location = new Point(10, 10), Size = new Size(240, 200) };
+            Controls.Add(lstSchemes);
+            int y = 12;
+            Controls.Add(new Label { Text = "名称:", Location = new Point(262, y + 2), Size = new Size(50, 22) });
+            txtName = new TextBox { Location = new Point(316, y), Size = new Size(140, 22), MaxLength = 20 };
+            Controls.Add(txtName); y += 32;
+            NumericUpDown[] nums = new NumericUpDown[4];
+            string[] names = { "上缝:", "下缝:", "左缝:", "右缝:" };
+            for (int i = 0; i < 4; i++)
+            {
+                Controls.Add(new Label { Text = names[i], Location = new Point(262, y + 2), Size = new Size(50, 22) });
+                nums[i] = CabinetBuilder.NewNum(316, y, 80, 0, 100, 0.5m, 0);
+                Controls.Add(nums[i]);
+                Controls.Add(new Label { Text = "mm", Location = new Point(400, y + 2), Size = new Size(40, 22) });
+                y += 32;
+            }
+            numTop = nums[0]; numBottom = nums[1]; numLeft = nums[2]; numRight = nums[3];
+
+            lstSchemes.SelectedIndexChanged += (a, b) =>
+            {
+                if (lstSchemes.SelectedIndex < 0) return;
+                LXSettings.DoorGapScheme s = LXSettings.DoorGapSchemes[lstSchemes.SelectedIndex];
+                txtName.Text = s.Name;
+                numTop.Value = (decimal)s.Top; numBottom.Value = (decimal)s.Bottom; numLeft.Value = (decimal)s.Left; numRight.Value = (decimal)s.Right;
+            };
+            var btnAdd = new Button { Text = "新增", Size = new Size(80, 30), Location = new Point(100, 220), FlatStyle = FlatStyle.Flat };
+            btnAdd.Click += (a, b) => { LXSettings.DoorGapSchemes.Add(FromFields()); RefreshList(LXSettings.DoorGapSchemes.Count - 1); };
+            var btnModify = new Button { Text = "修改", Size = new Size(80, 30), Location = new Point(190, 220), BackColor = Color.FromArgb(66, 139, 237), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
+            btnModify.Click += (a, b) =>
+            {
+                int i = lstSchemes.SelectedIndex;
+                if (i < 0) return;
+                LXSettings.DoorGapSchemes[i] = FromFields();
+                RefreshList(i);
+            };
+            var btnDelete = new Button { Text = "删除", Size = new Size(80, 30), Location = new Point(280, 220), FlatStyle = FlatStyle.Flat };
+            btnDelete.Click += (a, b) =>
+            {
+                int i = lstSchemes.SelectedIndex;
+                // 至少留一个方案
+                if (i < 0 || LXSettings.DoorGapSchemes.Count <= 1) return;
+                LXSettings.DoorGapSchemes.RemoveAt(i);
+                // 当前方案在被删方案之后 (或正是最后一个) 时下标前移一位，仍指向原方案或其前一个
+                if (LXSettings.ActiveDoorGapScheme > i || LXSettings.ActiveDoorGapScheme >= LXSettings.DoorGapSchemes.Count) LXSettings.ActiveDoorGapScheme--;
+                RefreshList(i);
+            };
+            var btnClose = new Button { Text = "关闭", Size = new Size(80, 30), Location = new Point(370, 220), FlatStyle = FlatStyle.Flat };
+            btnClose.Click += (a, b) => { DialogResult = DialogResult.OK; Close(); };
+            Controls.AddRange(new Control[] { btnAdd, btnModify, btnDelete, btnClose }); CancelButton = btnClose;
+            RefreshList(LXSettings.DoorGapSchemes.IndexOf(LXSettings.CurrentDoorGap));
+            Win32.EnableAutoScroll(this);
+            Win32.ClampFormToCadWindow(this);
+        }
+
+        private void RefreshList(int sel)
+        {
+            lstSchemes.Items.Clear();
+            foreach (LXSettings.DoorGapScheme s in LXSettings.DoorGapSchemes) lstSchemes.Items.Add(DoorGapSchemeSelectForm.SchemeText(s));
+            lstSchemes.SelectedIndex = Math.Min(sel, lstSchemes.Items.Count - 1);
+        }
+
+        /// <summary>按输入框建一个方案；名称中的 , | 是配置文件的分隔符，换成全角。</summary>
+        private LXSettings.DoorGapScheme FromFields()
+        {
+            return new LXSettings.DoorGapScheme
+            {
+                Name = txtName.Text.Trim().Replace(",", "，").Replace("|", "｜"),
+                Top = (double)numTop.Value, Bottom = (double)numBottom.Value, Left = (double)numLeft.Value, Right = (double)numRight.Value,
+            };
+        }
     }
 
     public class MTextJig : Autodesk.AutoCAD.EditorInput.EntityJig

@@ -137,7 +137,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void LoadLineTypeFile(string linetypeName, string fileName)
         {
             if (_linetypes.Has(linetypeName)) throw new Exception(ErrorStatus.DuplicateRecordName, linetypeName);
-            _linetypes.Add(new LinetypeTableRecord { Name = linetypeName, AsciiDescription = linetypeName });
+            // A definition is "*NAME,description" followed by its dash pattern line.
+            var def = File.ReadAllLines(fileName).FirstOrDefault(l => l.StartsWith("*" + linetypeName + ",", StringComparison.OrdinalIgnoreCase))
+                ?? throw new Exception(ErrorStatus.KeyNotFound, linetypeName);
+            _linetypes.Add(new LinetypeTableRecord { Name = linetypeName, AsciiDescription = def.Substring(def.IndexOf(',') + 1) });
         }
 
         public ObjectId Insert(string blockName, Database source, bool preserveSourceDatabase)
@@ -242,7 +245,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (var p in parts.Skip(1))
                 {
                     int eq = p.IndexOf('=');
-                    if (eq > 0) props[p.Substring(0, eq).Trim()] = Unescape(p.Substring(eq + 1));
+                    if (eq <= 0) continue;
+                    string key = p.Substring(0, eq).Trim();
+                    while (props.ContainsKey(key)) key += "#"; // repeated keys (a polyline's V=) are all kept, in order
+                    props[key] = Unescape(p.Substring(eq + 1));
                 }
                 if (tag == "ENDBLOCK") { current = null; continue; }
                 if (tag == "HEADER") { pending.Add(new KeyValuePair<DBObject, Dictionary<string, string>>(null, props)); continue; }

@@ -205,11 +205,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class HostServices
     {
-        /// <summary>Finds a file by name: as given, beside the working drawing, or in the current folder.</summary>
+        /// <summary>Finds a file by name: as given, beside the working drawing, in the current folder or the host's support folder.</summary>
         public string FindFile(string fileName, Database db, FindFileHint hint)
         {
             if (System.IO.File.Exists(fileName)) return System.IO.Path.GetFullPath(fileName);
-            foreach (var dir in new[] { System.IO.Path.GetDirectoryName(db?.Filename ?? "") ?? "", Environment.CurrentDirectory, AppDomain.CurrentDomain.BaseDirectory })
+            string support = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HostServices).Assembly.Location), "Support");
+            foreach (var dir in new[] { System.IO.Path.GetDirectoryName(db?.Filename ?? "") ?? "", Environment.CurrentDirectory, support })
             {
                 if (dir == "") continue;
                 string p = System.IO.Path.Combine(dir, fileName);
@@ -307,6 +308,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     public sealed class RegAppTableRecord : SymbolTableRecord { }
+
+    /// <summary>A view: direction, target and twist (the stand-in's current view is the plan view, so DCS = WCS).</summary>
+    public sealed class ViewTableRecord : SymbolTableRecord
+    {
+        public Vector3d ViewDirection { get; set; } = Vector3d.ZAxis;
+        public Point3d Target { get; set; } = Point3d.Origin;
+        public double ViewTwist { get; set; }
+    }
 
     public sealed class DimStyleTableRecord : SymbolTableRecord
     {
