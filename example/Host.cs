@@ -114,6 +114,35 @@ namespace TorleroHost
         }
     }
 
+    /// <summary>
+    /// Standard input as the host's command line: lines are read on a thread of their own while the
+    /// host's thread keeps open windows answering (a palette stays usable between prompts), and text
+    /// a window sends with SendStringToExecute meanwhile comes next, as if typed.
+    /// </summary>
+    class CommandLineReader : TextReader
+    {
+        readonly System.Collections.Concurrent.BlockingCollection<string> _lines = new System.Collections.Concurrent.BlockingCollection<string>();
+
+        public CommandLineReader(TextReader src)
+        {
+            new System.Threading.Thread(() => { string l; while ((l = src.ReadLine()) != null) _lines.Add(l); _lines.CompleteAdding(); }) { IsBackground = true }.Start();
+        }
+
+        public override string ReadLine()
+        {
+            string line;
+            while (!_lines.TryTake(out line, 20))
+            {
+                if (_lines.IsCompleted) return null;
+                if (System.Windows.Forms.Application.OpenForms.Count == 0) continue;
+                System.Windows.Forms.Application.DoEvents();
+                var pending = CoreApp.DocumentManager.MdiActiveDocument?.PendingInput;
+                if (pending != null && pending.Count > 0) return pending.Dequeue();
+            }
+            return line;
+        }
+    }
+
     static class Program
     {
         [STAThread]
@@ -126,7 +155,7 @@ namespace TorleroHost
                 else if (args[i] == "-o") output = args[++i];
             }
             Console.OutputEncoding = System.Text.Encoding.UTF8;
-            HostIO.In = new StreamReader(Console.OpenStandardInput(), System.Text.Encoding.UTF8);
+            HostIO.In = new CommandLineReader(new StreamReader(Console.OpenStandardInput(), System.Text.Encoding.UTF8));
             var host = new Host(input);
             host.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TORLERO.dll"));
             host.RunInput();

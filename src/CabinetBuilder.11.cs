@@ -560,4 +560,26 @@ namespace TORLERO {
         }
 
     }
+
+    // ==================== 窗体通用处理 ====================
+    internal static class Win32 {
+        // 内容超出窗体时出现滚动条
+        public static void EnableAutoScroll(Form f) {
+            f.AutoScroll = true;
+        }
+
+        // 显示前把窗体大小和位置限制在 CAD 主窗口内，取不到主窗口时限制在屏幕工作区内
+        public static void ClampFormToCadWindow(Form f) {
+            f.Load += (a, b) => {
+                IWin32Window main = Autodesk.AutoCAD.ApplicationServices.Application.MainWindow;
+                Control cad = main == null ? null : Control.FromHandle(main.Handle);
+                System.Drawing.Rectangle area = cad != null ? cad.RectangleToScreen(cad.ClientRectangle) : Screen.FromPoint(Cursor.Position).WorkingArea;
+                f.Size = new System.Drawing.Size(Math.Min(f.Width, area.Width), Math.Min(f.Height, area.Height));
+                int x = f.StartPosition == FormStartPosition.Manual ? f.Left : area.Left + (area.Width - f.Width) / 2;
+                int y = f.StartPosition == FormStartPosition.Manual ? f.Top : area.Top + (area.Height - f.Height) / 2;
+                f.StartPosition = FormStartPosition.Manual;
+                f.Location = new System.Drawing.Point(Math.Max(area.Left, Math.Min(x, area.Right - f.Width)), Math.Max(area.Top, Math.Min(y, area.Bottom - f.Height)));
+            };
+        }
+    }
 }

@@ -15,6 +15,29 @@ namespace TORLERO
     public partial class CabinetBuilder
     {
         #region I形抽屉柜
+        [CommandMethod("LX_NCT")]
+        public void PlaceInnerDrawers()
+        {
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            _ed = doc.Editor;
+            _db = doc.Database;
+            if (!CheckAuth(_ed)) return;
+            _currentCommand = "LX_NCT";
+            try
+            {
+                var nr = _ed.GetInteger(new PromptIntegerOptions("\n内抽屉数量") { DefaultValue = 2, LowerLimit = 1, UpperLimit = 20 });
+                if (nr.Status != PromptStatus.OK) return;
+                _rayHSegs = null; _rayVSegs = null;
+                _currentPreviewFn = null;
+                // 点击位置在空间左/中/右三分之一: 左侧/两侧/右侧避让
+                RectInfo rect = PickSpace("点击闭合空间生成内抽屉(光标左/中/右决定避让方向)");
+                if (rect == null) return;
+                GenIDrawers(rect, nr.Value, LXSettings.InnerDrawerGap, LXSettings.InnerDrawerGap, LXSettings.InnerDrawerAvoid, _lastCursor);
+                _ed.WriteMessage("\n已生成 " + nr.Value + " 个内抽屉");
+            }
+            catch (System.Exception ex) { _ed.PointMonitor -= MonitorPreview; ClearPreview(); _ed.WriteMessage("\n错误: " + ex.Message); }
+        }
+
         /// <summary>
         /// Lays out count equal-height fronts stacked bottom to top inside r. Each front gets a
         /// frame and one opening diagonal on layer LX_KMX. An upright marks the reserved strip on

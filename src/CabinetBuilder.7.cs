@@ -20,6 +20,76 @@ namespace TORLERO
 {
     public partial class CabinetBuilder
     {
+        // ========== LX_NKBZ: 内部标注 ==========
+        [CommandMethod("LX_NKBZ")]
+        public void PlaceInnerDims()
+        {
+            var doc = AcadApp.DocumentManager.MdiActiveDocument;
+            _ed = doc.Editor; _db = doc.Database;
+            if (!CheckAuth(_ed)) return;
+            _currentCommand = "LX_NKBZ";
+            try
+            {
+                var pso = new PromptSelectionOptions();
+                pso.MessageForAdding = "\n选择直线(单线标长度/多线标间距): ";
+                var psr = _ed.GetSelection(pso, new SelectionFilter(new TypedValue[] { new TypedValue((int)DxfCode.Start, "LINE") }));
+                if (psr.Status != PromptStatus.OK) return;
+                var hLines = new List<InnerLineInfo>();
+                var vLines = new List<InnerLineInfo>();
+                using (var tr = _db.TransactionManager.StartTransaction())
+                {
+                    foreach (ObjectId id in psr.Value.GetObjectIds())
+                    {
+                        var ln = (Line)tr.GetObject(id, OpenMode.ForRead);
+                        _innerDimSingleLine = new InnerLineInfo(ln.StartPoint, ln.EndPoint);
+                        if (Math.Abs(_innerDimSingleLine.DY) < 1.0) hLines.Add(_innerDimSingleLine);
+                        else if (Math.Abs(_innerDimSingleLine.DX) < 1.0) vLines.Add(_innerDimSingleLine);
+                    }
+                    tr.Commit();
+                }
+                _innerDimIsSingle = psr.Value.Count == 1;
+                _innerDimIsH = Math.Abs(_innerDimSingleLine.DX) >= Math.Abs(_innerDimSingleLine.DY);
+                _innerDimHGaps = CalcLineGaps(hLines, true);
+                _innerDimVGaps = CalcLineGaps(vLines, false);
+                if (!_innerDimIsSingle && _innerDimHGaps.Count + _innerDimVGaps.Count == 0) { _ed.WriteMessage("\n所选直线没有平行间距"); return; }
+                _ed.PointMonitor += MonitorInnerDimPreview;
+                PromptPointResult ppr;
+                try { ppr = _ed.GetPoint("\n指定标注位置: "); }
+                finally { _ed.PointMonitor -= MonitorInnerDimPreview; ClearPreview(); }
+                if (ppr.Status != PromptStatus.OK) return;
+                Point3d p = ppr.Value;
+                // 与预览相同: 单线标长度; 多线时离间距中心横向远标横线间距, 纵向远标竖线间距
+                var dims = new List<RotatedDimension>();
+                if (_innerDimIsSingle)
+                {
+                    var li = _innerDimSingleLine;
+                    dims.Add(_innerDimIsH ? new RotatedDimension(0, li.Start, li.End, new Point3d(li.Start.X, p.Y, 0), "", _db.Dimstyle)
+                        : new RotatedDimension(Math.PI / 2, li.Start, li.End, new Point3d(p.X, li.Start.Y, 0), "", _db.Dimstyle));
+                }
+                else
+                {
+                    double sumX = 0.0, sumY = 0.0;
+                    foreach (var g in _innerDimHGaps) { sumX += g.XLine1X; sumY += (g.Start + g.End) / 2.0; }
+                    foreach (var g in _innerDimVGaps) { sumX += (g.Start + g.End) / 2.0; sumY += g.XLine1Y; }
+                    int count = _innerDimHGaps.Count + _innerDimVGaps.Count;
+                    if (Math.Abs(p.X - sumX / count) >= Math.Abs(p.Y - sumY / count))
+                        foreach (var g in _innerDimHGaps)
+                            dims.Add(new RotatedDimension(Math.PI / 2, new Point3d(g.XLine1X, g.Start, 0), new Point3d(g.XLine1X, g.End, 0), new Point3d(p.X, g.Start, 0), "", _db.Dimstyle));
+                    else
+                        foreach (var g in _innerDimVGaps)
+                            dims.Add(new RotatedDimension(0, new Point3d(g.Start, g.XLine1Y, 0), new Point3d(g.End, g.XLine1Y, 0), new Point3d(g.Start, p.Y, 0), "", _db.Dimstyle));
+                }
+                using (var tr = _db.TransactionManager.StartTransaction())
+                {
+                    var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_db), OpenMode.ForWrite);
+                    foreach (var d in dims) AddEntity(d, btr, tr);
+                    tr.Commit();
+                }
+                _ed.WriteMessage("\n已生成 " + dims.Count + " 个标注");
+            }
+            catch (System.Exception ex) { _ed.WriteMessage("\n错误: " + ex.Message); }
+        }
+
         // ---- single line dim preview ----
         List<Entity> MakeSingleLineDimPreview(InnerLineInfo li, Point3d cursor, bool isHorizontal)
         {

@@ -26,12 +26,12 @@ namespace TORLERO
         [CommandMethod("LX_YMA")]
         public void CmdPageNumber()
         {
-            if (!CheckAuth(_ed)) return;
             try
             {
                 Document doc = Application.DocumentManager.MdiActiveDocument;
                 _ed = doc.Editor;
                 _db = doc.Database;
+                if (!CheckAuth(_ed)) return;
 
                 PromptSelectionOptions pso = new PromptSelectionOptions();
                 pso.MessageForAdding = "\n框选图框块参照";
@@ -451,6 +451,44 @@ namespace TORLERO
             {
                 _ed.WriteMessage("\nLX_YMA错误: " + ex.GetType().Name + " - " + ex.Message + "\n" + ex.StackTrace);
             }
+        }
+
+        // ========== LX_TJYS: 颜色管理 ==========
+        [CommandMethod("LX_TJYS")]
+        public void CmdColorManage()
+        {
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            _ed = doc.Editor;
+            _db = doc.Database;
+            if (!CheckAuth(_ed)) return;
+            _currentCommand = "LX_TJYS";
+            try
+            {
+                using (var form = new ColorManageForm())
+                    if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form) != DialogResult.OK) return;
+                PromptPointResult ppr = _ed.GetPoint("\n指定图例位置(左上角): ");
+                if (ppr.Status != PromptStatus.OK) return;
+                // 启用的各组自上而下排列，方块边长为文字高度的 10 倍，间隔一个字高
+                double size = LXSettings.TjysTextHeight * 10, x = ppr.Value.X, y = ppr.Value.Y;
+                using (Transaction tr = _db.TransactionManager.StartTransaction())
+                {
+                    var btr = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(_db), OpenMode.ForWrite);
+                    if (LXSettings.TjysCabEnabled)
+                    {
+                        GenTjysItem(btr, tr, x, y, size, LXSettings.TjysCabSize, LXSettings.TjysCabName, LXSettings.TjysCabBase, LXSettings.TjysCabTexture, "LX_TJYS", 0, LXSettings.TjysCabFactory, "柜体：");
+                        y -= size + LXSettings.TjysTextHeight;
+                    }
+                    if (LXSettings.TjysDoorEnabled)
+                    {
+                        GenTjysItem(btr, tr, x, y, size, LXSettings.TjysDoorSize, LXSettings.TjysDoorName, LXSettings.TjysDoorBase, LXSettings.TjysDoorTexture, "LX_TJYS", LXSettings.TjysDoorThick, LXSettings.TjysDoorFactory, "柜门：");
+                        y -= size + LXSettings.TjysTextHeight;
+                    }
+                    if (LXSettings.TjysSkipEnabled)
+                        GenTjysItem(btr, tr, x, y, size, LXSettings.TjysSkipSize, LXSettings.TjysSkipName, LXSettings.TjysSkipBase, LXSettings.TjysSkipTexture, "LX_TJYS", 0, LXSettings.TjysSkipFactory, "跳色：");
+                    tr.Commit();
+                }
+            }
+            catch (System.Exception ex) { _ed.WriteMessage("\n错误: " + ex.Message); }
         }
 
         /// <summary>

@@ -284,6 +284,117 @@ namespace TORLERO
             return lo;
         }
 
+        /// <summary>点击处的闭合空间: 取包含该点的最小矩形, 点在其边界线上或不在任何空间内时返回 null</summary>
+        private RectInfo FindRectAtPoint(Point3d pt) {
+            RectInfo best = null;
+            foreach (RectInfo r in FindRectsNearPoint(pt, 4000.0)) {
+                if (best == null || r.W * r.H < best.W * best.H) best = r;
+            }
+            if (best == null) return null;
+            if (pt.X <= best.MinX + TOL || pt.X >= best.MaxX - TOL || pt.Y <= best.MinY + TOL || pt.Y >= best.MaxY - TOL) return null;
+            return best;
+        }
+
+        /// <summary>悬停预览用: 从光标向上下左右发射线, 命中最近的横线/竖线围成闭合空间即返回</summary>
+        private RectInfo FindRectByRaycast(Point3d pt) {
+            if (_rayHSegs == null || _rayVSegs == null) {
+                List<HSeg> hSegs = new List<HSeg>();
+                List<VSeg> vSegs = new List<VSeg>();
+                _rayXlines = new List<XlineInfo>();
+                double extMinX = double.MaxValue, extMaxX = double.MinValue;
+                double extMinY = double.MaxValue, extMaxY = double.MinValue;
+                using (Transaction tr = _db.TransactionManager.StartTransaction()) {
+                    BlockTable bt = tr.GetObject(_db.BlockTableId, OpenMode.ForRead) as BlockTable;
+                    BlockTableRecord ms = tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord;
+                    LayerTable lt = tr.GetObject(_db.LayerTableId, OpenMode.ForRead) as LayerTable;
+                    foreach (ObjectId id in ms) {
+                        string dxf = id.ObjectClass.DxfName;
+                        if (dxf != "LINE" && dxf != "LWPOLYLINE" && dxf != "XLINE") continue;
+                        if (!IsLayerAllowed(id, tr, _rayAllowedLayers)) continue;
+                        Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                        string layer = ent.Layer ?? "";
+                        if (layer.Length > 0 && lt.Has(layer)) {
+                            LayerTableRecord ltr = tr.GetObject(lt[layer], OpenMode.ForRead) as LayerTableRecord;
+                            if (ltr.IsOff || ltr.IsFrozen) continue;
+                        }
+                        if (ent is Line line) {
+                            AddLineSegments(line, hSegs, vSegs);
+                            extMinX = Math.Min(extMinX, Math.Min(line.StartPoint.X, line.EndPoint.X));
+                            extMaxX = Math.Max(extMaxX, Math.Max(line.StartPoint.X, line.EndPoint.X));
+                            extMinY = Math.Min(extMinY, Math.Min(line.StartPoint.Y, line.EndPoint.Y));
+                            extMaxY = Math.Max(extMaxY, Math.Max(line.StartPoint.Y, line.EndPoint.Y));
+                        } else if (ent is Polyline pl) {
+                            int n = pl.NumberOfVertices;
+                            for (int i = 0; i < n; i++) {
+                                Point2d p1 = pl.GetPoint2dAt(i);
+                                Point2d p2 = pl.GetPoint2dAt((i + 1) % n);
+                                if (Math.Abs(p1.Y - p2.Y) < TOL)
+                                    hSegs.Add(new HSeg { Y = p1.Y, X1 = Math.Min(p1.X, p2.X), X2 = Math.Max(p1.X, p2.X), Layer = layer });
+                                else if (Math.Abs(p1.X - p2.X) < TOL)
+                                    vSegs.Add(new VSeg { X = p1.X, Y1 = Math.Min(p1.Y, p2.Y), Y2 = Math.Max(p1.Y, p2.Y), Layer = layer });
+                                extMinX = Math.Min(extMinX, Math.Min(p1.X, p2.X));
+                                extMaxX = Math.Max(extMaxX, Math.Max(p1.X, p2.X));
+                                extMinY = Math.Min(extMinY, Math.Min(p1.Y, p2.Y));
+                                extMaxY = Math.Max(extMaxY, Math.Max(p1.Y, p2.Y));
+                            }
+                        } else if (ent is Xline xl) {
+                            double dx = xl.SecondPoint.X - xl.BasePoint.X;
+                            double dy = xl.SecondPoint.Y - xl.BasePoint.Y;
+                            if (Math.Abs(dy) < 0.001 && Math.Abs(dx) > 0.001)
+                                _rayXlines.Add(new XlineInfo { IsHorizontal = true, Coord = xl.BasePoint.Y, Layer = layer });
+                            else if (Math.Abs(dx) < 0.001 && Math.Abs(dy) > 0.001)
+                                _rayXlines.Add(new XlineInfo { IsHorizontal = false, Coord = xl.BasePoint.X, Layer = layer });
+                        }
+                    }
+                    tr.Commit();
+                }
+                // 构造线按图形范围外扩截取(同 FindAllClosedSpaces)
+                foreach (XlineInfo xi in _rayXlines) {
+                    if (xi.IsHorizontal) { extMinY = Math.Min(extMinY, xi.Coord); extMaxY = Math.Max(extMaxY, xi.Coord); }
+                    else { extMinX = Math.Min(extMinX, xi.Coord); extMaxX = Math.Max(extMaxX, xi.Coord); }
+                }
+                foreach (XlineInfo xi in _rayXlines) {
+                    if (xi.IsHorizontal)
+                        hSegs.Add(new HSeg { Y = xi.Coord, X1 = extMinX - 1000, X2 = extMaxX + 1000, Layer = xi.Layer });
+                    else
+                        vSegs.Add(new VSeg { X = xi.Coord, Y1 = extMinY - 1000, Y2 = extMaxY + 1000, Layer = xi.Layer });
+                }
+                _rayHSegs = MergeHSegs(hSegs);
+                _rayVSegs = MergeVSegs(vSegs);
+                _rayVSegs.Sort((a, b) => a.X.CompareTo(b.X));
+            }
+
+            // 上下: 跨过光标X的横线, 由近到远
+            List<HSeg> tops = new List<HSeg>(), bots = new List<HSeg>();
+            foreach (HSeg h in _rayHSegs) {
+                if (h.X1 > pt.X + TOL || h.X2 < pt.X - TOL) continue;
+                if (h.Y > pt.Y) tops.Add(h);
+                else if (h.Y < pt.Y) bots.Add(h);
+            }
+            tops.Sort((a, b) => a.Y.CompareTo(b.Y));
+            bots.Sort((a, b) => b.Y.CompareTo(a.Y));
+
+            // 取最近的一对能与左右竖线围成闭合空间的横线(未贯通的短线跳过); 左右按X二分定位, 取最近的贯通上下的竖线
+            int idx = VSegBinarySearchByX(_rayVSegs, pt.X);
+            if (idx < 0) idx = ~idx;
+            foreach (HSeg bot in bots) {
+                foreach (HSeg top in tops) {
+                    if (top.Y - bot.Y > 4000.0) break;
+                    double? left = null, right = null;
+                    for (int i = idx; i < _rayVSegs.Count && right == null; i++) {
+                        if (_rayVSegs[i].Y1 <= bot.Y + TOL && _rayVSegs[i].Y2 >= top.Y - TOL) right = _rayVSegs[i].X;
+                    }
+                    for (int i = idx - 1; i >= 0 && left == null; i--) {
+                        if (_rayVSegs[i].Y1 <= bot.Y + TOL && _rayVSegs[i].Y2 >= top.Y - TOL) left = _rayVSegs[i].X;
+                    }
+                    if (left == null || right == null) continue;
+                    if (!HCovers(top, left.Value, right.Value) || !HCovers(bot, left.Value, right.Value)) continue;
+                    return new RectInfo { MinX = left.Value, MaxX = right.Value, MinY = bot.Y, MaxY = top.Y, SourceLayer = bot.Layer ?? "" };
+                }
+            }
+            return null;
+        }
+
         public static bool CheckAuth(Editor ed) {
             if (DateTime.Now - _lastLoadParams > TimeSpan.FromSeconds(5.0)) {
                 LXSettings.LoadParams();
@@ -388,6 +499,42 @@ namespace TORLERO
                 return true;
             } catch {
                 return true;
+            }
+        }
+
+        // 后台刷新 token：TryRefreshTokenSync 的线程池版本，错误一律吞掉
+        private class TokenRefreshWorker {
+            public string tokenCopy;
+            public string urlCopy;
+
+            public void Run(object state) {
+                try {
+                    HttpWebRequest req = WebRequest.CreateHttp(urlCopy + "/api/check");
+                    req.Method = "POST";
+                    req.ContentType = "application/json";
+                    req.Timeout = 3000;
+                    using (StreamWriter sw = new StreamWriter(req.GetRequestStream())) {
+                        sw.Write("{\"token\":\"" + tokenCopy + "\"}");
+                    }
+                    using (WebResponse resp = req.GetResponse())
+                    using (StreamReader sr = new StreamReader(resp.GetResponseStream())) {
+                        string body = sr.ReadToEnd();
+                        string token = ExtractJsonString(body, "token");
+                        // 期间已换账号或退出的不再改写
+                        if (string.IsNullOrEmpty(token) || _authToken != tokenCopy) return;
+                        _authToken = token;
+                        _authTokenExpire = DateTime.Now.AddHours(72.0);
+                        string expireAt = ExtractJsonString(body, "expire_at");
+                        if (expireAt != null) _authExpireAt = expireAt;
+                    }
+                } catch (WebException wex) {
+                    HttpWebResponse httpResp = wex.Response as HttpWebResponse;
+                    if (httpResp != null && httpResp.StatusCode == HttpStatusCode.Unauthorized && _authToken == tokenCopy) {
+                        _authToken = "";
+                        _authTokenExpire = DateTime.MinValue;
+                        AuthLoginForm.ClearAuthData();
+                    }
+                } catch { }
             }
         }
 

@@ -82,8 +82,40 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
         public static object GetSystemVariable(string name) => _vars.TryGetValue(name, out var v) ? v : null;
         public static void SetSystemVariable(string name, object value) { _vars[name] = value; }
-        public static DialogResult ShowModalDialog(Form form) => form.ShowDialog();
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => form.ShowDialog();
+        public static DialogResult ShowModalDialog(Form form) { HostButtonOrder(form, form); return form.ShowDialog(); }
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => ShowModalDialog(form);
+
+        // The host (Windows) sets a button's DialogResult on the form before the button's Click
+        // handlers and ends the dialog after them, so a handler keeps the form open by setting
+        // DialogResult = None (the add-in checks input that way). Mono ends the dialog before the
+        // handlers run; the buttons of a modal dialog get the host's order here (Mono's members).
+        static void HostButtonOrder(Control parent, Form form)
+        {
+            const System.Reflection.BindingFlags f = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+            object key = typeof(Control).GetField("ClickEvent", f)?.GetValue(null);
+            var result = typeof(Form).GetField("dialog_result", f);
+            var events = typeof(System.ComponentModel.Component).GetProperty("Events", f);
+            if (key == null || result == null || events == null) return;
+            foreach (Control c in parent.Controls)
+            {
+                HostButtonOrder(c, form);
+                if (!(c is Button b) || b.DialogResult == DialogResult.None) continue;
+                DialogResult r = b.DialogResult;
+                b.DialogResult = DialogResult.None;
+                var list = (System.ComponentModel.EventHandlerList)events.GetValue(b);
+                Delegate handlers = list[key];
+                list.RemoveHandler(key, handlers);
+                b.Click += (s, e) => result.SetValue(form, r);
+                list.AddHandler(key, handlers);
+                b.Click += (s, e) =>
+                {
+                    DialogResult now = form.DialogResult;
+                    if (now == DialogResult.None) return;
+                    result.SetValue(form, DialogResult.None);
+                    form.DialogResult = now;
+                };
+            }
+        }
         public static void ShowModelessDialog(Form form) => form.Show();
         public static IWin32Window MainWindow => null;
     }

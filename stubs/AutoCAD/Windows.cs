@@ -15,7 +15,12 @@ namespace Autodesk.AutoCAD.Windows
     public class PaletteSet
     {
         readonly Form _form = new Form();
-        public PaletteSet(string name) { Name = name; _form.Text = name; _form.StartPosition = FormStartPosition.Manual; }
+        public PaletteSet(string name)
+        {
+            Name = name; _form.Text = name; _form.StartPosition = FormStartPosition.Manual;
+            // Closing a palette hides it, as the host does; the next Visible = true shows it again.
+            _form.FormClosing += (s, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; _form.Hide(); } };
+        }
         public string Name { get; set; }
         public PaletteSetStyles Style { get; set; }
         public DockSides DockEnabled { get; set; }
