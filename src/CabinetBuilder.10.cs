@@ -312,6 +312,15 @@ namespace TORLERO
             }
         }
 
+        // 加入块表记录并按当前命令(_currentCommand)的图层配置设置图层
+        private ObjectId AddEntity(Entity ent, BlockTableRecord btr, Transaction tr)
+        {
+            ObjectId id = btr.AppendEntity(ent);
+            tr.AddNewlyCreatedDBObject(ent, true);
+            SetEntityLayer(ent, btr.Database, tr);
+            return id;
+        }
+
         // ========== Helper: add entity to BlockTable and set layer ==========
         private ObjectId AddEntity(Entity ent, BlockTableRecord btr, Transaction tr, bool unused)
         {

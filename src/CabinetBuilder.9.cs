@@ -137,6 +137,35 @@ namespace TORLERO
             catch { }
         }
 
+        /// <summary>以瞬态图形显示预览实体(先清除上一组)</summary>
+        private void ShowPreview(List<Entity> ents)
+        {
+            ClearPreview();
+            var tm = Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager;
+            foreach (var ent in ents)
+            {
+                tm.AddTransient(ent, Autodesk.AutoCAD.GraphicsInterface.TransientDrawingMode.DirectTopmost, 128, new IntegerCollection());
+                _preview.Add(ent);
+            }
+        }
+
+        /// <summary>移除并释放预览实体</summary>
+        private void ClearPreview()
+        {
+            if (_preview.Count == 0) return;
+            try
+            {
+                var tm = Autodesk.AutoCAD.GraphicsInterface.TransientManager.CurrentTransientManager;
+                foreach (var ent in _preview)
+                {
+                    tm.EraseTransient(ent, new IntegerCollection());
+                    ent.Dispose();
+                }
+            }
+            catch { }
+            _preview.Clear();
+        }
+
         /// <summary>绘制开门线, leftOpen=左铰链, 否则右铰链</summary>
         private void DrawOpenLines(BlockTableRecord btr, Transaction tr,
             double doorX, double doorY, double doorW, double doorH,
@@ -524,6 +553,40 @@ namespace TORLERO
         private double Snap(double val) => Math.Round(val / 0.5) * 0.5;
 
         // ====================== 空间识别 ======================
+
+        /// <summary>光标最靠近的空间边: "L"/"R"/"T"/"B"</summary>
+        private string GetNearestEdge(Point3d p, RectInfo r)
+        {
+            string edge = "L";
+            double best = Math.Abs(p.X - r.MinX);
+            if (Math.Abs(r.MaxX - p.X) < best) { best = Math.Abs(r.MaxX - p.X); edge = "R"; }
+            if (Math.Abs(r.MaxY - p.Y) < best) { best = Math.Abs(r.MaxY - p.Y); edge = "T"; }
+            if (Math.Abs(p.Y - r.MinY) < best) edge = "B";
+            return edge;
+        }
+
+        /// <summary>参考线坐标: 所选边所在的线(左/右为X, 上/下为Y)</summary>
+        private double CalcRefEdge(RectInfo r, string edge, Point3d p)
+        {
+            switch (edge)
+            {
+                case "L": return r.MinX;
+                case "R": return r.MaxX;
+                case "T": return r.MaxY;
+                default: return r.MinY;
+            }
+        }
+
+        private string EdgeName(string edge)
+        {
+            switch (edge)
+            {
+                case "L": return "左边";
+                case "R": return "右边";
+                case "T": return "上边";
+                default: return "下边";
+            }
+        }
 
         /// <summary>判断实体是否在图层白名单内</summary>
         private bool IsLayerAllowed(ObjectId id, Transaction tr, HashSet<string> allowedLayers)

@@ -443,7 +443,7 @@ namespace TORLERO
         }
 
         // ==================== CAD 标记 ====================
-        private static List<ObjectId> MarkFramesStatic(List<FrameInfo> frames, double markPercent = 0.08)
+        internal static List<ObjectId> MarkFramesStatic(List<FrameInfo> frames, double markPercent = 0.08)
         {
             List<ObjectId> markIds = new List<ObjectId>();
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -495,7 +495,7 @@ namespace TORLERO
             return markIds;
         }
 
-        private static void DeleteMarksStatic(List<ObjectId> markIds)
+        internal static void DeleteMarksStatic(List<ObjectId> markIds)
         {
             if (markIds.Count == 0) return;
             Document doc = Application.DocumentManager.MdiActiveDocument;

@@ -10,6 +10,7 @@ using System.Text;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.PlottingServices;
 
 namespace TORLERO
@@ -1122,6 +1123,26 @@ namespace TORLERO
                 catch { tr.Abort(); }
             }
             return list;
+        }
+    }
+
+    /// <summary>
+    /// 坐标转换: WCS → 当前视图的 DCS（打印窗口范围用 DCS）
+    /// </summary>
+    public static class CoordTransform
+    {
+        public static Extents2d WcsToDcsExtents(Point3d minPt, Point3d maxPt)
+        {
+            Editor ed = Application.DocumentManager.MdiActiveDocument.Editor;
+            using (ViewTableRecord view = ed.GetCurrentView())
+            {
+                Matrix3d wcsToDcs = (Matrix3d.Rotation(-view.ViewTwist, view.ViewDirection, view.Target)
+                    * Matrix3d.Displacement(view.Target - Point3d.Origin)
+                    * Matrix3d.PlaneToWorld(view.ViewDirection)).Inverse();
+                Extents3d ext = new Extents3d(minPt, maxPt);
+                ext.TransformBy(wcsToDcs);
+                return new Extents2d(ext.MinPoint.X, ext.MinPoint.Y, ext.MaxPoint.X, ext.MaxPoint.Y);
+            }
         }
     }
 }

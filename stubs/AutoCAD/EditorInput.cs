@@ -296,6 +296,8 @@ namespace Autodesk.AutoCAD.EditorInput
         public void WriteMessage(string format, params object[] args) => WriteMessage(string.Format(format, args));
 
         public void Regen() { }
+        /// <summary>The current view; the stand-in shows the drawing in plan (view along Z, target at the origin, no twist).</summary>
+        public ViewTableRecord GetCurrentView() => new ViewTableRecord();
         public void UpdateScreen() { }
 
         /// <summary>One answer line; null at end of input.</summary>

@@ -378,7 +378,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override bool ReadSpecial(string key, string value)
         {
-            if (!key.StartsWith("V")) return false;
+            if (key.TrimEnd('#') != "V") return false;
             var n = value.Split(',').Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             AddVertexAt(Pts.Count, new Point2d(n[0], n[1]), n.Length > 2 ? n[2] : 0, n.Length > 3 ? n[3] : 0, n.Length > 4 ? n[4] : 0);
             return true;
@@ -772,7 +772,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override void WriteSpecial(StringBuilder sb) { foreach (var v in Vertices) sb.Append("\tV=").Append(P(v.Position)); }
         internal override bool ReadSpecial(string key, string value)
         {
-            if (!key.StartsWith("V")) return false;
+            if (key.TrimEnd('#') != "V") return false;
             AppendVertex(new PolylineVertex3d(ParsePoint(value)));
             return true;
         }

@@ -379,6 +379,15 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(r);
         }
 
+        /// <summary>From the plane through the origin with this normal (axes by the arbitrary axis algorithm) to WCS.</summary>
+        public static Matrix3d PlaneToWorld(Vector3d normal)
+        {
+            Vector3d z = normal.GetNormal();
+            Vector3d x = (Math.Abs(z.X) < 1 / 64.0 && Math.Abs(z.Y) < 1 / 64.0 ? Vector3d.YAxis : Vector3d.ZAxis).CrossProduct(z).GetNormal();
+            Vector3d y = z.CrossProduct(x);
+            return Affine(new[] { x.X, y.X, z.X, x.Y, y.Y, z.Y, x.Z, y.Z, z.Z }, 0, 0, 0);
+        }
+
         /// <summary>General 4x4 inverse by Gauss-Jordan elimination with partial pivoting.</summary>
         public Matrix3d Inverse()
         {
