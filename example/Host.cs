@@ -65,7 +65,7 @@ namespace TorleroHost
             string name = line.Trim().TrimStart('\x03').Trim();
             if (name.StartsWith("_.")) name = name.Substring(2);
             else if (name.StartsWith("_")) name = name.Substring(1);
-            if (name.Length == 0) return true;
+            if (name.Length == 0 || name.Equals("ESC", StringComparison.OrdinalIgnoreCase)) return true;
             if (name.StartsWith("(load", StringComparison.OrdinalIgnoreCase)) { LoadLisp(name); return true; }
             if (_aliases.TryGetValue(name, out var target)) name = target;
             if (!_commands.TryGetValue(name, out var m))

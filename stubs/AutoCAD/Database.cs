@@ -298,7 +298,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         static readonly HashSet<string> NotSaved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "Name", "LayerId", "LinetypeId", "ColorIndex", "Database", "ObjectId", "Id", "OwnerId", "Handle", "BlockId", "LayoutId", "PreviewIcon", "Normal" };
+        { "Name", "LayerId", "LinetypeId", "ColorIndex", "Database", "ObjectId", "Id", "OwnerId", "Handle", "BlockId", "LayoutId", "PreviewIcon", "Normal", "SecondPoint", "Justify" };
 
         string Line(DBObject o)
         {
@@ -307,6 +307,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (var p in o.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).OrderBy(x => x.MetadataToken))
             {
                 if (!p.CanWrite || !p.CanRead || p.GetIndexParameters().Length > 0 || NotSaved.Contains(p.Name) || p.GetSetMethod() == null) continue;
+                // Derived from the geometry saved beside them (a line alone keeps its ends as such).
+                if ((p.Name == "StartPoint" || p.Name == "EndPoint" || p.Name == "Closed") && !(o is Line) && !(o is Polyline && p.Name == "Closed")) continue;
                 string v = FormatValue(p.GetValue(o));
                 if (v != null) sb.Append('\t').Append(p.Name).Append('=').Append(Escape(v));
             }

@@ -369,7 +369,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                string line = Read(Prompt(o) + (o.UseDefaultValue ? " <" + o.DefaultValue.ToString(CultureInfo.InvariantCulture) + ">: " : ""));
+                string line = Read(Prompt(o));
                 if (IsCancel(line)) return new PromptDoubleResult(PromptStatus.Cancel, 0);
                 string s = line.Trim();
                 if (s.Length == 0)
@@ -397,7 +397,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                string line = Read(Prompt(o) + (o.UseDefaultValue ? " <" + o.DefaultValue + ">: " : ""));
+                string line = Read(Prompt(o));
                 if (IsCancel(line)) return new PromptIntegerResult(PromptStatus.Cancel, 0);
                 string s = line.Trim();
                 if (s.Length == 0)
@@ -442,7 +442,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             while (true)
             {
-                string line = Read(Prompt(o) + (string.IsNullOrEmpty(o.Keywords.Default) ? "" : " <" + o.Keywords.Default + ">: "));
+                string line = Read(Prompt(o));
                 if (IsCancel(line)) return new PromptResult(PromptStatus.Cancel);
                 string s = line.Trim();
                 if (s.Length == 0)
