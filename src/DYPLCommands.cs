@@ -101,6 +101,20 @@ namespace TORLERO
                                     if (wl != null) windowLines.Add(wl);
                                 }
                                 windowLines.Add(line);
+                                // The window reaches only the two edges that meet the clicked
+                                // line; a second window around their far ends adds the edge across
+                                // the frame.
+                                if (windowLines.Count == 3)
+                                {
+                                    Point3d mid = line.StartPoint + (line.EndPoint - line.StartPoint) * 0.5;
+                                    Point3d[] ends = windowLines.Take(2).Select(wl => wl.StartPoint.DistanceTo(mid) > wl.EndPoint.DistanceTo(mid) ? wl.StartPoint : wl.EndPoint).ToArray();
+                                    PromptSelectionResult farSel = ed.SelectCrossingWindow(
+                                        new Point3d(Math.Min(ends[0].X, ends[1].X) - 100, Math.Min(ends[0].Y, ends[1].Y) - 100, 0),
+                                        new Point3d(Math.Max(ends[0].X, ends[1].X) + 100, Math.Max(ends[0].Y, ends[1].Y) + 100, 0));
+                                    if (farSel.Status == PromptStatus.OK)
+                                        foreach (SelectedObject so in farSel.Value)
+                                            if (!windowLines.Any(wl => wl.ObjectId == so.ObjectId) && tr.GetObject(so.ObjectId, OpenMode.ForRead) is Line fl) windowLines.Add(fl);
+                                }
                                 // The list must hold exactly four lines including the clicked one;
                                 // any extra line near the frame makes the check fail and the frame
                                 // is skipped.

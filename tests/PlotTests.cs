@@ -32,15 +32,18 @@ namespace TORLERO.Tests
                 tk.AppendEntity(Rect(0, 0, 841, 594));
                 // A1 landscape block frame, A1 portrait polyline frame to its right (same row: block first)
                 AddIn.Add(db, new BlockReference(new Point3d(0, 1000, 0), tk.ObjectId), Rect(1000, 1000, 1594, 1841),
-                    new DBText { Position = new Point3d(1100, 1100, 0), TextString = "平面图", Height = 20 });
-            }, "LX_DYPL", "W -100,-100 2000,2000", "");
-            Assert.Contains("共 2 个图框", output);
+                    new DBText { Position = new Point3d(1100, 1100, 0), TextString = "平面图", Height = 20 },
+                    // A1 landscape frame of four lines, third in the row
+                    new Line(new Point3d(1700, 1000, 0), new Point3d(2541, 1000, 0)), new Line(new Point3d(2541, 1000, 0), new Point3d(2541, 1594, 0)),
+                    new Line(new Point3d(2541, 1594, 0), new Point3d(1700, 1594, 0)), new Line(new Point3d(1700, 1594, 0), new Point3d(1700, 1000, 0)));
+            }, "LX_DYPL", "W -100,-100 2600,2000", "");
+            Assert.Contains("共 3 个图框", output);
             var marks = (Func<int>)(() => AddIn.Entities(host.Database).Count(e => e.ColorIndex == 6));
-            Assert.Equal(4, marks());
+            Assert.Equal(6, marks());
 
             BatchPlotForm form = BatchPlotForm.ActiveInstance;
             var grid = form.Controls.OfType<DataGridView>().Single();
-            Assert.Equal(new[] { "1||841|594|横|ISO_A1_(594.00_x_841.00_MM)", "2|平面图|594|841|竖|ISO_A1_(594.00_x_841.00_MM)" },
+            Assert.Equal(new[] { "1||841|594|横|ISO_A1_(594.00_x_841.00_MM)", "2|平面图|594|841|竖|ISO_A1_(594.00_x_841.00_MM)", "3||841|594|横|ISO_A1_(594.00_x_841.00_MM)" },
                 grid.Rows.Cast<DataGridViewRow>().Select(r => string.Join("|", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))));
             form.Controls.OfType<TextBox>().Single().Text = dir;
             form.Controls.OfType<Button>().Single(b => b.Text == "批量打印").PerformClick();
@@ -50,8 +53,8 @@ namespace TORLERO.Tests
             Assert.Contains("/MediaBox [0 0 2383.937 1683.78]", p1);
             Assert.Contains("/MediaBox [0 0 1683.78 2383.937]", p2);
             string merged = File.ReadAllText(Path.Combine(dir, "Drawing1_合并.pdf"));
-            Assert.Matches(@"/Type /Pages /Kids \[\d+ 0 R \d+ 0 R\] /Count 2 >>", merged);
-            Assert.Equal(4, marks());
+            Assert.Matches(@"/Type /Pages /Kids \[\d+ 0 R \d+ 0 R \d+ 0 R\] /Count 3 >>", merged);
+            Assert.Equal(6, marks());
 
             form.Close();
             Assert.Equal(0, marks());

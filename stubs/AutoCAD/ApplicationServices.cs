@@ -29,7 +29,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public string Name { get; set; } = "Drawing1.dwg";
         /// <summary>Text queued by SendStringToExecute, run by the host after the current command (stand-in only).</summary>
         public Queue<string> PendingInput { get; } = new Queue<string>();
-        public Dictionary<object, object> UserData { get; } = new Dictionary<object, object>();
 
         public Document(Database db)
         {
@@ -49,17 +48,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
             get => _active;
             set { _active = value; HostApplicationServices.WorkingDatabase = value?.Database; }
         }
-        public int Count => _active == null ? 0 : 1;
     }
 
     public static class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
-        public static event EventHandler Idle { add => Core.Application.Idle += value; remove => Core.Application.Idle -= value; }
         public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
         public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
         public static DialogResult ShowModalDialog(Form form) => Core.Application.ShowModalDialog(form);
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => Core.Application.ShowModalDialog(form);
         public static void ShowModelessDialog(Form form) => Core.Application.ShowModelessDialog(form);
         public static IWin32Window MainWindow => null;
     }
@@ -83,7 +79,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         public static object GetSystemVariable(string name) => _vars.TryGetValue(name, out var v) ? v : null;
         public static void SetSystemVariable(string name, object value) { _vars[name] = value; }
         public static DialogResult ShowModalDialog(Form form) { HostButtonOrder(form, form); return form.ShowDialog(); }
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => ShowModalDialog(form);
 
         // The host (Windows) sets a button's DialogResult on the form before the button's Click
         // handlers and ends the dialog after them, so a handler keeps the form open by setting
@@ -117,6 +112,5 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             }
         }
         public static void ShowModelessDialog(Form form) => form.Show();
-        public static IWin32Window MainWindow => null;
     }
 }

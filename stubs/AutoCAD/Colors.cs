@@ -22,12 +22,6 @@ namespace Autodesk.AutoCAD.Colors
 
         public static Color FromRgb(byte r, byte g, byte b) => new Color { ColorMethod = ColorMethod.ByColor, Red = r, Green = g, Blue = b, ColorIndex = -1 };
 
-        public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
-        public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsByAci => ColorMethod == ColorMethod.ByAci;
-
-        public System.Drawing.Color ColorValue => ColorMethod == ColorMethod.ByColor ? System.Drawing.Color.FromArgb(Red, Green, Blue) : System.Drawing.Color.White;
-
         public override string ToString() => ColorMethod == ColorMethod.ByColor ? Red + "," + Green + "," + Blue : ColorIndex.ToString();
 
         internal static Color Parse(string s)

@@ -25,7 +25,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Layout() : base(true) { }
         public string LayoutName { get; set; } = "Model";
         public ObjectId BlockTableRecordId { get; set; }
-        public int TabOrder { get; set; }
     }
 
     public sealed class Database : IDisposable
@@ -38,15 +37,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         readonly LinetypeTable _linetypes = new LinetypeTable();
         readonly TextStyleTable _styles = new TextStyleTable();
         readonly DimStyleTable _dimStyles = new DimStyleTable();
-        readonly RegAppTable _regApps = new RegAppTable();
         public TransactionManager TransactionManager { get; }
-
-        public Database() : this(true, false) { }
 
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
             TransactionManager = new TransactionManager(this);
-            foreach (DBObject t in new DBObject[] { _blocks, _layers, _linetypes, _styles, _dimStyles, _regApps }) Attach(t);
+            foreach (DBObject t in new DBObject[] { _blocks, _layers, _linetypes, _styles, _dimStyles }) Attach(t);
             if (buildDefaultDrawing) BuildDefaults();
         }
 
@@ -97,15 +93,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LinetypeTableId => _linetypes.ObjectId;
         public ObjectId TextStyleTableId => _styles.ObjectId;
         public ObjectId DimStyleTableId => _dimStyles.ObjectId;
-        public ObjectId RegAppTableId => _regApps.ObjectId;
         public ObjectId CurrentSpaceId { get; set; }
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
         public ObjectId Dimstyle { get; set; }
-        public ObjectId Celtype { get; set; }
-        public double Ltscale { get; set; } = 1;
-        public double Dimscale { get; set; } = 1;
-        public int Insunits { get; set; } = 4;
         public string Filename { get; private set; } = "";
         public System.Drawing.Bitmap ThumbnailBitmap { get; set; }
         public Point3d Extmin => Extents().MinPoint;
@@ -126,9 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public void UpdateExt(bool bestEffort) { }
-
-        public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int reserved) =>
-            _objects.TryGetValue(handle.Value, out var o) ? o.ObjectId : ObjectId.Null;
 
         public void Dispose() { }
 
@@ -191,7 +179,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         SymbolTable TableFor(SymbolTableRecord r) =>
             r is LayerTableRecord ? _layers : r is LinetypeTableRecord ? _linetypes : r is TextStyleTableRecord ? _styles :
-            r is DimStyleTableRecord ? _dimStyles : r is BlockTableRecord ? (SymbolTable)_blocks : _regApps;
+            r is DimStyleTableRecord ? _dimStyles : (SymbolTable)_blocks;
 
         void EnsureLayer(string name, Database source)
         {
@@ -221,8 +209,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             File.WriteAllText(fileName, sb.ToString(), new UTF8Encoding(false));
             Filename = fileName;
         }
-
-        public void SaveAs(string fileName, bool bBakAndRename, DwgVersion version, object security) => SaveAs(fileName, version);
 
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password) => Read(fileName);
         public void ReadDwgFile(string fileName, FileShare share, bool allowCPConversion, string password) => Read(fileName);
@@ -298,7 +284,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         static readonly HashSet<string> NotSaved = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        { "Name", "LayerId", "LinetypeId", "ColorIndex", "Database", "ObjectId", "Id", "OwnerId", "Handle", "BlockId", "LayoutId", "PreviewIcon", "Normal", "SecondPoint", "Justify" };
+        { "Name", "LayerId", "LinetypeId", "ColorIndex", "Database", "ObjectId", "Handle", "LayoutId", "Normal", "SecondPoint", "Justify" };
 
         string Line(DBObject o)
         {
@@ -387,7 +373,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public static class SymbolUtilityServices
     {
         public static ObjectId GetBlockModelSpaceId(Database db) => db.ModelSpaceRecord.ObjectId;
-        public static ObjectId GetBlockPaperSpaceId(Database db) => ((BlockTable)db.BlockTableId.Obj)[BlockTableRecord.PaperSpace];
     }
 
     public enum DwgVersion { Current = 0, AC1027 = 27, AC1032 = 33, Newest = 34 }

@@ -14,7 +14,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
     public enum FileOpenMode { OpenForReadAndReadShare = 1, OpenForReadAndWriteNoShare = 2, OpenForReadAndAllShare = 3, OpenTryForReadShare = 4 }
-    public enum DuplicateRecordCloning { Ignore = 1, Replace = 2, MangleName = 3 }
 
     public struct Handle
     {
@@ -34,7 +33,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsEffectivelyErased => Obj != null && (Obj.IsErased || (Obj.Owner != null && Obj.Owner.IsErased));
         public RXClass ObjectClass => Obj == null ? null : RXClass.GetClass(Obj.GetType());
         public Database Database => Obj?.Database;
-        public Handle Handle => Obj == null ? new Handle(0) : Obj.Handle;
         public long OldIdPtr => Obj == null ? 0 : Obj.Handle.Value;
         public DBObject GetObject(OpenMode mode) => Obj;
         public static bool operator ==(ObjectId a, ObjectId b) => ReferenceEquals(a.Obj, b.Obj);
@@ -51,14 +49,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) { _ids.AddRange(ids); }
         public int Count => _ids.Count;
-        public ObjectId this[int i] { get => _ids[i]; set => _ids[i] = value; }
         public int Add(ObjectId id) { _ids.Add(id); return _ids.Count - 1; }
-        public void Remove(ObjectId id) { _ids.Remove(id); }
-        public void RemoveAt(int i) { _ids.RemoveAt(i); }
-        public bool Contains(ObjectId id) => _ids.Contains(id);
-        public int IndexOf(ObjectId id) => _ids.IndexOf(id);
-        public void Clear() { _ids.Clear(); }
-        public void CopyTo(ObjectId[] array, int index) { _ids.CopyTo(array, index); }
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _ids.GetEnumerator();
     }
@@ -66,12 +57,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class DBObjectCollection : IEnumerable<DBObject>, IDisposable
     {
         readonly List<DBObject> _items = new List<DBObject>();
-        public int Count => _items.Count;
-        public DBObject this[int i] => _items[i];
         public int Add(DBObject o) { _items.Add(o); return _items.Count - 1; }
-        public void Remove(DBObject o) { _items.Remove(o); }
-        public bool Contains(DBObject o) => _items.Contains(o);
-        public void Clear() { _items.Clear(); }
         public void Dispose() { }
         public IEnumerator<DBObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -85,13 +71,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal long HandleValue;
         bool _erased;
         public ObjectId ObjectId => Database == null ? ObjectId.Null : new ObjectId(this);
-        public ObjectId Id => ObjectId;
-        public ObjectId OwnerId => Owner == null ? ObjectId.Null : new ObjectId(Owner);
         public Handle Handle => new Handle(HandleValue);
         public bool IsErased => _erased;
-        public bool IsNewObject { get; internal set; }
         public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
         public bool IsDisposed { get; private set; }
 
         public void Erase() { Erase(true); }
@@ -103,8 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void UpgradeOpen() { IsWriteEnabled = true; }
         public void DowngradeOpen() { }
-        public void UpgradeFromNotify() { }
-        public void DowngradeToNotify(bool wasWritable) { }
         public override void Dispose() { IsDisposed = true; }
 
         /// <summary>A copy not in any database.</summary>
@@ -127,19 +107,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<Transaction> Stack = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction StartTransaction() { var t = new Transaction(this); Stack.Add(t); return t; }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
         public Transaction TopTransaction => Stack.Count == 0 ? null : Stack[Stack.Count - 1];
-        public int NumberOfActiveTransactions => Stack.Count;
-        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
             if (id.IsNull) throw new Exception(ErrorStatus.NullObjectId);
             if (id.IsErased && !openErased) throw new Exception(ErrorStatus.WasErased);
             return id.Obj;
         }
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
     }
 
     /// <summary>Records what it added and erased, so that Abort (or Dispose without Commit) undoes it.</summary>
@@ -149,9 +123,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal readonly List<KeyValuePair<DBObject, TrackKind>> Log = new List<KeyValuePair<DBObject, TrackKind>>();
         bool _done;
         internal Transaction(TransactionManager tm) { _tm = tm; }
-        public TransactionManager TransactionManager => _tm;
         public DBObject GetObject(ObjectId id, OpenMode mode) => _tm.GetObject(id, mode, false);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => _tm.GetObject(id, mode, openErased);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => _tm.GetObject(id, mode, openErased);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
@@ -192,7 +164,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public short TypeCode { get; }
         public object Value { get; }
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
     }
 
     public static class HostApplicationServices
@@ -235,8 +206,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 _name = value;
             }
         }
-        public bool IsDependent => false;
-        public bool IsResolved => true;
     }
 
     public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
@@ -247,7 +216,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Records.FirstOrDefault(r => !r.IsErased && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public bool Has(string key) => Find(key) != null;
-        public bool Has(ObjectId id) => id.Obj is SymbolTableRecord r && r.Owner == this && !r.IsErased;
 
         public ObjectId this[string key]
         {
@@ -277,7 +245,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LinetypeTable : SymbolTable { }
     public sealed class TextStyleTable : SymbolTable { }
     public sealed class DimStyleTable : SymbolTable { }
-    public sealed class RegAppTable : SymbolTable { }
 
     public sealed class LayerTableRecord : SymbolTableRecord
     {
@@ -285,29 +252,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId LinetypeObjectId { get; set; }
         public bool IsOff { get; set; }
         public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
-        public string Description { get; set; } = "";
     }
 
     public sealed class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
-        public string Comments { get; set; } = "";
-        public double PatternLength { get; set; }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "txt";
-        public string BigFontFileName { get; set; } = "";
-        public double TextSize { get; set; }
-        public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
     }
-
-    public sealed class RegAppTableRecord : SymbolTableRecord { }
 
     /// <summary>A view: direction, target and twist (the stand-in's current view is the plan view, so DCS = WCS).</summary>
     public sealed class ViewTableRecord : SymbolTableRecord
@@ -322,7 +277,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Dimasz { get; set; } = 2.5;
         public double Dimtxt { get; set; } = 2.5;
         public double Dimscale { get; set; } = 1;
-        public double Dimlfac { get; set; } = 1;
         public double Dimgap { get; set; } = 0.625;
         public double Dimexo { get; set; } = 0.625;
         public double Dimexe { get; set; } = 1.25;
@@ -332,11 +286,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool DimfxlenOn { get; set; }
         public bool Dimtix { get; set; }
         public bool Dimtih { get; set; }
-        public bool Dimtoh { get; set; }
         public int Dimtad { get; set; } = 1;
         public int Dimjust { get; set; }
         public int Dimdec { get; set; } = 2;
-        public int Dimzin { get; set; } = 8;
         public ObjectId Dimtxsty { get; set; }
         public Colors.Color Dimclrt { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByBlock, 0);
         public Colors.Color Dimclre { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByBlock, 0);
@@ -349,17 +301,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public const string PaperSpace = "*Paper_Space";
         internal readonly List<Entity> Entities = new List<Entity>();
         public Point3d Origin { get; set; } = Point3d.Origin;
-        public string Comments { get; set; } = "";
-        public bool Explodable { get; set; } = true;
         public bool IsLayout => Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase) || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase);
         public bool IsAnonymous => Name.StartsWith("*") && !IsLayout;
-        public bool IsFromExternalReference => false;
-        public bool IsFromOverlayReference => false;
-        public bool HasAttributeDefinitions => Entities.Any(e => e is AttributeDefinition && !e.IsErased);
         /// <summary>Dynamic when it carries parameters; a stand-in drawing marks that with the block's Dynamic flag.</summary>
         public bool IsDynamicBlock { get; set; }
         public ObjectId LayoutId { get; set; }
-        public System.Drawing.Bitmap PreviewIcon { get; set; }
 
         public ObjectId AppendEntity(Entity ent)
         {
@@ -379,8 +325,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (!e.IsErased && e is BlockReference br && br.BlockRecord == this) ids.Add(br.ObjectId);
             return ids;
         }
-
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
 
         public IEnumerator<ObjectId> GetEnumerator() => Entities.Where(e => !e.IsErased).Select(e => e.ObjectId).ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

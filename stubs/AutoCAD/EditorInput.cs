@@ -33,11 +33,8 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly List<Keyword> _items = new List<Keyword>();
         public string Default { get; set; }
         public int Count => _items.Count;
-        public Keyword this[int i] => _items[i];
         public void Add(string globalName) => Add(globalName, globalName, globalName);
-        public void Add(string globalName, string localName) => Add(globalName, localName, localName);
         public void Add(string globalName, string localName, string displayName) => _items.Add(new Keyword { GlobalName = globalName, LocalName = localName, DisplayName = displayName });
-        public void Clear() => _items.Clear();
         public string GetDisplayString(bool showNoDefault) => _items.Count == 0 ? "" : "[" + string.Join("/", _items.Select(k => k.DisplayName)) + "]";
         internal Keyword Match(string s) => _items.FirstOrDefault(k => string.Equals(k.GlobalName, s, StringComparison.OrdinalIgnoreCase) || string.Equals(k.LocalName, s, StringComparison.OrdinalIgnoreCase));
         public IEnumerator<Keyword> GetEnumerator() => _items.GetEnumerator();
@@ -50,12 +47,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public bool AppendKeywordsToMessage { get; set; } = true;
-        public bool IsReadOnly => false;
-        public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
-        {
-            Message = messageAndKeywords;
-            foreach (var k in globalKeywords.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) Keywords.Add(k);
-        }
     }
 
     public abstract class PromptEditorOptions : PromptOptions
@@ -68,16 +59,8 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptPointOptions : PromptEditorOptions
     {
         public PromptPointOptions(string message) : base(message) { }
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool LimitsChecked { get; set; }
-    }
-
-    public class PromptCornerOptions : PromptPointOptions
-    {
-        public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; UseBasePoint = true; }
     }
 
     public class PromptNumericalOptions : PromptEditorOptions
@@ -93,13 +76,6 @@ namespace Autodesk.AutoCAD.EditorInput
         double _default;
         public PromptDoubleOptions(string message) : base(message) { }
         public double DefaultValue { get => _default; set { _default = value; UseDefaultValue = true; } }
-    }
-
-    public class PromptDistanceOptions : PromptDoubleOptions
-    {
-        public PromptDistanceOptions(string message) : base(message) { }
-        public bool UseBasePoint { get; set; }
-        public Point3d BasePoint { get; set; }
     }
 
     public class PromptIntegerOptions : PromptNumericalOptions
@@ -122,7 +98,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public class PromptKeywordOptions : PromptEditorOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
-        public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
     }
 
     public class PromptEntityOptions : PromptEditorOptions
@@ -139,11 +114,7 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public string MessageForAdding { get; set; } = "";
         public string MessageForRemoval { get; set; } = "";
-        public bool SingleOnly { get; set; }
-        public bool SinglePickInSpace { get; set; }
         public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
     public class PromptResult
@@ -207,7 +178,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         readonly TypedValue[] _values;
         public SelectionFilter(TypedValue[] values) { _values = values ?? new TypedValue[0]; }
-        public TypedValue[] GetFilter() => _values;
 
         /// <summary>Applies the filter: group codes 0 (type), 8 (layer) and 62 (colour), with -4 &lt;OR / &lt;AND / &lt;NOT groups.</summary>
         internal bool Matches(Entity e)
@@ -269,15 +239,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d ComputedPoint { get; internal set; }
         public Point3d RawPoint { get; internal set; }
         public Point3d LastPoint { get; internal set; }
-        public bool PointComputed => true;
     }
 
     public class PointMonitorEventArgs : EventArgs
     {
         public InputPointContext Context { get; }
-        internal string ToolTip = "";
         internal PointMonitorEventArgs(InputPointContext c) { Context = c; }
-        public void AppendToolTipText(string text) { ToolTip += text; }
     }
 
     public delegate void PointMonitorEventHandler(object sender, PointMonitorEventArgs e);
@@ -287,7 +254,6 @@ namespace Autodesk.AutoCAD.EditorInput
         readonly Document _doc;
         Point3d _last;
         internal Editor(Document doc) { _doc = doc; }
-        public Document Document => _doc;
         public event PointMonitorEventHandler PointMonitor;
 
         TextReader In => HostIO.In;
@@ -298,7 +264,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public void Regen() { }
         /// <summary>The current view; the stand-in shows the drawing in plan (view along Z, target at the origin, no twist).</summary>
         public ViewTableRecord GetCurrentView() => new ViewTableRecord();
-        public void UpdateScreen() { }
 
         /// <summary>One answer line; null at end of input.</summary>
         string Read(string prompt)
@@ -362,9 +327,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptDoubleResult GetDouble(string message) => GetDouble(new PromptDoubleOptions(message));
-        public PromptDistanceResult GetDistance(PromptDistanceOptions o) { var r = GetDouble(o); return new PromptDistanceResult(r.Status, r.Value, r.StringResult); }
-
         public PromptDoubleResult GetDouble(PromptDoubleOptions o)
         {
             while (true)
@@ -390,8 +352,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("\n需要数值。");
             }
         }
-
-        public PromptIntegerResult GetInteger(string message) => GetInteger(new PromptIntegerOptions(message));
 
         public PromptIntegerResult GetInteger(PromptIntegerOptions o)
         {
@@ -420,8 +380,6 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
-
         public PromptResult GetString(PromptStringOptions o)
         {
             string line = Read(o.Message);
@@ -429,13 +387,6 @@ namespace Autodesk.AutoCAD.EditorInput
             string s = o.AllowSpaces ? line : line.Trim().Split(' ')[0];
             if (s.Length == 0 && o.UseDefaultValue) s = o.DefaultValue;
             return new PromptResult(PromptStatus.OK, s);
-        }
-
-        public PromptResult GetKeywords(string message, params string[] globalKeywords)
-        {
-            var o = new PromptKeywordOptions(message);
-            foreach (var k in globalKeywords) o.Keywords.Add(k);
-            return GetKeywords(o);
         }
 
         public PromptResult GetKeywords(PromptKeywordOptions o)
@@ -456,8 +407,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 WriteMessage("\n无效选项。");
             }
         }
-
-        public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
 
         /// <summary>Picks the entity nearest the given point, within a small aperture.</summary>
         public PromptEntityResult GetEntity(PromptEntityOptions o)
@@ -502,7 +451,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public PromptSelectionResult GetSelection() => GetSelection(new PromptSelectionOptions(), null);
-        public PromptSelectionResult GetSelection(SelectionFilter filter) => GetSelection(new PromptSelectionOptions(), filter);
         public PromptSelectionResult GetSelection(PromptSelectionOptions o) => GetSelection(o, null);
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions o, SelectionFilter filter)
@@ -521,10 +469,8 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptSelectionResult SelectWindow(Point3d a, Point3d b) => Select(a, b, false, null);
         public PromptSelectionResult SelectWindow(Point3d a, Point3d b, SelectionFilter filter) => Select(a, b, false, filter);
         public PromptSelectionResult SelectCrossingWindow(Point3d a, Point3d b) => Select(a, b, true, null);
-        public PromptSelectionResult SelectCrossingWindow(Point3d a, Point3d b, SelectionFilter filter) => Select(a, b, true, filter);
 
         /// <summary>Window: wholly inside the box. Crossing: inside or crossing its edges.</summary>
         PromptSelectionResult Select(Point3d a, Point3d b, bool crossing, SelectionFilter filter)
@@ -611,11 +557,6 @@ namespace Autodesk.AutoCAD.EditorInput
             if (a[i] is double d) return d;
             return double.TryParse(a[i].ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : dflt;
         }
-    }
-
-    public class PromptDistanceResult : PromptDoubleResult
-    {
-        internal PromptDistanceResult(PromptStatus s, double v, string str) : base(s, v, str) { }
     }
 
     // ---------------------------------------------------------------- jigs

@@ -39,8 +39,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         static readonly Dictionary<Type, string> Dxf = new Dictionary<Type, string>
         {
-            { typeof(Line), "LINE" }, { typeof(Polyline), "LWPOLYLINE" }, { typeof(Xline), "XLINE" }, { typeof(Ray), "RAY" },
-            { typeof(Circle), "CIRCLE" }, { typeof(Arc), "ARC" }, { typeof(DBText), "TEXT" }, { typeof(MText), "MTEXT" },
+            { typeof(Line), "LINE" }, { typeof(Polyline), "LWPOLYLINE" }, { typeof(Xline), "XLINE" },
+            { typeof(Circle), "CIRCLE" }, { typeof(DBText), "TEXT" }, { typeof(MText), "MTEXT" },
             { typeof(Hatch), "HATCH" }, { typeof(DBPoint), "POINT" }, { typeof(BlockReference), "INSERT" },
             { typeof(AttributeReference), "ATTRIB" }, { typeof(Polyline3d), "POLYLINE" }, { typeof(PolylineVertex3d), "VERTEX" }, { typeof(AttributeDefinition), "ATTDEF" }, { typeof(RotatedDimension), "DIMENSION" },
             { typeof(BlockTableRecord), "BLOCK" }, { typeof(LayerTableRecord), "LAYER" }, { typeof(LinetypeTableRecord), "LTYPE" },
@@ -72,8 +72,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double LinetypeScale { get; set; } = 1;
         public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
         public bool Visible { get; set; } = true;
-        public ObjectId BlockId => OwnerId;
-        public string BlockName => Owner is BlockTableRecord b ? b.Name : "";
 
         static ObjectId Record(ObjectId tableId, string name)
         {
@@ -82,7 +80,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return r == null ? ObjectId.Null : r.ObjectId;
         }
 
-        public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
         public void SetDatabaseDefaults(Database db)
         {
             if (db != null && db.Clayer.Obj is LayerTableRecord r) _layer = r.Name;
@@ -133,8 +130,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (p.HasValue && !points.Cast<Point3d>().Any(q => q.DistanceTo(p.Value) < 1e-9)) points.Add(p.Value);
                 }
         }
-
-        public void IntersectWith(Entity other, Intersect mode, Point3dCollection points, long a, long b) => IntersectWith(other, mode, points, IntPtr.Zero, IntPtr.Zero);
 
         internal virtual IEnumerable<Point3d[]> ExtendedSegments(bool extend) => Segments();
 
@@ -195,47 +190,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual Point3d EndPoint { get; set; }
         public virtual bool Closed { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public virtual double Length => Segments().Sum(s => s[0].DistanceTo(s[1]));
-        public double StartParam => 0;
-        public virtual double EndParam => Segments().Count();
-        public double GetDistanceAtParameter(double param) => param >= EndParam ? Length : Segments().Take((int)param).Sum(s => s[0].DistanceTo(s[1]));
-
-        public Point3d GetClosestPointTo(Point3d p, bool extend)
-        {
-            Point3d best = StartPoint; double bd = double.MaxValue;
-            foreach (var s in extend ? ExtendedSegments(true) : Segments())
-            {
-                var d = s[1] - s[0];
-                double len2 = d.DotProduct(d);
-                double t = len2 < 1e-24 ? 0 : Math.Max(0, Math.Min(1, (p - s[0]).DotProduct(d) / len2));
-                var q = s[0] + d * t;
-                if (q.DistanceTo(p) < bd) { bd = q.DistanceTo(p); best = q; }
-            }
-            return best;
-        }
-
-        public Point3d GetPointAtDist(double dist)
-        {
-            foreach (var s in Segments())
-            {
-                double l = s[0].DistanceTo(s[1]);
-                if (dist <= l + 1e-12) return l < 1e-12 ? s[0] : s[0] + (s[1] - s[0]) * (dist / l);
-                dist -= l;
-            }
-            throw new Exception(ErrorStatus.InvalidInput, "distance past the end");
-        }
-
-        public double GetDistAtPoint(Point3d p)
-        {
-            double acc = 0;
-            foreach (var s in Segments())
-            {
-                double l = s[0].DistanceTo(s[1]);
-                if (Math.Abs(s[0].DistanceTo(p) + p.DistanceTo(s[1]) - l) < 1e-6) return acc + s[0].DistanceTo(p);
-                acc += l;
-            }
-            throw new Exception(ErrorStatus.InvalidInput, "point not on curve");
-        }
     }
 
     public class Line : Curve
@@ -243,8 +197,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Line() { }
         public Line(Point3d start, Point3d end) { StartPoint = start; EndPoint = end; }
         public Vector3d Delta => EndPoint - StartPoint;
-        public override double Length => StartPoint.DistanceTo(EndPoint);
-        public double Angle { get { double a = Math.Atan2(EndPoint.Y - StartPoint.Y, EndPoint.X - StartPoint.X); return a < 0 ? a + 2 * Math.PI : a; } }
         internal override IEnumerable<Point3d> ExtentPoints() { yield return StartPoint; yield return EndPoint; }
         internal override IEnumerable<Point3d[]> Segments() { yield return new[] { StartPoint, EndPoint }; }
         internal override IEnumerable<Point3d[]> ExtendedSegments(bool extend) { yield return extend ? Extend(StartPoint, EndPoint) : new[] { StartPoint, EndPoint }; }
@@ -261,12 +213,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Point3d> ExtentPoints() { var s = Extend(BasePoint, BasePoint + UnitDir); yield return s[0]; yield return s[1]; }
         internal override IEnumerable<Point3d[]> Segments() { yield return Extend(BasePoint, BasePoint + UnitDir); }
         public override void TransformBy(Matrix3d m) { var s = SecondPoint.TransformBy(m); BasePoint = BasePoint.TransformBy(m); SecondPoint = s; }
-    }
-
-    public class Ray : Xline
-    {
-        internal override IEnumerable<Point3d[]> Segments() { yield return new[] { BasePoint, BasePoint + UnitDir * 1e9 }; }
-        internal override IEnumerable<Point3d> ExtentPoints() { yield return BasePoint; yield return BasePoint + UnitDir * 1e9; }
     }
 
     public class Polyline : Curve
@@ -289,24 +235,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Insert(index, pt); Bulges.Insert(index, bulge); Widths.Insert(index, new[] { startWidth, endWidth });
         }
-        public void RemoveVertexAt(int index) { Pts.RemoveAt(index); Bulges.RemoveAt(index); Widths.RemoveAt(index); }
         public Point2d GetPoint2dAt(int i) => Pts[i];
         public Point3d GetPoint3dAt(int i) => new Point3d(Pts[i].X, Pts[i].Y, Elevation);
         public void SetPointAt(int i, Point2d p) { Pts[i] = p; }
-        public double GetBulgeAt(int i) => Bulges[i];
-        public void SetBulgeAt(int i, double b) { Bulges[i] = b; }
-        public double GetStartWidthAt(int i) => Widths[i][0];
-        public double GetEndWidthAt(int i) => Widths[i][1];
-        public override double EndParam => Closed ? Pts.Count : Math.Max(0, Pts.Count - 1);
-        public double Area
-        {
-            get
-            {
-                double a = 0;
-                for (int i = 0; i < Pts.Count; i++) { var p = Pts[i]; var q = Pts[(i + 1) % Pts.Count]; a += p.X * q.Y - q.X * p.Y; }
-                return Math.Abs(a) / 2;
-            }
-        }
 
         internal override IEnumerable<Point3d> ExtentPoints() => Segments().SelectMany(s => s).DefaultIfEmpty().Take(Pts.Count == 1 ? 1 : int.MaxValue).Where(_ => Pts.Count > 0);
 
@@ -391,8 +322,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public double Diameter { get => Radius * 2; set => Radius = value / 2; }
-        public double Area => Math.PI * Radius * Radius;
         public override bool Closed { get => true; set { } }
         public override Point3d StartPoint { get => Center + new Vector3d(Radius, 0, 0); set { } }
         public override Point3d EndPoint { get => StartPoint; set { } }
@@ -418,37 +347,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Arc : Curve
-    {
-        public Arc() { }
-        public Arc(Point3d center, double radius, double startAngle, double endAngle) { Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle; }
-        public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle) { Normal = normal; }
-        public Point3d Center { get; set; }
-        public double Radius { get; set; }
-        public double StartAngle { get; set; }
-        public double EndAngle { get; set; }
-        double Sweep { get { double s = EndAngle - StartAngle; while (s <= 0) s += 2 * Math.PI; return s; } }
-        public double TotalAngle => Sweep;
-        public override Point3d StartPoint { get => Center + new Vector3d(Radius * Math.Cos(StartAngle), Radius * Math.Sin(StartAngle), 0); set { } }
-        public override Point3d EndPoint { get => Center + new Vector3d(Radius * Math.Cos(EndAngle), Radius * Math.Sin(EndAngle), 0); set { } }
-        internal override IEnumerable<Point3d[]> Segments() => new Circle(Center, Normal, Radius).Sample(StartAngle, StartAngle + Sweep);
-        internal override IEnumerable<Point3d> ExtentPoints() => Segments().SelectMany(s => s);
-        public override void TransformBy(Matrix3d m)
-        {
-            var s = StartPoint.TransformBy(m); var e = EndPoint.TransformBy(m);
-            bool mirrored = m[0, 0] * m[1, 1] - m[0, 1] * m[1, 0] < 0;
-            var edge = (Center + new Vector3d(Radius, 0, 0)).TransformBy(m);
-            Center = Center.TransformBy(m);
-            Radius = Center.DistanceTo(edge);
-            double sa = Math.Atan2(s.Y - Center.Y, s.X - Center.X), ea = Math.Atan2(e.Y - Center.Y, e.X - Center.X);
-            if (mirrored) { StartAngle = ea; EndAngle = sa; } else { StartAngle = sa; EndAngle = ea; }
-        }
-    }
-
     public class DBPoint : Entity
     {
-        public DBPoint() { }
-        public DBPoint(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() { yield return Position; }
         public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); }
@@ -462,7 +362,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; } = 2.5;
         public double WidthFactor { get; set; } = 1;
         public double Rotation { get; set; }
-        public double Oblique { get; set; }
         public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
@@ -476,7 +375,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else { VerticalMode = (TextVerticalMode)(3 - (v - 1) / 3); HorizontalMode = (TextHorizontalMode)((v - 1) % 3); }
             }
         }
-        public string TextStyleName => TextStyleId.Obj is TextStyleTableRecord r ? r.Name : "";
 
         /// <summary>Width of a text: a full-width character counts one height, others 0.7.</summary>
         internal static double TextWidth(string s, double h) => (s ?? "").Sum(c => c > 0x2E80 ? h : h * 0.7);
@@ -509,7 +407,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
-        public string Prompt { get; set; } = "";
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
     }
@@ -539,7 +436,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Height { get; set; }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public ObjectId TextStyleId { get; set; }
-        public string TextStyleName => TextStyleId.Obj is TextStyleTableRecord r ? r.Name : "";
 
         /// <summary>The text without formatting codes.</summary>
         public string Text
@@ -551,7 +447,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        public double ActualWidth => Math.Max(Width, Text.Split('\n').Max(l => DBText.TextWidth(l, TextHeight)));
         public double ActualHeight => TextHeight * (1 + (Text.Split('\n').Length - 1) * 1.667 * LineSpacingFactor);
 
         internal override IEnumerable<Point3d> ExtentPoints()
@@ -592,14 +487,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
         public double PatternScale { get; set; } = 1;
         public double PatternAngle { get; set; }
-        public double PatternSpace { get; set; } = 1;
         public HatchStyle HatchStyle { get; set; }
         public bool Associative { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
-        public int NumberOfLoops => Loops.Count;
-        public bool IsSolidFill => PatternName.Equals("SOLID", StringComparison.OrdinalIgnoreCase);
-        public Color BackgroundColor { get; set; }
 
         public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
 
@@ -620,13 +510,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (Loops.Count == 0) throw new Exception(ErrorStatus.InvalidInput, "hatch has no loops");
         }
-
-        public double Area => Loops.Select((l, i) =>
-        {
-            double a = 0;
-            for (int k = 0; k < l.Count; k++) { var p = l[k]; var q = l[(k + 1) % l.Count]; a += p.X * q.Y - q.X * p.Y; }
-            return (LoopTypes[i] & HatchLoopTypes.External) != 0 || i == 0 ? Math.Abs(a) / 2 : -Math.Abs(a) / 2;
-        }).Sum();
 
         internal override IEnumerable<Point3d> ExtentPoints() => Loops.SelectMany(l => l).Select(p => new Point3d(p.X, p.Y, Elevation));
         internal override IEnumerable<Point3d[]> Segments()
@@ -668,27 +551,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class Dimension : Entity
     {
-        double? _dimscale, _dimlfac, _dimtxt, _dimasz, _dimgap, _dimexe, _dimexo;
-        int? _dimdec;
+        double? _dimscale;
         ObjectId _style;
         public ObjectId DimensionStyle { get => _style; set => _style = value; }
-        public string DimensionStyleName => _style.Obj is DimStyleTableRecord r ? r.Name : "";
         DimStyleTableRecord Style => _style.Obj as DimStyleTableRecord;
         public string DimensionText { get; set; } = "";
         public Point3d TextPosition { get; set; }
-        public bool UsingDefaultTextPosition { get; set; } = true;
         public ObjectId TextStyleId { get; set; }
         public double Dimscale { get => _dimscale ?? Style?.Dimscale ?? 1; set => _dimscale = value; }
-        public double Dimlfac { get => _dimlfac ?? Style?.Dimlfac ?? 1; set => _dimlfac = value; }
-        public double Dimtxt { get => _dimtxt ?? Style?.Dimtxt ?? 2.5; set => _dimtxt = value; }
-        public double Dimasz { get => _dimasz ?? Style?.Dimasz ?? 2.5; set => _dimasz = value; }
-        public double Dimgap { get => _dimgap ?? Style?.Dimgap ?? 0.625; set => _dimgap = value; }
-        public double Dimexe { get => _dimexe ?? Style?.Dimexe ?? 1.25; set => _dimexe = value; }
-        public double Dimexo { get => _dimexo ?? Style?.Dimexo ?? 0.625; set => _dimexo = value; }
-        public int Dimdec { get => _dimdec ?? Style?.Dimdec ?? 2; set => _dimdec = value; }
         public abstract double Measurement { get; }
-        public string FormatMeasurement() => Math.Round(Measurement * Dimlfac, Dimdec).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public void RecomputeDimensionBlock(bool forceUpdate) { }
         internal override void RemapIds(Func<ObjectId, ObjectId> map) { _style = map(_style); TextStyleId = map(TextStyleId); }
     }
 
@@ -700,7 +571,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Rotation = rotation; XLine1Point = line1Point; XLine2Point = line2Point; DimLinePoint = dimensionLinePoint; DimensionText = dimensionText; DimensionStyle = dimensionStyle;
         }
         public double Rotation { get; set; }
-        public double Oblique { get; set; }
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
         public Point3d DimLinePoint { get; set; }
@@ -735,25 +605,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class PolylineVertex3d : Entity
     {
-        public PolylineVertex3d() { }
         public PolylineVertex3d(Point3d position) { Position = position; }
         public Point3d Position { get; set; }
         internal override IEnumerable<Point3d> ExtentPoints() { yield return Position; }
         public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); }
     }
 
-    public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
-
     /// <summary>A 3D polyline; its vertices are objects of their own, enumerated by id.</summary>
     public class Polyline3d : Curve, IEnumerable<ObjectId>
     {
         internal List<PolylineVertex3d> Vertices = new List<PolylineVertex3d>();
-        public Polyline3d() { }
-        public Polyline3d(Poly3dType type, Point3dCollection vertices, bool closed)
-        {
-            foreach (Point3d p in vertices) Vertices.Add(new PolylineVertex3d(p));
-            Closed = closed;
-        }
         public ObjectId AppendVertex(PolylineVertex3d v)
         {
             v.Owner = this; Vertices.Add(v);
@@ -807,7 +668,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get => _btr; set => _btr = value; }
         public ObjectId DynamicBlockTableRecord => _btr;
         internal BlockTableRecord BlockRecord => _btr.Obj as BlockTableRecord;

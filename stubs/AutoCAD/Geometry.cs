@@ -7,17 +7,6 @@ using System.Globalization;
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    /// <summary>Equality tolerances: EqualPoint for distances, EqualVector for vector comparisons.</summary>
-    public struct Tolerance
-    {
-        private readonly double _vector, _point;
-        public Tolerance(double equalVector, double equalPoint) { _vector = equalVector; _point = equalPoint; }
-        public double EqualVector => _vector;
-        public double EqualPoint => _point;
-        public static Tolerance Global => new Tolerance(1e-12, 1e-10);
-        public override string ToString() => "(" + Fmt.D(_vector) + "," + Fmt.D(_point) + ")";
-    }
-
     internal static class Fmt
     {
         internal static string D(double v) => v.ToString("R", CultureInfo.InvariantCulture);
@@ -33,31 +22,11 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly double _x, _y;
         public Point2d(double x, double y) { _x = x; _y = y; }
-        public Point2d(double[] xy) : this(xy[0], xy[1]) { }
         public double X => _x;
         public double Y => _y;
-        public double this[int i] => i == 0 ? _x : i == 1 ? _y : throw new IndexOutOfRangeException();
-        public static Point2d Origin => new Point2d(0, 0);
 
         public double GetDistanceTo(Point2d p) => GetVectorTo(p).Length;
         public Vector2d GetVectorTo(Point2d p) => new Vector2d(p._x - _x, p._y - _y);
-        public Vector2d GetAsVector() => new Vector2d(_x, _y);
-        public Point2d Add(Vector2d v) => new Point2d(_x + v.X, _y + v.Y);
-        public Point2d Subtract(Vector2d v) => new Point2d(_x - v.X, _y - v.Y);
-        public Point2d MultiplyBy(double s) => new Point2d(_x * s, _y * s);
-        public Point2d DivideBy(double s) => new Point2d(_x / s, _y / s);
-        public bool IsEqualTo(Point2d p) => IsEqualTo(p, Tolerance.Global);
-        public bool IsEqualTo(Point2d p, Tolerance tol) => GetDistanceTo(p) <= tol.EqualPoint;
-        public double[] ToArray() => new[] { _x, _y };
-
-        public static Point2d operator +(Point2d p, Vector2d v) => p.Add(v);
-        public static Point2d operator -(Point2d p, Vector2d v) => p.Subtract(v);
-        public static Vector2d operator -(Point2d a, Point2d b) => b.GetVectorTo(a);
-        public static Point2d operator *(Point2d p, double s) => p.MultiplyBy(s);
-        public static Point2d operator *(double s, Point2d p) => p.MultiplyBy(s);
-        public static Point2d operator /(Point2d p, double s) => p.DivideBy(s);
-        public static bool operator ==(Point2d a, Point2d b) => a.Equals(b);
-        public static bool operator !=(Point2d a, Point2d b) => !a.Equals(b);
         public bool Equals(Point2d o) => _x == o._x && _y == o._y;
         public override bool Equals(object obj) => obj is Point2d o && Equals(o);
         public override int GetHashCode() => Fmt.Hash(_x, _y);
@@ -68,39 +37,8 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly double _x, _y;
         public Vector2d(double x, double y) { _x = x; _y = y; }
-        public double X => _x;
-        public double Y => _y;
-        public static Vector2d XAxis => new Vector2d(1, 0);
-        public static Vector2d YAxis => new Vector2d(0, 1);
 
         public double Length => Math.Sqrt(_x * _x + _y * _y);
-        public double LengthSqrd => _x * _x + _y * _y;
-        /// <summary>Angle from the X axis, in [0, 2π).</summary>
-        public double Angle { get { double a = Math.Atan2(_y, _x); return a < 0 ? a + 2 * Math.PI : a; } }
-        public Vector2d GetNormal() { double l = Length; return l == 0 ? this : new Vector2d(_x / l, _y / l); }
-        public Vector2d Negate() => new Vector2d(-_x, -_y);
-        public double DotProduct(Vector2d v) => _x * v._x + _y * v._y;
-        public Vector2d Add(Vector2d v) => new Vector2d(_x + v._x, _y + v._y);
-        public Vector2d Subtract(Vector2d v) => new Vector2d(_x - v._x, _y - v._y);
-        public Vector2d MultiplyBy(double s) => new Vector2d(_x * s, _y * s);
-        public Vector2d DivideBy(double s) => new Vector2d(_x / s, _y / s);
-        public double GetAngleTo(Vector2d v)
-        {
-            double c = DotProduct(v) / (Length * v.Length);
-            return Math.Acos(Math.Max(-1, Math.Min(1, c)));
-        }
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
-        public bool IsEqualTo(Vector2d v) => IsEqualTo(v, Tolerance.Global);
-        public bool IsEqualTo(Vector2d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
-
-        public static Vector2d operator +(Vector2d a, Vector2d b) => a.Add(b);
-        public static Vector2d operator -(Vector2d a, Vector2d b) => a.Subtract(b);
-        public static Vector2d operator -(Vector2d v) => v.Negate();
-        public static Vector2d operator *(Vector2d v, double s) => v.MultiplyBy(s);
-        public static Vector2d operator *(double s, Vector2d v) => v.MultiplyBy(s);
-        public static Vector2d operator /(Vector2d v, double s) => v.DivideBy(s);
-        public static bool operator ==(Vector2d a, Vector2d b) => a.Equals(b);
-        public static bool operator !=(Vector2d a, Vector2d b) => !a.Equals(b);
         public bool Equals(Vector2d o) => _x == o._x && _y == o._y;
         public override bool Equals(object obj) => obj is Vector2d o && Equals(o);
         public override int GetHashCode() => Fmt.Hash(_x, _y);
@@ -113,33 +51,21 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly double _x, _y, _z;
         public Point3d(double x, double y, double z) { _x = x; _y = y; _z = z; }
-        public Point3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
         public double X => _x;
         public double Y => _y;
         public double Z => _z;
-        public double this[int i] => i == 0 ? _x : i == 1 ? _y : i == 2 ? _z : throw new IndexOutOfRangeException();
         public static Point3d Origin => new Point3d(0, 0, 0);
 
         public double DistanceTo(Point3d p) => GetVectorTo(p).Length;
         public Vector3d GetVectorTo(Point3d p) => new Vector3d(p._x - _x, p._y - _y, p._z - _z);
-        public Vector3d GetAsVector() => new Vector3d(_x, _y, _z);
         public Point3d Add(Vector3d v) => new Point3d(_x + v.X, _y + v.Y, _z + v.Z);
         public Point3d Subtract(Vector3d v) => new Point3d(_x - v.X, _y - v.Y, _z - v.Z);
-        public Point3d MultiplyBy(double s) => new Point3d(_x * s, _y * s, _z * s);
-        public Point3d DivideBy(double s) => new Point3d(_x / s, _y / s, _z / s);
         /// <summary>The matrix applied to this point (translation included).</summary>
         public Point3d TransformBy(Matrix3d m) { m.Apply(_x, _y, _z, 1, out double x, out double y, out double z); return new Point3d(x, y, z); }
-        public bool IsEqualTo(Point3d p) => IsEqualTo(p, Tolerance.Global);
-        public bool IsEqualTo(Point3d p, Tolerance tol) => DistanceTo(p) <= tol.EqualPoint;
-        public double[] ToArray() => new[] { _x, _y, _z };
 
         public static Point3d operator +(Point3d p, Vector3d v) => p.Add(v);
         public static Point3d operator -(Point3d p, Vector3d v) => p.Subtract(v);
         public static Vector3d operator -(Point3d a, Point3d b) => b.GetVectorTo(a);
-        public static Point3d operator *(Point3d p, double s) => p.MultiplyBy(s);
-        public static Point3d operator *(double s, Point3d p) => p.MultiplyBy(s);
-        public static Point3d operator *(Matrix3d m, Point3d p) => p.TransformBy(m);
-        public static Point3d operator /(Point3d p, double s) => p.DivideBy(s);
         public static bool operator ==(Point3d a, Point3d b) => a.Equals(b);
         public static bool operator !=(Point3d a, Point3d b) => !a.Equals(b);
         public bool Equals(Point3d o) => _x == o._x && _y == o._y && _z == o._z;
@@ -152,11 +78,9 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly double _x, _y, _z;
         public Vector3d(double x, double y, double z) { _x = x; _y = y; _z = z; }
-        public Vector3d(double[] xyz) : this(xyz[0], xyz[1], xyz[2]) { }
         public double X => _x;
         public double Y => _y;
         public double Z => _z;
-        public double this[int i] => i == 0 ? _x : i == 1 ? _y : i == 2 ? _z : throw new IndexOutOfRangeException();
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
@@ -165,96 +89,16 @@ namespace Autodesk.AutoCAD.Geometry
         public double LengthSqrd => _x * _x + _y * _y + _z * _z;
         /// <summary>Unit vector in the same direction; a zero vector is returned unchanged.</summary>
         public Vector3d GetNormal() { double l = Length; return l == 0 ? this : new Vector3d(_x / l, _y / l, _z / l); }
-        public Vector3d Negate() => new Vector3d(-_x, -_y, -_z);
         public double DotProduct(Vector3d v) => _x * v._x + _y * v._y + _z * v._z;
         public Vector3d CrossProduct(Vector3d v) =>
             new Vector3d(_y * v._z - _z * v._y, _z * v._x - _x * v._z, _x * v._y - _y * v._x);
-        public Vector3d Add(Vector3d v) => new Vector3d(_x + v._x, _y + v._y, _z + v._z);
-        public Vector3d Subtract(Vector3d v) => new Vector3d(_x - v._x, _y - v._y, _z - v._z);
         public Vector3d MultiplyBy(double s) => new Vector3d(_x * s, _y * s, _z * s);
-        public Vector3d DivideBy(double s) => new Vector3d(_x / s, _y / s, _z / s);
-        /// <summary>The matrix applied to this vector (translation ignored).</summary>
-        public Vector3d TransformBy(Matrix3d m) { m.Apply(_x, _y, _z, 0, out double x, out double y, out double z); return new Vector3d(x, y, z); }
-        /// <summary>Unsigned angle to v, in [0, π].</summary>
-        public double GetAngleTo(Vector3d v)
-        {
-            double c = DotProduct(v) / (Length * v.Length);
-            return Math.Acos(Math.Max(-1, Math.Min(1, c)));
-        }
-        /// <summary>Angle to v measured counter-clockwise about reference, in [0, 2π).</summary>
-        public double GetAngleTo(Vector3d v, Vector3d reference)
-        {
-            double a = GetAngleTo(v);
-            return CrossProduct(v).DotProduct(reference) < 0 ? 2 * Math.PI - a : a;
-        }
-        /// <summary>Angle of the projection onto the plane, measured from the plane's X direction about its normal.</summary>
-        public double AngleOnPlane(Plane plane)
-        {
-            Vector3d n = plane.Normal.GetNormal();
-            Vector3d xDir = plane.XDirection();
-            Vector3d proj = Subtract(n.MultiplyBy(DotProduct(n)));
-            double a = Math.Atan2(n.CrossProduct(xDir).DotProduct(proj), xDir.DotProduct(proj));
-            return a < 0 ? a + 2 * Math.PI : a;
-        }
-        public Vector3d GetPerpendicularVector() =>
-            Math.Abs(_x) < 1.0 / 64 && Math.Abs(_y) < 1.0 / 64 ? YAxis.CrossProduct(this) : ZAxis.CrossProduct(this);
-        public bool IsZeroLength() => Length <= Tolerance.Global.EqualVector;
-        public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
-        public bool IsParallelTo(Vector3d v, Tolerance tol) => GetNormal().CrossProduct(v.GetNormal()).Length <= tol.EqualVector;
-        public bool IsPerpendicularTo(Vector3d v) => IsPerpendicularTo(v, Tolerance.Global);
-        public bool IsPerpendicularTo(Vector3d v, Tolerance tol) => Math.Abs(GetNormal().DotProduct(v.GetNormal())) <= tol.EqualVector;
-        public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
-        public bool IsEqualTo(Vector3d v, Tolerance tol) => Subtract(v).Length <= tol.EqualVector;
-        public double[] ToArray() => new[] { _x, _y, _z };
 
-        public static Vector3d operator +(Vector3d a, Vector3d b) => a.Add(b);
-        public static Vector3d operator -(Vector3d a, Vector3d b) => a.Subtract(b);
-        public static Vector3d operator -(Vector3d v) => v.Negate();
         public static Vector3d operator *(Vector3d v, double s) => v.MultiplyBy(s);
-        public static Vector3d operator *(double s, Vector3d v) => v.MultiplyBy(s);
-        public static Vector3d operator *(Matrix3d m, Vector3d v) => v.TransformBy(m);
-        public static Vector3d operator /(Vector3d v, double s) => v.DivideBy(s);
-        public static bool operator ==(Vector3d a, Vector3d b) => a.Equals(b);
-        public static bool operator !=(Vector3d a, Vector3d b) => !a.Equals(b);
         public bool Equals(Vector3d o) => _x == o._x && _y == o._y && _z == o._z;
         public override bool Equals(object obj) => obj is Vector3d o && Equals(o);
         public override int GetHashCode() => Fmt.Hash(_x, _y, _z);
         public override string ToString() => "(" + Fmt.D(_x) + "," + Fmt.D(_y) + "," + Fmt.D(_z) + ")";
-    }
-
-    /// <summary>An infinite line through a point along a direction (used for mirroring).</summary>
-    public class Line3d
-    {
-        public Line3d(Point3d point, Vector3d direction) { PointOnLine = point; Direction = direction; }
-        public Line3d(Point3d point1, Point3d point2) : this(point1, point2 - point1) { }
-        public Point3d PointOnLine { get; }
-        public Vector3d Direction { get; }
-        /// <summary>Foot of the perpendicular from p onto the line.</summary>
-        public Point3d GetClosestPointTo(Point3d p)
-        {
-            Vector3d d = Direction.GetNormal();
-            return PointOnLine + d * (p - PointOnLine).DotProduct(d);
-        }
-    }
-
-    /// <summary>A plane through a point with a normal; the default is the world XY plane.</summary>
-    public class Plane
-    {
-        public Plane() : this(Point3d.Origin, Vector3d.ZAxis) { }
-        public Plane(Point3d origin, Vector3d normal) { PointOnPlane = origin; Normal = normal.GetNormal(); }
-        public Point3d PointOnPlane { get; }
-        public Vector3d Normal { get; }
-        /// <summary>Signed distance of p from the plane along the normal.</summary>
-        public double DistanceTo(Point3d p) => (p - PointOnPlane).DotProduct(Normal);
-        // In-plane X direction: world X projected onto the plane (or world Y if X is the normal),
-        // following the arbitrary-axis idea closely enough for angle measurement.
-        internal Vector3d XDirection()
-        {
-            Vector3d n = Normal;
-            Vector3d x = Math.Abs(n.X) < 1.0 / 64 && Math.Abs(n.Y) < 1.0 / 64
-                ? Vector3d.YAxis.CrossProduct(n) : Vector3d.ZAxis.CrossProduct(n);
-            return x.GetNormal();
-        }
     }
 
     // ------------------------------------------------------------------ Matrix
@@ -304,9 +148,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public static Matrix3d Displacement(Vector3d v) => Affine(new double[] { 1, 0, 0, 0, 1, 0, 0, 0, 1 }, v.X, v.Y, v.Z);
 
-        public static Matrix3d Scaling(double scale, Point3d center) =>
-            AboutPoint(new double[] { scale, 0, 0, 0, scale, 0, 0, 0, scale }, center);
-
         /// <summary>Rotation by angle (radians, counter-clockwise looking down the axis) about the axis through center.</summary>
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
@@ -321,39 +162,6 @@ namespace Autodesk.AutoCAD.Geometry
             }, center);
         }
 
-        /// <summary>Point reflection through p: x -> 2p - x.</summary>
-        public static Matrix3d Mirroring(Point3d point) =>
-            AboutPoint(new double[] { -1, 0, 0, 0, -1, 0, 0, 0, -1 }, point);
-
-        /// <summary>Reflection in a line: x -> 2·foot(x) - x (in the XY plane this is the 2D mirror across the line).</summary>
-        public static Matrix3d Mirroring(Line3d line)
-        {
-            Vector3d d = line.Direction.GetNormal();
-            double x = d.X, y = d.Y, z = d.Z;
-            return AboutPoint(new[]
-            {
-                2 * x * x - 1, 2 * x * y,     2 * x * z,
-                2 * x * y,     2 * y * y - 1, 2 * y * z,
-                2 * x * z,     2 * y * z,     2 * z * z - 1,
-            }, line.PointOnLine);
-        }
-
-        /// <summary>Reflection in a plane: x -> x - 2((x - o)·n)n.</summary>
-        public static Matrix3d Mirroring(Plane plane)
-        {
-            Vector3d n = plane.Normal.GetNormal();
-            double x = n.X, y = n.Y, z = n.Z;
-            return AboutPoint(new[]
-            {
-                1 - 2 * x * x, -2 * x * y,    -2 * x * z,
-                -2 * x * y,    1 - 2 * y * y, -2 * y * z,
-                -2 * x * z,    -2 * y * z,    1 - 2 * z * z,
-            }, plane.PointOnPlane);
-        }
-
-        /// <summary>The translation column.</summary>
-        public Vector3d Translation => new Vector3d(this[0, 3], this[1, 3], this[2, 3]);
-
         public static Matrix3d operator *(Matrix3d a, Matrix3d b)
         {
             double[] r = new double[16];
@@ -364,18 +172,6 @@ namespace Autodesk.AutoCAD.Geometry
                     for (int k = 0; k < 4; k++) s += a[i, k] * b[k, j];
                     r[i * 4 + j] = s;
                 }
-            return new Matrix3d(r);
-        }
-
-        /// <summary>this * left-hand: applies this first, then m.</summary>
-        public Matrix3d PreMultiplyBy(Matrix3d m) => m * this;
-        /// <summary>this * m: applies m first, then this.</summary>
-        public Matrix3d PostMultiplyBy(Matrix3d m) => this * m;
-
-        public Matrix3d Transpose()
-        {
-            double[] r = new double[16];
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[j * 4 + i] = this[i, j];
             return new Matrix3d(r);
         }
 
@@ -418,16 +214,6 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(inv);
         }
 
-        public bool IsEqualTo(Matrix3d m) => IsEqualTo(m, Tolerance.Global);
-        public bool IsEqualTo(Matrix3d m, Tolerance tol)
-        {
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++)
-                    if (Math.Abs(this[i, j] - m[i, j]) > tol.EqualVector) return false;
-            return true;
-        }
-
-        public static bool operator ==(Matrix3d a, Matrix3d b) => a.Equals(b);
-        public static bool operator !=(Matrix3d a, Matrix3d b) => !a.Equals(b);
         public bool Equals(Matrix3d o)
         {
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) if (this[i, j] != o[i, j]) return false;
@@ -457,7 +243,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point3d MinPoint => _min;
         public Point3d MaxPoint => _max;
 
-        public void Set(Point3d min, Point3d max) { _min = min; _max = max; }
         public void AddPoint(Point3d p)
         {
             _min = new Point3d(Math.Min(_min.X, p.X), Math.Min(_min.Y, p.Y), Math.Min(_min.Z, p.Z));
@@ -473,11 +258,6 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 1; i < 8; i++)
                 AddPoint(new Point3d((i & 1) == 0 ? a.X : b.X, (i & 2) == 0 ? a.Y : b.Y, (i & 4) == 0 ? a.Z : b.Z).TransformBy(m));
         }
-        public bool IsEqualTo(Extents3d e) => IsEqualTo(e, Tolerance.Global);
-        public bool IsEqualTo(Extents3d e, Tolerance tol) => _min.IsEqualTo(e._min, tol) && _max.IsEqualTo(e._max, tol);
-
-        public static bool operator ==(Extents3d a, Extents3d b) => a.Equals(b);
-        public static bool operator !=(Extents3d a, Extents3d b) => !a.Equals(b);
         public bool Equals(Extents3d o) => _min == o._min && _max == o._max;
         public override bool Equals(object obj) => obj is Extents3d o && Equals(o);
         public override int GetHashCode() => _min.GetHashCode() * 397 ^ _max.GetHashCode();
@@ -491,17 +271,9 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly List<Point3d> _items = new List<Point3d>();
         public Point3dCollection() { }
-        public Point3dCollection(Point3d[] points) { if (points != null) _items.AddRange(points); }
         public int Count => _items.Count;
         public Point3d this[int index] { get => _items[index]; set => _items[index] = value; }
         public int Add(Point3d value) { _items.Add(value); return _items.Count - 1; }
-        public void Insert(int index, Point3d value) => _items.Insert(index, value);
-        public void Remove(Point3d value) => _items.Remove(value);
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Clear() => _items.Clear();
-        public bool Contains(Point3d value) => _items.Contains(value);
-        public int IndexOf(Point3d value) => _items.IndexOf(value);
-        public void CopyTo(Point3d[] array, int index) => _items.CopyTo(array, index);
         public IEnumerator<Point3d> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
@@ -511,14 +283,6 @@ namespace Autodesk.AutoCAD.Geometry
     {
         private readonly List<int> _items = new List<int>();
         public IntegerCollection() { }
-        public IntegerCollection(int[] values) { if (values != null) _items.AddRange(values); }
-        public int Count => _items.Count;
-        public int this[int index] { get => _items[index]; set => _items[index] = value; }
-        public int Add(int value) { _items.Add(value); return _items.Count - 1; }
-        public void RemoveAt(int index) => _items.RemoveAt(index);
-        public void Clear() => _items.Clear();
-        public bool Contains(int value) => _items.Contains(value);
-        public int IndexOf(int value) => _items.IndexOf(value);
         public IEnumerator<int> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }

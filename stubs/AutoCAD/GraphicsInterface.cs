@@ -26,7 +26,5 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         }
 
         public bool EraseTransient(Drawable d, IntegerCollection viewportNumbers) => Transients.Remove(d);
-
-        public void UpdateTransient(Drawable d, IntegerCollection viewportNumbers) { }
     }
 }

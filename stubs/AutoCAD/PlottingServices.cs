@@ -117,7 +117,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
 namespace Autodesk.AutoCAD.PlottingServices
 {
-    public enum PlotMessageIndex { }
     public enum MatchingPolicy { MatchDisabled, MatchEnabled, MatchEnabledCustom, MatchEnabledTmpCustom }
 
     public class PlotInfo

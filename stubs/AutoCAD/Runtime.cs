@@ -8,18 +8,12 @@ namespace Autodesk.AutoCAD.Runtime
     public sealed class CommandMethodAttribute : Attribute
     {
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
     }
-
-    [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, Session = 0x200000 }
 
     public interface IExtensionApplication
     {
         void Initialize();
-        void Terminate();
     }
 
     public enum ErrorStatus { OK = 0, NotApplicable = 3, InvalidInput = 5, KeyNotFound = 6, WasErased = 87, NotOpenForWrite = 91, FileNotFound = 111, DuplicateRecordName = 13, NullObjectId = 2 }
@@ -36,8 +30,7 @@ namespace Autodesk.AutoCAD.Runtime
     {
         public string Name { get; }
         public string DxfName { get; }
-        internal Type Type { get; }
-        RXClass(Type t, string dxf) { Type = t; Name = "AcDb" + t.Name; DxfName = dxf; }
+        RXClass(Type t, string dxf) { Name = "AcDb" + t.Name; DxfName = dxf; }
         static readonly System.Collections.Generic.Dictionary<Type, RXClass> _cache = new System.Collections.Generic.Dictionary<Type, RXClass>();
         internal static Func<Type, string> DxfNameOf = t => t.Name.ToUpperInvariant();
         public static RXClass GetClass(Type t)
@@ -48,7 +41,6 @@ namespace Autodesk.AutoCAD.Runtime
                 return c;
             }
         }
-        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
         public override string ToString() => Name;
     }
 }
