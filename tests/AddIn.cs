@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using TorleroHost;
 using Xunit;
 
@@ -51,6 +52,22 @@ namespace TORLERO.Tests
             host.RunInput();
             return (host, output.ToString());
         }
+
+        /// <summary>A closed rectangular polyline.</summary>
+        public static Polyline Rect(double x1, double y1, double x2, double y2)
+        {
+            var pl = new Polyline();
+            var pts = new[] { new Point2d(x1, y1), new Point2d(x2, y1), new Point2d(x2, y2), new Point2d(x1, y2) };
+            for (int i = 0; i < 4; i++) pl.AddVertexAt(i, pts[i], 0, 0, 0);
+            pl.Closed = true;
+            return pl;
+        }
+
+        public static Line L(double x1, double y1, double x2, double y2) => new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0));
+
+        /// <summary>An entity's extents as (minX, minY, maxX, maxY).</summary>
+        public static (double, double, double, double) Box(Entity e) =>
+            (e.GeometricExtents.MinPoint.X, e.GeometricExtents.MinPoint.Y, e.GeometricExtents.MaxPoint.X, e.GeometricExtents.MaxPoint.Y);
 
         /// <summary>Adds entities to model space.</summary>
         public static void Add(Database db, params Entity[] ents)

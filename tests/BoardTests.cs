@@ -6,23 +6,12 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using TorleroHost;
 using Xunit;
+using static TORLERO.Tests.AddIn;
 
 namespace TORLERO.Tests
 {
     public class BoardTests
     {
-        static Polyline Rect(double x1, double y1, double x2, double y2)
-        {
-            var pl = new Polyline();
-            var pts = new[] { new Point2d(x1, y1), new Point2d(x2, y1), new Point2d(x2, y2), new Point2d(x1, y2) };
-            for (int i = 0; i < 4; i++) pl.AddVertexAt(i, pts[i], 0, 0, 0);
-            pl.Closed = true;
-            return pl;
-        }
-
-        static (double, double, double, double) Box(Entity e) =>
-            (e.GeometricExtents.MinPoint.X, e.GeometricExtents.MinPoint.Y, e.GeometricExtents.MaxPoint.X, e.GeometricExtents.MaxPoint.Y);
-
         /// <summary>Two spaces 800 high: 0..600 and 600..1200.</summary>
         static void TwoBays(Database db) => AddIn.Add(db, Rect(0, 0, 1200, 800), new Line(new Point3d(600, 0, 0), new Point3d(600, 800, 0)));
 

@@ -5,24 +5,13 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TORLERO.Tests.AddIn;
 
 namespace TORLERO.Tests
 {
     // LX_TJYS, LX_SCBB, LX_NCT and LX_NKBZ: the parts the first commit holds, started by their commands.
     public class JoinTests
     {
-        static (double, double, double, double) Box(Entity e) =>
-            (e.GeometricExtents.MinPoint.X, e.GeometricExtents.MinPoint.Y, e.GeometricExtents.MaxPoint.X, e.GeometricExtents.MaxPoint.Y);
-
-        static Polyline Rect(double x1, double y1, double x2, double y2)
-        {
-            var pl = new Polyline();
-            var pts = new[] { new Point2d(x1, y1), new Point2d(x2, y1), new Point2d(x2, y2), new Point2d(x1, y2) };
-            for (int i = 0; i < 4; i++) pl.AddVertexAt(i, pts[i], 0, 0, 0);
-            pl.Closed = true;
-            return pl;
-        }
-
         static List<Entity> Added(Database db) => AddIn.Entities(db).Skip(1).ToList();
 
         [Fact]

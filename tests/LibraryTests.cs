@@ -8,25 +8,12 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TORLERO.Tests.AddIn;
 
 namespace TORLERO.Tests
 {
     public class LibraryTests
     {
-        static Polyline Rect(double x1, double y1, double x2, double y2)
-        {
-            var pl = new Polyline();
-            var pts = new[] { new Point2d(x1, y1), new Point2d(x2, y1), new Point2d(x2, y2), new Point2d(x1, y2) };
-            for (int i = 0; i < 4; i++) pl.AddVertexAt(i, pts[i], 0, 0, 0);
-            pl.Closed = true;
-            return pl;
-        }
-
-        static Line L(double x1, double y1, double x2, double y2) => new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0));
-
-        static (double, double, double, double) Box(Entity e) =>
-            (e.GeometricExtents.MinPoint.X, e.GeometricExtents.MinPoint.Y, e.GeometricExtents.MaxPoint.X, e.GeometricExtents.MaxPoint.Y);
-
         static void Click(Control c) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
 
         /// <summary>Cabinet 600 x 800, 18 boards: inner space 18..582, shelf 391..409.</summary>

@@ -6,20 +6,12 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TORLERO.Tests.AddIn;
 
 namespace TORLERO.Tests
 {
     public class PlotTests
     {
-        static Polyline Rect(double x0, double y0, double x1, double y1)
-        {
-            var p = new Polyline();
-            p.AddVertexAt(0, new Point2d(x0, y0), 0, 0, 0); p.AddVertexAt(1, new Point2d(x1, y0), 0, 0, 0);
-            p.AddVertexAt(2, new Point2d(x1, y1), 0, 0, 0); p.AddVertexAt(3, new Point2d(x0, y1), 0, 0, 0);
-            p.Closed = true;
-            return p;
-        }
-
         [Fact]
         public void DyplListsFramesPlotsEachToPdfMergesAndErasesMarksOnClose()
         {

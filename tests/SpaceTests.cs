@@ -6,14 +6,13 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Xunit;
+using static TORLERO.Tests.AddIn;
 
 namespace TORLERO.Tests
 {
     /// <summary>Jobs that rest on closed-space recognition and preview, and the selection-driven ones beside them (test config: hole 8/50/50/30, wall 240, handle gap 20, hang 30, height 60, depth 60, inset 20).</summary>
     public class SpaceTests
     {
-        static Line L(double x1, double y1, double x2, double y2) => new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0));
-
         static Polyline Pl(bool closed, params double[] xy)
         {
             var pl = new Polyline();
