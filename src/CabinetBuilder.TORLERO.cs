@@ -200,13 +200,11 @@ namespace TORLERO
                             }
                             if (isMatch)
                             {
-                                // Attribute and definition text positions are moved into drawing
-                                // coordinates with the block transform so they compare with the
-                                // cell rectangles built in the same space.
-                                matchedPos.Add(ar.Position.TransformBy(m));
-                                // Heights are scaled by the X scale factor only; a frame with
-                                // unequal X and Y scale gets a height from X.
-                                matchedH.Add(ar.Height * br.ScaleFactors.X);
+                                // An attribute reference already stands in drawing coordinates
+                                // (set from its definition with the block transform), so its
+                                // position and height are taken as they are.
+                                matchedPos.Add(ar.Position);
+                                matchedH.Add(ar.Height);
                             }
                         }
 
@@ -227,6 +225,8 @@ namespace TORLERO
                                 }
                                 if (isMatch)
                                 {
+                                    // Definition text is moved into drawing coordinates with the
+                                    // block transform; heights are scaled by the X scale only.
                                     matchedPos.Add(txt.Position.TransformBy(m));
                                     matchedH.Add(txt.Height * br.ScaleFactors.X);
                                 }

@@ -124,14 +124,25 @@ namespace TORLERO.Tests
                 foreach (var e in new Entity[] { Pl(true, 0, 0, 420, 0, 420, 297, 0, 297), Pl(true, 300, 0, 420, 0, 420, 40, 300, 40), Pl(true, 300, 40, 420, 40, 420, 80, 300, 80),
                     new DBText { Position = new Point3d(305, 20, 0), TextString = "图号" }, new DBText { Position = new Point3d(305, 60, 0), TextString = "设计" } })
                     blk.AppendEntity(e);
+                // A frame away from the origin whose keyword is only its attribute's value.
+                var blk2 = new BlockTableRecord { Name = "A4" };
+                bt.Add(blk2);
+                var def = new AttributeDefinition { Tag = "PAGE", Position = new Point3d(105, 25, 0), Height = 5 };
+                foreach (var e in new Entity[] { Pl(true, 0, 0, 200, 0, 200, 100, 0, 100), Pl(true, 100, 0, 200, 0, 200, 50, 100, 50), def })
+                    blk2.AppendEntity(e);
+                var br2 = new BlockReference(new Point3d(1000, 0, 0), blk2.ObjectId);
                 AddIn.Add(db, new BlockReference(new Point3d(500, 0, 0), blk.ObjectId), new BlockReference(new Point3d(0, 0, 0), blk.ObjectId),
-                    new BlockReference(new Point3d(0, -700, 0), blk.ObjectId) { ScaleFactors = new Scale3d(2) });
+                    new BlockReference(new Point3d(0, -700, 0), blk.ObjectId) { ScaleFactors = new Scale3d(2) }, br2);
+                var ar = new AttributeReference();
+                ar.SetAttributeFromBlock(def, br2.BlockTransform);
+                ar.TextString = "页码";
+                br2.AttributeCollection.AppendAttribute(ar);
             }
-            var (host, output) = AddIn.Run(Frames, "LX_YMA", "W -10,-800 1000,300");
-            // Rows top to bottom, left to right; text 0.6 of the 40-high "图号" cell, at its centre.
+            var (host, output) = AddIn.Run(Frames, "LX_YMA", "W -10,-800 1300,300");
+            // Rows top to bottom, left to right; text 0.6 of the 40-high "图号" (50-high "页码") cell, at its centre.
             var texts = AddIn.Entities(host.Database).OfType<DBText>().Select(t => $"{t.TextString}@{t.Position.X:0},{t.Position.Y:0}h{t.Height:0}").ToList();
-            Assert.Equal(new[] { "01@360,20h24", "02@860,20h24", "03@720,-660h48" }, texts);
-            Assert.Contains("共生成 3 个页码", output);
+            Assert.Equal(new[] { "01@360,20h24", "02@860,20h24", "03@1150,25h30", "04@720,-660h48" }, texts);
+            Assert.Contains("共生成 4 个页码", output);
 
         }
 
