@@ -193,7 +193,12 @@ namespace TORLERO
             };
             _lstCandidates.Click += (s, e) => ApplyCandidate(_lstCandidates.SelectedItem?.ToString());
             // Tab accepts the top-ranked suggestion. The key press is suppressed so no tab
-            // character is typed. This only happens when the list has at least one item.
+            // character is typed. This only happens when the list has at least one item; then
+            // Tab is made an input key so it reaches KeyDown instead of moving the focus.
+            _txtContent.PreviewKeyDown += (s, e) =>
+            {
+                if (e.KeyCode == Keys.Tab && _lstCandidates.Items.Count > 0) e.IsInputKey = true;
+            };
             _txtContent.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Tab && _lstCandidates.Items.Count > 0)

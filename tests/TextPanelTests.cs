@@ -29,6 +29,7 @@ namespace TORLERO.Tests
         public void TtSuggestsByInitialsKeepsAnAddedPresetAndPlacesTwoTexts()
         {
             string[] shown = null;
+            string tabbed = null;
             try
             {
                 AddIn.WhenShown<TTForm>(f =>
@@ -40,6 +41,10 @@ namespace TORLERO.Tests
                     box.Text = "ct";
                     var list = All(f).OfType<ListBox>().First();
                     shown = list.Items.Cast<string>().ToArray();
+                    // Tab through the box's own key handling, as the message loop hands it on: preview first, then KeyDown.
+                    var tab = Message.Create(box.Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+                    if (box.PreProcessControlMessage(ref tab) == PreProcessControlState.MessageNeeded) typeof(Control).GetMethod("ProcessKeyMessage", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { tab });
+                    tabbed = box.Text;
                     list.SelectedIndex = 0;
                     typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { EventArgs.Empty });
                     All(f).OfType<Button>().First(b => b.Text == "确定").PerformClick();
@@ -47,6 +52,7 @@ namespace TORLERO.Tests
                 // A click, then Enter places the second text at the last point.
                 var (host, output) = AddIn.Run(null, "LX_TT", "100,200", "", "ESC");
                 Assert.Equal(new[] { "抽屉" }, shown);
+                Assert.Equal("抽屉", tabbed);
                 var texts = AddIn.Entities(host.Database).OfType<MText>().ToList();
                 Assert.Equal(2, texts.Count);
                 Assert.All(texts, t => { Assert.Equal("抽屉", t.Contents); Assert.Equal(new Point3d(100, 200, 0), t.Location); });
