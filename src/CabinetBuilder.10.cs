@@ -520,9 +520,9 @@ namespace TORLERO
                                 double len1 = dir1.Length;
                                 double len2 = dir2.Length;
 
-                                // The cut is clamped to the line's length from the corner.
-                                // Example: cutDepth 30 on a line 20 from the corner cuts 20, so
-                                // that end lands on the far end.
+                                // A line no longer than its cut from the corner would shrink to
+                                // a point, so that corner is skipped and the other pairs go on.
+                                if (len1 <= cutDepth || len2 <= cutWidth) continue;
                                 double cut1d = Math.Min(cutDepth, len1);
                                 double cut2d = Math.Min(cutWidth, len2);
                                 dir1 = dir1.GetNormal() * cut1d;

@@ -319,21 +319,18 @@ namespace TORLERO
             // 将无限长 XLINE 转换为包围盒内跨越的线段, 纳入矩形检测
             if (xlines.Count > 0)
             {
-                // 没有其他几何时, 以构造线自身坐标确定包围盒
-                if (gMinX >= double.MaxValue)
+                // 包围盒扩到构造线自身坐标, 离其他几何很远的构造线也在其内
+                foreach (var xl in xlines)
                 {
-                    foreach (var xl in xlines)
+                    if (xl.IsHorizontal)
                     {
-                        if (xl.IsHorizontal)
-                        {
-                            if (gMinY >= double.MaxValue || xl.Coord < gMinY) gMinY = xl.Coord;
-                            if (gMaxY <= double.MinValue || xl.Coord > gMaxY) gMaxY = xl.Coord;
-                        }
-                        else
-                        {
-                            if (gMinX >= double.MaxValue || xl.Coord < gMinX) gMinX = xl.Coord;
-                            if (gMaxX <= double.MinValue || xl.Coord > gMaxX) gMaxX = xl.Coord;
-                        }
+                        if (gMinY >= double.MaxValue || xl.Coord < gMinY) gMinY = xl.Coord;
+                        if (gMaxY <= double.MinValue || xl.Coord > gMaxY) gMaxY = xl.Coord;
+                    }
+                    else
+                    {
+                        if (gMinX >= double.MaxValue || xl.Coord < gMinX) gMinX = xl.Coord;
+                        if (gMaxX <= double.MinValue || xl.Coord > gMaxX) gMaxX = xl.Coord;
                     }
                 }
                 // The box is padded by 1000 units on each side. Each construction line then

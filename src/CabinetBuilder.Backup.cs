@@ -434,10 +434,10 @@ namespace TORLERO
                     double rotation = dims[0].Rotation;
                     for (int i = 1; i < dims.Count; i++)
                     {
-                        double diff = Math.Abs(dims[i].Rotation - rotation);
-                        // Rotations that differ by about PI count as the same axis, because a
-                        // dimension measured the other way still lies on the same line. The
-                        // tolerance of 0.001 rad absorbs floating error.
+                        double diff = Math.Abs(dims[i].Rotation - rotation) % Math.PI;
+                        // Rotations that differ by about a multiple of PI count as the same axis,
+                        // because a dimension measured the other way still lies on the same line.
+                        // The tolerance of 0.001 rad absorbs floating error.
                         if (diff > 0.001 && diff < Math.PI - 0.001)
                         {
                             ed.WriteMessage("\n所选标注方向不一致，请选择方向相同的标注。");

@@ -34,11 +34,13 @@ namespace TORLERO.Tests
         public void ScbbPlacesBackPanelsInBothModes()
         {
             typeof(CabinetBuilder).GetField("_scbbRecognitionMode", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            // S: recognition mode, click near the left edge; S: line mode, line at y=600, panel on the side below.
+            // S: recognition mode, click near the left edge; S: line mode, line at y=600, panel on the side below,
+            // the same line picked right to left, then a vertical line at x=600 with the panel on its left.
             var (host, _) = AddIn.Run(db => AddIn.Add(db, Rect(0, 0, 600, 800)),
-                "LX_SCBB", "S", "50,400", "S", "0,600", "600,600", "300,500", "");
+                "LX_SCBB", "S", "50,400", "S", "0,600", "600,600", "300,500", "600,600", "0,600", "300,500", "600,0", "600,300", "500,100", "");
             double off = LXSettings.BackSlotOffset, t = LXSettings.BackThick, d = LXSettings.BackSlotDepth;
-            Assert.Equal(new[] { (off, -d, off + t, 800 + d), (-d, 600 - off - t, 600 + d, 600 - off) }, Added(host.Database).Select(Box));
+            Assert.Equal(new[] { (off, -d, off + t, 800 + d), (-d, 600 - off - t, 600 + d, 600 - off), (-d, 600 - off - t, 600 + d, 600 - off),
+                (600 - off - t, -d, 600 - off, 300 + d) }, Added(host.Database).Select(Box));
         }
 
         [Fact]

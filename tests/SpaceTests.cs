@@ -111,6 +111,13 @@ namespace TORLERO.Tests
             Assert.Equal(new Point3d(650.5, 0, 0), dim.XLine2Point);
             Assert.Equal(-100, dim.DimLinePoint.Y, 9);
             Assert.Equal("651", dim.DimensionText);
+            // Rotations 0 and 3/2 PI are perpendicular: nothing is merged.
+            (host, output) = AddIn.Run(db => AddIn.Add(db,
+                    new RotatedDimension(0, new Point3d(0, 0, 0), new Point3d(300, 0, 0), new Point3d(150, -100, 0), "", ObjectId.Null),
+                    new RotatedDimension(1.5 * Math.PI, new Point3d(0, 0, 0), new Point3d(0, 800, 0), new Point3d(-100, 400, 0), "", ObjectId.Null)),
+                "LX_HBBZ", "W -200,-130 700,900");
+            Assert.Contains("所选标注方向不一致", output);
+            Assert.Equal(2, AddIn.Entities(host.Database).OfType<RotatedDimension>().Count());
         }
 
         [Fact]
@@ -149,7 +156,7 @@ namespace TORLERO.Tests
         [Fact]
         public void GhysXqAndTestPromptWorkOnTheSelection()
         {
-            var (host, output) = AddIn.Run(db => AddIn.Add(db, L(0, 0, 200, 0), L(0, 0, 0, 150), L(500, 500, 700, 500)),
+            var (host, output) = AddIn.Run(db => AddIn.Add(db, L(0, 0, 200, 0), L(0, 0, 0, 150), L(500, 500, 700, 500), L(200, 0, 200, 10)),
                 "LX_GHYS", "W -10,-10 210,160", "300", "3",
                 "LX_XQ", "W 5000,5000 5100,5100", "LX_XQ", "W -10,-10 210,160",
                 "LX_TESTPROMPT", "W 490,490 710,510", "abc", "", "xyz", "LX_TESTPROMPT", "ESC");
@@ -160,7 +167,10 @@ namespace TORLERO.Tests
             // Chamfer 20 x 20 at the corner 0,0: both lines cut back, the cut drawn between the new ends.
             Func<Point3d, Point3d, bool> near = (a, b) => a.DistanceTo(b) < 1e-6;
             Assert.True(near(lines[0].StartPoint, new Point3d(20, 0, 0)) && near(lines[1].StartPoint, new Point3d(0, 20, 0)));
-            Assert.True(near(lines[3].StartPoint, new Point3d(20, 0, 0)) && near(lines[3].EndPoint, new Point3d(0, 20, 0)));
+            Assert.True(near(lines[4].StartPoint, new Point3d(20, 0, 0)) && near(lines[4].EndPoint, new Point3d(0, 20, 0)));
+            // The line at 200,0 is shorter than the cut: that corner is left as drawn.
+            Assert.True(near(lines[0].EndPoint, new Point3d(200, 0, 0)) && near(lines[3].StartPoint, new Point3d(200, 0, 0)));
+            Assert.Equal(5, lines.Count);
             Assert.Contains("#1 Status=OK String='abc'", output);
             Assert.Contains("#2 Status=OK String=''", output);
             Assert.Contains("#3 Status=OK String='xyz'", output);
