@@ -69,9 +69,8 @@ namespace TORLERO
                         else if (ent is Polyline pl)
                         {
                             // The modulo wraps to vertex 0, so the segment from the last vertex
-                            // back to the first is always tested, whether or not the polyline is
-                            // Closed.
-                            for (int i = 0; i < pl.NumberOfVertices; i++)
+                            // back to the first is tested only when the polyline is Closed.
+                            for (int i = 0; i < (pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1); i++)
                             {
                                 var p0 = pl.GetPoint2dAt(i);
                                 var p1 = pl.GetPoint2dAt((i + 1) % pl.NumberOfVertices);
@@ -181,7 +180,7 @@ namespace TORLERO
                         _ed.WriteMessage($"\n→ {modeNames[mode]}");
                         continue;
                     }
-                    if (ptRes.Status != PromptStatus.OK) return;
+                    if (ptRes.Status != PromptStatus.OK) { _handleTempHang = _handleTempBevelHeight = _handleTempBottom = null; return; }
                     var pt1 = ptRes.Value;
                     double placeX = pt1.X;
                     // From here the preview stays fixed at placeX, and only the side to mirror to
@@ -241,8 +240,8 @@ namespace TORLERO
                     GenHandleSide(mirrorRef, topY, botY, mode, mirror);
                     _ed.WriteMessage($"\n免拉手侧视图已生成[{modeNames[mode]}]");
                 }
-                // One-off heights are cleared so they apply to this command only. This line is
-                // skipped if an exception occurs or the command returns early.
+                // One-off heights are cleared so they apply to this command only (a cancel at the
+                // placement prompt clears them there). This line is skipped if an exception occurs.
                 _handleTempHang = _handleTempBevelHeight = _handleTempBottom = null;
             }
             catch (System.Exception ex)
@@ -376,8 +375,8 @@ namespace TORLERO
             {
                 var cursor = e.Context.ComputedPoint;
                 int mode = _hsideMode;
-                double bh = LXSettings.HandleHeight, bhg = LXSettings.HandleHang, bl = 18;
-                double bevel = LXSettings.BevelHandleHeight;
+                double bh = _handleTempBottom ?? LXSettings.HandleHeight, bhg = _handleTempHang ?? LXSettings.HandleHang, bl = 18;
+                double bevel = _handleTempBevelHeight ?? LXSettings.BevelHandleHeight;
                 double bkt = LXSettings.BoardThick;
                 double bb = LXSettings.HandleDepth, backInset = LXSettings.HandleBackInset;
                 double botY = _hsideBotY;
@@ -422,7 +421,7 @@ namespace TORLERO
                         }
                     default:
                         {
-                            double bvT = botY - bhg, bvB = botY - bhg + LXSettings.BevelHandleHeight;
+                            double bvT = botY - bhg, bvB = botY - bhg + bevel;
                             if (!mirror) entities.Add(MakeRect(moveX - bkt, bvT, moveX, bvB, 3));
                             else entities.Add(MakeRect(moveX, bvT, moveX + bkt, bvB, 3));
                             break;

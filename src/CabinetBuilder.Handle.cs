@@ -87,10 +87,10 @@ namespace TORLERO
                         else if (entity is Polyline poly)
                         {
                             // Every edge is checked, including the closing edge from the last
-                            // vertex back to the first, so a rectangle contributes both its top
-                            // and bottom Y.
+                            // vertex back to the first when the polyline is Closed, so a rectangle
+                            // contributes both its top and bottom Y.
                             int numVertices = poly.NumberOfVertices;
-                            for (int i = 0; i < numVertices; i++)
+                            for (int i = 0; i < (poly.Closed ? numVertices : numVertices - 1); i++)
                             {
                                 Point2d p1 = poly.GetPoint2dAt(i);
                                 Point2d p2 = poly.GetPoint2dAt((i + 1) % numVertices);
@@ -326,6 +326,7 @@ namespace TORLERO
                 }
 
                 ClearPreview();
+                _handleTempHang = _handleTempBevelHeight = _handleTempBottom = null;
             }
             catch (System.Exception ex)
             {
@@ -347,8 +348,8 @@ namespace TORLERO
             var entities = new List<Autodesk.AutoCAD.DatabaseServices.Entity>();
 
             // 本地副本参数,不修改静态配置
-            double hHang = LXSettings.HandleHang;
-            double theight = LXSettings.HandleHeight;
+            double hHang = _handleTempHang ?? LXSettings.HandleHang;
+            double theight = _handleTempBottom ?? LXSettings.HandleHeight;
             double backThick = 18;
             int mode = _handleMode;
 
@@ -396,7 +397,7 @@ namespace TORLERO
                     double bBot = _handleBotY - hHang;
                     // The bevel band rises from botLineY-hHang by the bevel height and ignores the
                     // 18 backing thickness.
-                    double bTop = _handleBotY - hHang + LXSettings.BevelHandleHeight;
+                    double bTop = _handleBotY - hHang + (_handleTempBevelHeight ?? LXSettings.BevelHandleHeight);
                     entities.Add(MakeRect(x1, bBot, x2, bTop, 3));
                     break;
             }
@@ -416,8 +417,8 @@ namespace TORLERO
                 Point3d cursor = e.Context.ComputedPoint;
 
                 // 本地副本参数
-                double hHang = LXSettings.HandleHang;
-                double theight = LXSettings.HandleHeight;
+                double hHang = _handleTempHang ?? LXSettings.HandleHang;
+                double theight = _handleTempBottom ?? LXSettings.HandleHeight;
                 double backThick = 18;
                 int mode = _handleMode;
 
@@ -456,7 +457,7 @@ namespace TORLERO
 
                     default: // 斜切型
                         double bBot = _handleBotY - hHang;
-                        double bTop = _handleBotY - hHang + LXSettings.BevelHandleHeight;
+                        double bTop = _handleBotY - hHang + (_handleTempBevelHeight ?? LXSettings.BevelHandleHeight);
                         entities.Add(MakeRect(x1, bBot, x2, bTop, 3));
                         break;
                 }

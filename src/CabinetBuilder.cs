@@ -194,7 +194,7 @@ namespace TORLERO
                         if (pl == null) continue;
                         string plLayer = pl.Layer ?? "";
                         int n = pl.NumberOfVertices;
-                        for (int i = 0; i < n; i++) {
+                        for (int i = 0; i < (pl.Closed ? n : n - 1); i++) {
                             Point2d p1 = pl.GetPoint2dAt(i);
                             Point2d p2 = pl.GetPoint2dAt((i + 1) % n);
                             if (Math.Abs(p1.Y - p2.Y) < TOL) {
@@ -325,7 +325,7 @@ namespace TORLERO
                             extMaxY = Math.Max(extMaxY, Math.Max(line.StartPoint.Y, line.EndPoint.Y));
                         } else if (ent is Polyline pl) {
                             int n = pl.NumberOfVertices;
-                            for (int i = 0; i < n; i++) {
+                            for (int i = 0; i < (pl.Closed ? n : n - 1); i++) {
                                 Point2d p1 = pl.GetPoint2dAt(i);
                                 Point2d p2 = pl.GetPoint2dAt((i + 1) % n);
                                 if (Math.Abs(p1.Y - p2.Y) < TOL)

@@ -81,9 +81,9 @@ namespace TORLERO.Tests
         [Fact]
         public void CmlAndMlsDrawProfilesUnderTheRecognitionLines()
         {
-            // Recognition lines y=1000/980 (gap 20); y=500 alone is too few lines.
+            // Recognition lines y=1000/980 (gap 20); y=500 alone is too few lines; a one-off hang of 50 cancelled at placement is gone next run.
             var (host, output) = AddIn.Run(db => AddIn.Add(db, L(0, 1000, 600, 1000), L(0, 980, 600, 980), L(0, 500, 600, 500)),
-                "LX_CML", "W -10,495 610,505",
+                "LX_CML", "W -10,495 610,505", "LX_CML", "W -10,970 610,1010", "SG", "50", "ESC",
                 "LX_CML", "W -10,970 610,1010", "300,990", "400,990",
                 "LX_MLS", "W -10,970 610,1010", "100,990", "500,990");
             Assert.Contains("至少需要选择2条线!", output);
