@@ -74,9 +74,9 @@ namespace TORLERO
                     }
                     else if (ent is BlockReference br)
                     {
-                        // 块参照也可以作为图框
-                        ext = br.GeometricExtents;
-                        gotExt = true;
+                        // 块参照也可以作为图框（没有有效包围盒的不算）
+                        try { ext = br.GeometricExtents; gotExt = true; }
+                        catch { }
                     }
 
                     // Rectangles and block references smaller than MinFrameDim in either direction
@@ -129,13 +129,17 @@ namespace TORLERO
                 // 第3步：匹配内容实体到图框（包围盒在范围内，或定位点在范围内即归入）
                 foreach (FrameInfo frame in frames)
                 {
-                    // A content entity is tested against every frame, so it can be added to more
-                    // than one frame's ContentIds.
+                    // A content entity goes to one frame only: the first frame whose box holds its
+                    // extents, else, if no frame holds them, the first whose widened box holds its
+                    // anchor point. An entity without valid extents is skipped.
                     foreach (ObjectId cid in contentIds)
                     {
+                        if (frames.Any(f => f.ContentIds.Contains(cid))) continue;
                         Entity ce = tr.GetObject(cid, OpenMode.ForRead) as Entity;
                         if (ce == null) continue;
-                        Extents3d cBounds = ce.GeometricExtents;
+                        Extents3d cBounds;
+                        try { cBounds = ce.GeometricExtents; }
+                        catch { continue; }
 
                         if (IsInside(cBounds, frame.BBox))
                         {
@@ -150,7 +154,8 @@ namespace TORLERO
                             if (cCenter.X >= frame.BBox.MinPoint.X - BBoxTolerance
                                 && cCenter.X <= frame.BBox.MaxPoint.X + BBoxTolerance
                                 && cCenter.Y >= frame.BBox.MinPoint.Y - BBoxTolerance
-                                && cCenter.Y <= frame.BBox.MaxPoint.Y + BBoxTolerance)
+                                && cCenter.Y <= frame.BBox.MaxPoint.Y + BBoxTolerance
+                                && !frames.Any(f => IsInside(cBounds, f.BBox)))
                                 frame.ContentIds.Add(cid);
                         }
                     }

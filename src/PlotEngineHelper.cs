@@ -89,7 +89,7 @@ namespace TORLERO
             try
             {
                 string safeName = (systemPrinterName ?? "").Replace("\"", "").Replace("%", "");
-                var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd",
+                using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd",
                     $"/c dir /b \"%APPDATA%\\Autodesk\\*\\*\\Plotters\\{safeName}*.pc3\" 2>nul")
                 {
                     RedirectStandardOutput = true,

@@ -93,17 +93,20 @@ namespace TORLERO.Tests
             var (host, _) = AddIn.Run(db =>
             {
                 AddIn.Add(db, Rect(0, 0, 420, 297), L(50, 50, 150, 50), Rect(1000, 100, 1420, 397), L(1100, 200, 1200, 250),
-                    Rect(200, -1000, 620, -703), L(300, -900, 300, -800));
+                    Rect(200, -1000, 620, -703), L(300, -900, 300, -800),
+                    // A smaller frame touching the third on its right; the short line over the shared edge is in both boxes,
+                    // the note inside the smaller frame has its anchor within the third's tolerance.
+                    Rect(620, -1000, 1040, -800), L(618, -900, 622, -900), new MText { Location = new Point3d(621, -950, 0), Contents = "A", TextHeight = 20 });
                 // Notes the preview numbers each time a prompt reads its answer.
                 HostIO.In = new Tap(HostIO.In, () => labels.UnionWith(AddIn.Entities(db).OfType<DBText>().Select(t => (t.TextString, t.Position.X, t.Position.Y))));
             }, "LX_PLTK", "W -100,-1100 1500,500", "", "");
-            // Row 1 (tops 297, 397): numbers 1, 2 at the top left (height 80: 40 in, 96 down); row 2: number 3.
-            Assert.Equal(new[] { ("1", 40.0, 201.0), ("2", 1040.0, 301.0), ("3", 240.0, -799.0) }, labels.OrderBy(l => l.Item1));
-            // Row 1 bottoms at 397 - 297, side by side 20 apart from x 0; row 2 top 500 below.
+            // Row 1 (tops 297, 397): numbers 1, 2 at the top left (height 80: 40 in, 96 down); row 2: numbers 3, 4.
+            Assert.Equal(new[] { ("1", 40.0, 201.0), ("2", 1040.0, 301.0), ("3", 240.0, -799.0), ("4", 660.0, -896.0) }, labels.OrderBy(l => l.Item1));
+            // Row 1 bottoms at 397 - 297, side by side 20 apart from x 0; row 2 top 500 below; the shared line moves once, with the larger frame, the note with its own.
             var ents = AddIn.Entities(host.Database);
             Assert.Empty(ents.OfType<DBText>());
             Assert.Equal(new[] { (0.0, 100.0, 420.0, 397.0), (50.0, 150.0, 150.0, 150.0), (440.0, 100.0, 860.0, 397.0), (540.0, 200.0, 640.0, 250.0),
-                (200.0, -697.0, 620.0, -400.0), (300.0, -597.0, 300.0, -497.0) }, ents.Select(Box));
+                (200.0, -697.0, 620.0, -400.0), (300.0, -597.0, 300.0, -497.0), (640.0, -697.0, 1060.0, -497.0), (618.0, -597.0, 622.0, -597.0), (641.0, -667.0, 655.0, -647.0) }, ents.Select(Box));
         }
 
         class Tap : TextReader
