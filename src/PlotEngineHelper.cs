@@ -324,10 +324,9 @@ namespace TORLERO
                     int newNum = kv.Value;
                     int offset = src.Offsets[origNum];
 
-                    // Skip past the "N G obj" header line
-                    int objPos = offset;
-                    while (objPos < src.Raw.Length && src.Raw[objPos] != (byte)'\n') objPos++;
-                    objPos++; // skip past '\n'
+                    // Skip past the "N G obj" header and the white space after it (the body may follow on the same line)
+                    int objPos = IndexOf(src.Raw, "obj", offset) + 3;
+                    while (objPos < src.Raw.Length && (src.Raw[objPos] == (byte)' ' || src.Raw[objPos] == (byte)'\r' || src.Raw[objPos] == (byte)'\n')) objPos++;
 
                     // Find "endobj" - handle streams safely
                     int endObj = FindEndobj(src.Raw, objPos);
@@ -451,9 +450,10 @@ namespace TORLERO
         /// </summary>
         private static int FindEndobj(byte[] data, int start)
         {
-            // 先检查是否有 stream 块
+            // 先检查本对象是否有 stream 块（须在第一个 endobj 之前，否则是后面对象的）
             int streamPos = IndexOf(data, "\nstream", start);
-            if (streamPos >= 0)
+            int firstEnd = IndexOf(data, "\nendobj", start);
+            if (streamPos >= 0 && (firstEnd < 0 || streamPos < firstEnd))
             {
                 int endstream = IndexOf(data, "\nendstream", streamPos + 7);
                 if (endstream >= 0)
@@ -469,7 +469,7 @@ namespace TORLERO
         }
 
         /// <summary>
-        /// 在 PDF 字节数据中重写独立对象引用 [数字] 0 R
+        /// 在 PDF 字节数据中重写独立对象引用 [数字] 0 R（stream 数据原样保留）
         /// 输入: "23 0 R" → 输出 "{newNum} 0 R"
         /// </summary>
         private static byte[] RewriteObjRefsBytes(byte[] data, Dictionary<int, int> map)
@@ -477,7 +477,9 @@ namespace TORLERO
             using (var ms = new MemoryStream(data.Length + 1024))
             {
                 int i = 0;
-                while (i < data.Length)
+                int end = IndexOf(data, "stream", 0);
+                if (end < 0) end = data.Length;
+                while (i < end)
                 {
                     if (IsDigit(data[i]))
                     {
@@ -503,7 +505,8 @@ namespace TORLERO
                                 }
                             }
                         }
-                        ms.Write(data, numStart, i - numStart);
+                        ms.Write(data, numStart, numLen);
+                        i = numStart + numLen; // 不成引用: 只写出第一个数，后面的数可能是引用的开头
                     }
                     else
                     {
@@ -511,6 +514,7 @@ namespace TORLERO
                         i++;
                     }
                 }
+                ms.Write(data, end, data.Length - end);
                 return ms.ToArray();
             }
         }
@@ -584,7 +588,7 @@ namespace TORLERO
 
                 // Parse trailer
                 int trailerPos = Text.LastIndexOf("trailer");
-                if (trailerPos < 0) throw new System.Exception("No trailer");
+                if (trailerPos < 0) trailerPos = pos; // 无 trailer 的 xref stream: /Root 在其字典中
 
                 string trailerSect = Text.Substring(trailerPos);
                 RootRef = GetObjRef(trailerSect, "/Root");
@@ -611,7 +615,7 @@ namespace TORLERO
                 int p = xrefPos;
                 while (p < Text.Length)
                 {
-                    int nextLine = Text.IndexOf('\n', p);
+                    int nextLine = Text.IndexOf('\n', p == xrefPos ? p : p - 1); // 只跳过 "xref" 行，其后 p 已在下一小节头
                     if (nextLine < 0) break;
                     p = nextLine + 1;
                     if (p >= Text.Length) break;
@@ -703,12 +707,17 @@ namespace TORLERO
                         streamData = DecompressZlib(streamData);
                     }
                 }
+                // PNG 预测器 (/DecodeParms 中 /Predictor >= 10): 每行首字节为过滤类型，行宽 /Columns
+                string parms = Text.Substring(objPos, streamPos - objPos);
+                if (int.TryParse(GetDictValue(parms, "/Predictor"), out int predictor) && predictor >= 10)
+                    streamData = UndoPngPredictor(streamData, int.TryParse(GetDictValue(parms, "/Columns"), out int cols) ? cols : 1);
 
                 if (!dict.TryGetValue("/Index", out string? indexPair) || string.IsNullOrWhiteSpace(indexPair))
                     indexPair = "[0 " + sizeVal + "]";
                 int[] idx = ParseIntArray(indexPair!);
                 int p = 0;
                 int streamLen = streamData.Length;
+                var objStms = new HashSet<int>();
 
                 for (int ii = 0; ii < idx.Length; ii += 2)
                 {
@@ -730,14 +739,51 @@ namespace TORLERO
                             case 0: Offsets[objNum] = -1; Generations[objNum] = gen; break;
                             case 1: Offsets[objNum] = (int)f2; Generations[objNum] = gen; break;
                             case 2:
-                                // 压缩对象: 标记为负数，让引用处理代码知道此对象在压缩流中
-                                // 负数表示: -(objectStreamNumber)，目前我们不处理压缩对象，标记为不可用
+                                // 压缩对象: 标记为负数 -(objectStreamNumber)，读完 xref 后由 ReadObjStm 从对象流取出
                                 Offsets[objNum] = -(int)f2;
                                 Generations[objNum] = 0;
+                                objStms.Add((int)f2);
                                 break;
                         }
                     }
                 }
+                foreach (int stm in objStms) ReadObjStm(stm);
+            }
+
+            /// <summary>
+            /// 取出对象流 (/Type /ObjStm) 中的压缩对象: 以 "N 0 obj … endobj" 附在 Raw/Text 之后，Offsets 指向该处
+            /// </summary>
+            private void ReadObjStm(int stmNum)
+            {
+                if (stmNum <= 0 || stmNum >= Offsets.Length || Offsets[stmNum] < 0) return;
+                var dict = ReadDict(Offsets[stmNum]);
+                int dataStart = Text.IndexOf('\n', Text.IndexOf("stream", Offsets[stmNum])) + 1;
+                if (!dict.TryGetValue("/Length", out string? lenStr) || !int.TryParse(lenStr, out int len) || dataStart + len > Raw.Length)
+                    len = PlotEngineHelper.IndexOf(Raw, "endstream", dataStart) - dataStart;
+                byte[] data = new byte[len];
+                Buffer.BlockCopy(Raw, dataStart, data, 0, len);
+                if (dict.TryGetValue("/Filter", out string? filter) && filter!.IndexOf("FlateDecode") >= 0)
+                    data = DecompressZlib(data);
+                dict.TryGetValue("/First", out string? firstStr);
+                int.TryParse(firstStr, out int first);
+                int[] pairs = ParseIntArray(Encoding.ASCII.GetString(data, 0, first)); // 对象号 偏移 对象号 偏移 …
+                using (var ms = new MemoryStream())
+                {
+                    ms.Write(Raw, 0, Raw.Length);
+                    for (int k = 0; k + 1 < pairs.Length; k += 2)
+                    {
+                        int num = pairs[k], start = first + pairs[k + 1];
+                        int end = k + 3 < pairs.Length ? first + pairs[k + 3] : data.Length;
+                        if (num <= 0 || num >= Offsets.Length || Offsets[num] != -stmNum) continue;
+                        Offsets[num] = (int)ms.Length;
+                        byte[] hdr = Encoding.ASCII.GetBytes(num + " 0 obj\n");
+                        ms.Write(hdr, 0, hdr.Length);
+                        ms.Write(data, start, end - start);
+                        ms.Write(Encoding.ASCII.GetBytes("\nendobj\n"), 0, 8);
+                    }
+                    Raw = ms.ToArray();
+                }
+                Text = Encoding.ASCII.GetString(Raw);
             }
 
             /// <summary>
@@ -815,6 +861,9 @@ namespace TORLERO
                 int dictStart = Text.IndexOf("<<", objPos);
                 if (dictStart < 0) return dict;
                 int dictEnd = Text.IndexOf(">>", dictStart);
+                // 每个嵌套的 "<<"（如 /DecodeParms << … >>）把结束位置推到下一个 ">>"
+                for (int open = Text.IndexOf("<<", dictStart + 2); dictEnd >= 0 && open >= 0 && open < dictEnd; open = Text.IndexOf("<<", open + 2))
+                    dictEnd = Text.IndexOf(">>", dictEnd + 2);
                 if (dictEnd < 0) return dict;
 
                 string body = Text.Substring(dictStart + 2, dictEnd - dictStart - 2);
@@ -841,7 +890,7 @@ namespace TORLERO
                     }
                     else if (body[pos] == '<' && pos + 1 < body.Length && body[pos + 1] == '<')
                     {
-                        int nested = 2;
+                        int nested = 1;
                         pos += 2;
                         while (pos < body.Length && nested > 0)
                         {
@@ -867,10 +916,13 @@ namespace TORLERO
                     }
                     else
                     {
+                        // 名字 (/FlateDecode) 到空白或下一个 '/' 为止；数字、引用 (1 0 R) 等到下一个键为止
                         int valStart = pos;
-                        while (pos < body.Length && !char.IsWhiteSpace(body[pos]) && body[pos] != '/')
+                        bool isName = body[pos] == '/';
+                        if (isName) pos++;
+                        while (pos < body.Length && body[pos] != '/' && !(isName && char.IsWhiteSpace(body[pos])))
                             pos++;
-                        val = body.Substring(valStart, pos - valStart);
+                        val = body.Substring(valStart, pos - valStart).Trim();
                     }
 
                     dict[key] = val;
@@ -1007,6 +1059,28 @@ namespace TORLERO
                     ds.CopyTo(outMs);
                     return outMs.ToArray();
                 }
+            }
+
+            /// <summary>
+            /// 还原 PNG 预测器: 每行 1 个过滤类型字节 + cols 个字节（每像素 1 字节）
+            /// </summary>
+            private static byte[] UndoPngPredictor(byte[] data, int cols)
+            {
+                int rows = data.Length / (cols + 1);
+                byte[] r = new byte[rows * cols];
+                for (int y = 0; y < rows; y++)
+                {
+                    int type = data[y * (cols + 1)];
+                    for (int x = 0; x < cols; x++)
+                    {
+                        int i = y * cols + x;
+                        int a = x > 0 ? r[i - 1] : 0, b = y > 0 ? r[i - cols] : 0, c = x > 0 && y > 0 ? r[i - cols - 1] : 0;
+                        int pa = Math.Abs(b - c), pb = Math.Abs(a - c), pc = Math.Abs(a + b - 2 * c);
+                        int pred = type == 1 ? a : type == 2 ? b : type == 3 ? (a + b) / 2 : type == 4 ? (pa <= pb && pa <= pc ? a : pb <= pc ? b : c) : 0;
+                        r[i] = (byte)(data[y * (cols + 1) + 1 + x] + pred);
+                    }
+                }
+                return r;
             }
         }
 

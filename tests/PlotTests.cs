@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -46,6 +49,9 @@ namespace TORLERO.Tests
             Assert.Contains("/MediaBox [0 0 1683.78 2383.937]", p2);
             string merged = File.ReadAllText(Path.Combine(dir, "Drawing1_合并.pdf"));
             Assert.Matches(@"/Type /Pages /Kids \[\d+ 0 R \d+ 0 R \d+ 0 R\] /Count 3 >>", merged);
+            // each object once (an object before a content stream ends at its own endobj), plus the new Pages and Catalog
+            string headers = @"(?m)^\d+ 0 obj", p3 = File.ReadAllText(Path.Combine(dir, "Drawing1_03.pdf"));
+            Assert.Equal(Regex.Matches(p1 + p2 + p3, headers).Count + 2, Regex.Matches(merged, headers).Count);
             Assert.Equal(6, marks());
 
             form.Close();
@@ -63,6 +69,70 @@ namespace TORLERO.Tests
             var ex = Assert.Throws<Exception>(() => PlotEngineHelper.MergePDFs(new List<string> { a, b }, outFile));
             Assert.StartsWith("有效PDF不足2个 (2 个解析失败", ex.Message);
             Assert.False(File.Exists(outFile));
+
+            // PDF 1.5: catalog, pages and page in a Flate object stream; Flate xref stream with a PNG (Up) predictor, no trailer keyword
+            string[] inner = { "<< /Type /Catalog /Pages 3 0 R >>", "<< /Type /Pages /Kids [4 0 R] /Count 1 >>", "<< /Type /Page /Parent 3 0 R /MediaBox [0 0 200 100] /Contents 5 0 R >>" };
+            string head = $"2 0 3 {inner[0].Length + 1} 4 {inner[0].Length + inner[1].Length + 2} ";
+            byte[] stm = Zlib(Encoding.ASCII.GetBytes(head + string.Join(" ", inner)));
+            var pdf = new MemoryStream();
+            Action<string> w = t => pdf.Write(Encoding.ASCII.GetBytes(t), 0, t.Length);
+            w("%PDF-1.5\n");
+            var rows = new List<int[]> { new[] { 0, 0, 255 }, new[] { 1, (int)pdf.Position, 0 }, new[] { 2, 1, 0 }, new[] { 2, 1, 1 }, new[] { 2, 1, 2 } };
+            w($"1 0 obj\n<< /Type /ObjStm /N 3 /First {head.Length} /Length {stm.Length} /Filter /FlateDecode >>\nstream\n");
+            pdf.Write(stm, 0, stm.Length);
+            w("\nendstream\nendobj\n");
+            rows.Add(new[] { 1, (int)pdf.Position, 0 });
+            w("5 0 obj\n<< /Length 18 >>\nstream\n0 0 m 200 100 l S\nendstream\nendobj\n");
+            rows.Add(new[] { 1, (int)pdf.Position, 0 });
+            var xref = new List<byte>();
+            int[] prev = new int[4];
+            foreach (int[] r in rows)
+            {
+                int[] row = { r[0], r[1] >> 8, r[1] & 255, r[2] };
+                xref.Add(2);
+                for (int j = 0; j < 4; j++) xref.Add((byte)(row[j] - prev[j]));
+                prev = row;
+            }
+            byte[] xs = Zlib(xref.ToArray());
+            w($"6 0 obj\n<< /DecodeParms << /Columns 4 /Predictor 12 >> /Filter /FlateDecode /Index [0 7] /Length {xs.Length} /Root 2 0 R /Size 7 /Type /XRef /W [1 2 1] >>\nstream\n");
+            pdf.Write(xs, 0, xs.Length);
+            w($"\nendstream\nendobj\nstartxref\n{rows[6][1]}\n%%EOF\n");
+            File.WriteAllBytes(a, pdf.ToArray());
+
+            // PDF 1.4: page dictionary on its header line, before its content stream; font named /F1; xref in two subsections
+            string content = "1 0.5 0 RG 0 0 m 200 100 l S\n";
+            string[] objs = { "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+                "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 100] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+                $"<< /Length {content.Length} >>\nstream\n{content}endstream", "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+            var sb = new StringBuilder("%PDF-1.4\n");
+            var offs = new List<int>();
+            for (int i = 0; i < objs.Length; i++)
+            {
+                offs.Add(sb.Length);
+                sb.Append($"{i + 1} 0 obj").Append(i == 2 ? " " : "\n").Append(objs[i]).Append("\nendobj\n");
+            }
+            int xrefAt = sb.Length;
+            sb.Append("xref\n0 3\n0000000000 65535 f \n").Append($"{offs[0]:D10} 00000 n \n{offs[1]:D10} 00000 n \n3 3\n");
+            foreach (int o in offs.Skip(2)) sb.Append($"{o:D10} 00000 n \n");
+            sb.Append($"trailer\n<< /Size 6 /Root 1 0 R >>\nstartxref\n{xrefAt}\n%%EOF\n");
+            File.WriteAllText(b, sb.ToString());
+
+            Assert.True(PlotEngineHelper.MergePDFs(new List<string> { a, b }, outFile));
+            string merged = File.ReadAllText(outFile);
+            int n = rows.Count - 1; // the first file's objects 1..n keep their numbers, the second's follow them
+            Assert.Contains($"/Type /Pages /Kids [4 0 R {3 + n} 0 R] /Count 2", merged);
+            Assert.Contains("4 0 obj\n<< /Type /Page /Parent 3 0 R /MediaBox [0 0 200 100] /Contents 5 0 R >>", merged);
+            Assert.Contains($"{3 + n} 0 obj\n<< /Type /Page /Parent {2 + n} 0 R /MediaBox [0 0 200 100] /Resources << /Font << /F1 {5 + n} 0 R >> >> /Contents {4 + n} 0 R >>", merged);
+            Assert.Contains($"{4 + n} 0 obj\n{objs[3]}", merged);
+            Assert.Equal(n + objs.Length + 2, Regex.Matches(merged, @"(?m)^\d+ 0 obj").Count);
+        }
+
+        static byte[] Zlib(byte[] data)
+        {
+            var ms = new MemoryStream();
+            ms.WriteByte(0x78); ms.WriteByte(0x9C);
+            using (var ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, 0, data.Length);
+            return ms.ToArray();
         }
 
         [Fact]
