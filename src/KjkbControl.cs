@@ -161,9 +161,9 @@ namespace TORLERO
                 using (var s = asm.GetManifestResourceStream(name))
                 {
                     if (s == null) return null;
-                    // Bitmap keeps using its source stream, so disposing the stream here can make
-                    // the image fail later when it is drawn.
-                    return new Bitmap(s);
+                    // Bitmap keeps using its source stream, so the image is copied into a new
+                    // Bitmap that does not need the stream once it is disposed here.
+                    using (var b = new Bitmap(s)) return new Bitmap(b);
                 }
             }
             catch { return null; }
@@ -243,6 +243,10 @@ namespace TORLERO
         {
             if (_groupsHost == null) return;
             _groupsHost.SuspendLayout();
+            // The old blocks and their buttons are disposed, and their tooltips dropped, before
+            // every button is created again.
+            _tooltip.RemoveAll();
+            foreach (Control c in _groupsHost.Controls.Cast<Control>().ToList()) c.Dispose();
             _groupsHost.Controls.Clear();
 
             var cfg = _owner.Config;
@@ -430,6 +434,8 @@ namespace TORLERO
             };
             b.MouseUp += (s, e) => { dragStart = null; };
 
+            // The area's drop handlers are attached with its first button only, so a drop runs once.
+            if (area.AllowDrop) return;
             area.AllowDrop = true;
             area.DragEnter += (s, e) =>
             {
@@ -507,7 +513,7 @@ namespace TORLERO
             _editMode = edit;
             // The old bottom buttons are disposed before they are replaced. The Build methods only
             // clear the table, and cleared controls are not disposed by Clear.
-            foreach (Control c in _bottomTbl.Controls) c.Dispose();
+            foreach (Control c in _bottomTbl.Controls.Cast<Control>().ToList()) c.Dispose();
             if (_editMode) BuildBottomEdit();
             else BuildBottomNormal();
             Rebuild();
@@ -650,8 +656,13 @@ namespace TORLERO
             if (string.IsNullOrEmpty(v)) return;
             v = v.Trim();
             // An unchanged name or the reserved name is ignored. Renaming to an existing category
-            // name merges both groups under one name and leaves two equal entries in Categories.
+            // name is refused with a notice, as adding one is.
             if (v == cat || v == "未分类") return;
+            if (_owner.Config.Categories.Contains(v))
+            {
+                MessageBox.Show("分类 \"" + v + "\" 已存在。", "重命名分类", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
             // Items are updated before Categories, so the new name keeps the old slot in the group
             // order.
             foreach (var it in _owner.Config.Items)

@@ -88,19 +88,32 @@ namespace TORLERO.Tests
                     All(f).OfType<Button>().First(b => b.Text == "确定").PerformClick();
                 });
                 Btn("添加命令").PerformClick();
+                var old = All(ps.Window).OfType<CmdButton>().Single(b => b.Command == "LX_XX");
                 Btn("完成").PerformClick();
+                Assert.True(old.IsDisposed); // the rebuild let go of the edit-mode buttons
                 All(ps.Window).OfType<CmdButton>().Single(b => b.Command == "LX_XX").PerformClick();
                 HostIO.In = new StringReader("300,400\n");
                 host.Idle(); // the host runs what the button sent
                 Assert.Equal(new[] { (new Point3d(0, 0, 0), new Point3d(600, 800, 0)), (new Point3d(0, 800, 0), new Point3d(600, 0, 0)) },
                     AddIn.Entities(host.Database).OfType<Line>().Select(l => (l.StartPoint, l.EndPoint)));
+                // In edit mode LX_XX is dropped on the first button of a group of three: it only changes group.
+                string[] group = { "LX_ZLB", "LX_SCCB", "LX_PYDX" };
+                KjkbPanel.Instance.Config.Categories.Add("常用");
+                KjkbPanel.Instance.Config.Items.AddRange(group.Select(c => new KjkbPanel.PanelItem { Command = c, Category = "常用" }));
+                Btn("编辑").PerformClick();
+                var area = All(ps.Window).OfType<FlowLayoutPanel>().Single(p => (p.Tag as string) == "常用");
+                var pt = area.Controls.OfType<CmdButton>().First().PointToScreen(new System.Drawing.Point(5, 5));
+                typeof(Control).GetMethod("OnDragDrop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(area,
+                    new object[] { new DragEventArgs(new DataObject(DataFormats.Text, "LX_XX"), 0, pt.X, pt.Y, DragDropEffects.Move, DragDropEffects.Move) });
+                Assert.Equal(new[] { "LX_XX" }.Concat(group), KjkbPanel.Instance.Config.Items.Where(i => i.Category == "常用").Select(i => i.Command));
                 ps.Window.Close();
                 Assert.False(ps.Visible);
                 Assert.Contains("\"Command\": \"LX_XX\"", File.ReadAllText(file));
             }
             finally
             {
-                KjkbPanel.Instance.Config.Items.RemoveAll(i => i.Command == "LX_XX");
+                KjkbPanel.Instance.Config.Items.RemoveAll(i => i.Command == "LX_XX" || i.Category == "常用");
+                KjkbPanel.Instance.Config.Categories.Remove("常用");
                 if (saved == null) File.Delete(file); else File.WriteAllText(file, saved);
             }
         }
