@@ -90,7 +90,7 @@ namespace TORLERO
             // dialog has closed.
             btnDoorGapScheme.Click += (a, ev) =>
             {
-                var dlg = new DoorGapSchemeSelectForm();
+                using var dlg = new DoorGapSchemeSelectForm();
                 if (dlg.ShowDialog() == DialogResult.OK)
                 {
                     btnDoorGapScheme.Text = LXSettings.CurrentDoorGap.Name;
@@ -108,7 +108,7 @@ namespace TORLERO
             // may have renamed or changed the current scheme.
             btnEditScheme.Click += (a, ev) =>
             {
-                var dlg = new DoorGapSchemeEditForm();
+                using var dlg = new DoorGapSchemeEditForm();
                 dlg.ShowDialog();
                 btnDoorGapScheme.Text = LXSettings.CurrentDoorGap.Name;
             };
@@ -584,7 +584,7 @@ namespace TORLERO
                 var db = doc.Database;
                 // This list is filled the same way as the page-number style list. Here a failure
                 // inside the transaction aborts it, and an outer failure leaves the list empty.
-                var tr = db.TransactionManager.StartTransaction();
+                using var tr = db.TransactionManager.StartTransaction();
                 try
                 {
                     var tst = (TextStyleTable)tr.GetObject(db.TextStyleTableId, OpenMode.ForRead);

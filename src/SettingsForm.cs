@@ -105,7 +105,7 @@ namespace TORLERO
                 // With no match, the first entry is selected, so a DropDownList never shows blank.
                 if (ltCombo.SelectedIndex < 0) ltCombo.SelectedIndex = 0;
                 ltCombo.Tag = cmd;
-                ltCombo.MouseWheel += (s, e) => { };
+                ltCombo.MouseWheel += (s, e) => { if (e is HandledMouseEventArgs h) h.Handled = true; };
                 tabLayers.Controls.Add(ltCombo);
                 layerLTCombos.Add(ltCombo);
 
@@ -114,10 +114,10 @@ namespace TORLERO
                 numLTScale.Location = new Point(390, c); numLTScale.Size = new Size(60, 24);
                 // Minimum and Maximum are set before Value so the range check uses these bounds.
                 numLTScale.Minimum = 0.1m; numLTScale.Maximum = 100; numLTScale.DecimalPlaces = 1; numLTScale.Increment = 0.1m;
-                // A zero or negative scale falls back to 1.0. A positive stored scale must lie
-                // within 0.1 to 100, since NumericUpDown throws on a Value outside Minimum and
+                // A zero or negative scale falls back to 1.0. A positive stored scale is clamped
+                // to 0.1 to 100, since NumericUpDown throws on a Value outside Minimum and
                 // Maximum.
-                numLTScale.Value = (decimal)(cfg.LineTypeScale > 0 ? cfg.LineTypeScale : 1.0);
+                numLTScale.Value = (decimal)System.Math.Min(System.Math.Max(cfg.LineTypeScale > 0 ? cfg.LineTypeScale : 1.0, 0.1), 100);
                 numLTScale.BackColor = Color.White; numLTScale.ForeColor = Color.FromArgb(30, 35, 45);
                 numLTScale.Tag = cmd;
                 DisableMouseWheel(numLTScale);

@@ -311,7 +311,7 @@ namespace TORLERO
                 if (inputForm.ShowDialog(this) == DialogResult.OK)
                 {
                     string newText = inputForm.InputText.Trim();
-                    if (!string.IsNullOrEmpty(newText))
+                    if (!string.IsNullOrEmpty(newText) && !LXSettings.TTPresetTexts.Contains(newText))
                     {
                         // The index found in the settings list is reused for the combo box, which
                         // relies on the two lists having the same order.

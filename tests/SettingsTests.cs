@@ -12,10 +12,15 @@ namespace TORLERO.Tests
         {
             string path = Path.Combine(AddIn.Dir, "lx_config.txt");
             byte[] saved = File.ReadAllBytes(path);
+            decimal shownScale = 0;
             try
             {
+                // 线型比例超出比例框范围 (0.1~100) 的图层，设置窗体照常打开并显示上限
+                LXSettings.LayerConfigs["LX_XX"].LineTypeScale = 500;
+                LXSettings.SaveConfig();
                 AddIn.WhenShown<SettingsForm>(f =>
                 {
+                    shownScale = f.layerLTScaleNums.First(n => (string)n.Tag == "LX_XX").Value;
                     // 门缝方案按钮打开选择窗体，选第二个方案
                     AddIn.WhenShown<DoorGapSchemeSelectForm>(d => { d.lstSchemes.SelectedIndex = 1; d.AcceptButton.PerformClick(); });
                     f.tabParams.Controls.OfType<Button>().First().PerformClick();
@@ -29,6 +34,7 @@ namespace TORLERO.Tests
 
                 LXSettings.BoardThick = 18; LXSettings.ActiveDoorGapScheme = 0; LXSettings.LayerConfigs["LX_KJ"].LayerName = "";
                 LXSettings.LoadParams();
+                Assert.Equal(100m, shownScale);
                 Assert.Equal(25, LXSettings.BoardThick);
                 Assert.Equal(1, LXSettings.ActiveDoorGapScheme);
                 Assert.Equal("KJX", LXSettings.LayerConfigs["LX_KJ"].LayerName);
