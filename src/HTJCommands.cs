@@ -222,8 +222,8 @@ public class HTJCommands
         string templatePath, int udx, int udy,
         double cornerX, double cornerY, ObjectId[] lineIds)
     {
-        // On failure the error is printed and the transaction is still committed. Whatever was
-        // appended before the exception stays in the drawing.
+        // On failure the error is printed and the transaction is aborted, so nothing appended or
+        // edited before the exception stays in the drawing.
         using var tr = _db.TransactionManager.StartTransaction();
         try
         {
@@ -326,7 +326,7 @@ public class HTJCommands
         catch (System.Exception ex)
         {
             _ed.WriteMessage("\n替换失败: " + ex.Message);
-            tr.Commit();
+            tr.Abort();
         }
     }
 
@@ -383,12 +383,13 @@ public class HTJCommands
                 if (tr.GetObject(entId, OpenMode.ForRead) is Polyline pl)
                 {
                     countPoly++;
-                    // Each pair of consecutive vertices becomes one straight segment. Bulge values
+                    // Each pair of consecutive vertices becomes one straight segment, and a closed
+                    // polyline adds the segment from the last vertex back to the first. Bulge values
                     // are not read.
-                    for (int i = 0; i < pl.NumberOfVertices - 1; i++)
+                    for (int i = 0; i < (pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1); i++)
                     {
                         var p1 = pl.GetPoint3dAt(i);
-                        var p2 = pl.GetPoint3dAt(i + 1);
+                        var p2 = pl.GetPoint3dAt((i + 1) % pl.NumberOfVertices);
                         detailLines.Add((p1, p2));
                         allVertices.Add(p1);
                         allVertices.Add(p2);

@@ -157,12 +157,12 @@ namespace TORLERO
                     Polyline pl = obj as Polyline;
                     if (pl != null)
                     {
-                        for (int i = 0; i < pl.NumberOfVertices; i++)
+                        for (int i = 0; i < (pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1); i++)
                         {
                             Point2d p0 = pl.GetPoint2dAt(i);
                             // The modulo wraps the last vertex back to the first, so the segment
-                            // from last to first is always tested. Arc bulges are ignored and only
-                            // the chord between vertices is considered.
+                            // from last to first is tested on a closed polyline. Arc bulges are
+                            // ignored and only the chord between vertices is considered.
                             Point2d p1 = pl.GetPoint2dAt((i + 1) % pl.NumberOfVertices);
                             if (Math.Abs(p0.Y - p1.Y) < 1.0)
                             {

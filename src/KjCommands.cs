@@ -85,10 +85,9 @@ namespace TORLERO
                         _ed.WriteMessage("\n内空尺寸不足，无法生成框架");
                         continue;
                     }
-                    // When a top setback is set, the height must also hold both setbacks and two
-                    // boards. With 50/50 and t=18 it must exceed 137. A setback given only for the
-                    // bottom is not checked here.
-                    if (_dt > 0 && T - B <= _dt + _dj + 2 * t + 1)
+                    // When a setback is set, the height must also hold both setbacks and two
+                    // boards. With 50/50 and t=18 it must exceed 137.
+                    if ((_dt > 0 || _dj > 0) && T - B <= _dt + _dj + 2 * t + 1)
                     {
                         _ed.WriteMessage("\n内空尺寸不足，无法生成框架");
                         continue;
@@ -313,11 +312,11 @@ namespace TORLERO
                     }
                     else if (ent is Polyline pl)
                     {
-                        for (int i = 0; i < pl.NumberOfVertices; i++)
+                        for (int i = 0; i < (pl.Closed ? pl.NumberOfVertices : pl.NumberOfVertices - 1); i++)
                         {
                             var p1 = pl.GetPoint2dAt(i);
-                            // The modulo closes the loop back to vertex 0, so the closing edge is
-                            // tested too, even on polylines that are not marked Closed.
+                            // The modulo closes the loop back to vertex 0, so the closing edge of
+                            // a polyline marked Closed is tested too.
                             var p2 = pl.GetPoint2dAt((i + 1) % pl.NumberOfVertices);
                             if (Math.Abs(p1.Y - p2.Y) < 1)
                             {

@@ -251,15 +251,17 @@ namespace TORLERO
                 foreach (ObjectId id in curSpace) if (id != brId) preExisting.Add(id);
 
                 // 炸开壳块
+                bool shellKept = false;
                 try
                 {
-                    // The outer reference is exploded first; if that fails a message is written
-                    // and the loop below still runs.
+                    // The outer reference is exploded first; if that fails a message is written,
+                    // the reference is kept (not erased below) and the loop below still runs.
                     br.ExplodeToOwnerSpace();
                 }
                 catch (System.Exception)
                 {
                     _ed.WriteMessage("\n壳块不可炸开，保留为块引用");
+                    shellKept = true;
                 }
 
                 // 已炸开的块定义，其块引用最后统一擦除
@@ -322,7 +324,7 @@ namespace TORLERO
                 // exploded definition is erased here.
                 foreach (ObjectId id in curSpace)
                 {
-                    if (!preExisting.Contains(id) && tr.GetObject(id, OpenMode.ForRead) is BlockReference resBr && !resBr.IsErased
+                    if (!preExisting.Contains(id) && !(shellKept && id == brId) && tr.GetObject(id, OpenMode.ForRead) is BlockReference resBr && !resBr.IsErased
                         && explodedBlockIds.Contains(resBr.BlockTableRecord))
                     {
                         residualIds.Add(id);
@@ -394,6 +396,7 @@ namespace TORLERO
                 }
 
                 // 步骤1：炸开壳块层引用
+                bool shellKept = false;
                 try
                 {
                     br.ExplodeToOwnerSpace();
@@ -402,10 +405,11 @@ namespace TORLERO
                 catch (System.Exception)
                 {
                     _ed.WriteMessage("\n壳块不可炸开，保留为块引用");
+                    shellKept = true;
                 }
 
-                // 步骤2：手动擦除壳块引用
-                if (!brId.IsErased && !brId.IsEffectivelyErased)
+                // 步骤2：手动擦除壳块引用（不可炸开时保留）
+                if (!shellKept && !brId.IsErased && !brId.IsEffectivelyErased)
                 {
                     br.Erase();
                     _ed.WriteMessage("\n壳块引用已手动擦除");
@@ -415,7 +419,7 @@ namespace TORLERO
                 ObjectIdCollection nonDynamicIds = new ObjectIdCollection();
                 foreach (ObjectId id in curSpace)
                 {
-                    if (preExisting.Contains(id)) continue;  // 炸开前已有，跳过
+                    if (preExisting.Contains(id) || shellKept && id == brId) continue;  // 炸开前已有或保留的壳块，跳过
 
                     // Every new reference that is not dynamic is erased, so only dynamic blocks
                     // from the file remain.

@@ -190,10 +190,14 @@ namespace TORLERO
             _btnModify.Click += (s, e) =>
             {
                 // A failed parse leaves the value at 0. In relative mode that means no change. In
-                // absolute mode 0 is saved as the last size, and the next restore then falls back
-                // to the current size.
-                double.TryParse(_txtWidth.Text, out _submitW);
-                double.TryParse(_txtHeight.Text, out _submitH);
+                // absolute mode the click is refused with a message and the form stays open.
+                bool okW = double.TryParse(_txtWidth.Text, out _submitW);
+                bool okH = double.TryParse(_txtHeight.Text, out _submitH);
+                if (_rbAbsCtrl.Checked && !(okW && okH))
+                {
+                    MessageBox.Show("请输入有效的总宽和总高", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
                 _submitRelative = _rbRelCtrl.Checked;
                 // 1 selects round-down division with the remainder going to the last part; 0
                 // selects plain division that allows decimals.

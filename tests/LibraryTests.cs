@@ -66,6 +66,23 @@ namespace TORLERO.Tests
             var lines = AddIn.Entities(host.Database).OfType<Line>().Select(l => (l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y)).OrderBy(l => l).ToList();
             Assert.Equal(new[] { (1582.0, 782.0, 1000.0, 782.0), (1582.0, 782.0, 1582.0, 0.0), (1600.0, 800.0, 1000.0, 800.0),
                 (1600.0, 800.0, 1582.0, 782.0), (1600.0, 800.0, 1600.0, 0.0) }, lines);
+            // A template drawn as a closed outline (0,0 100,0 100,18 18,18 18,100 0,100) and the mitre: its closing edge 0,100-0,0 is drawn too.
+            string tpl = Path.Combine(AddIn.Dir, "craft", "海棠角", "斜拼", "轮廓.dwg");
+            File.WriteAllText(tpl, "TORLERO-STANDIN-DRAWING 1\nBLOCK\tName=*Model_Space\nLWPOLYLINE\tLayer=0\tClosed=True\tV=0,0\tV=100,0\tV=100,18\tV=18,18\tV=18,100\tV=0,100\n"
+                + "LINE\tLayer=0\tStartPoint=0,0,0\tEndPoint=18,18,0\nPOINT\tLayer=0\tPosition=18,18,0\nENDBLOCK\n");
+            try
+            {
+                AddIn.WhenShown<HTJForm>(f =>
+                {
+                    Click(f.Controls.OfType<Panel>().First().Controls.OfType<GroupBox>().Single(g => g.Text == "斜拼").Controls[0].Controls.OfType<StyleCard>().Single(c => c.Name == "轮廓"));
+                    f.Controls.OfType<Button>().Single(b => b.Text == "确定").PerformClick();
+                });
+                (host, _) = AddIn.Run(db => AddIn.Add(db, L(1000, 782, 1600, 782), L(1000, 800, 1600, 800), L(1600, 0, 1600, 800), L(1582, 0, 1582, 800)), "LX_HTJ", "W 990,-10 1610,810");
+            }
+            finally { File.Delete(tpl); }
+            lines = AddIn.Entities(host.Database).OfType<Line>().Select(l => (l.StartPoint.X, l.StartPoint.Y, l.EndPoint.X, l.EndPoint.Y)).OrderBy(l => l).ToList();
+            Assert.Equal(new[] { (1000.0, 782.0, 1582.0, 782.0), (1000.0, 800.0, 1000.0, 782.0), (1582.0, 0.0, 1600.0, 0.0), (1582.0, 782.0, 1582.0, 0.0),
+                (1600.0, 0.0, 1600.0, 800.0), (1600.0, 800.0, 1000.0, 800.0), (1600.0, 800.0, 1582.0, 782.0) }, lines);
         }
 
         [Fact]
