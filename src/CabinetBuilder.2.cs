@@ -62,12 +62,15 @@ namespace TORLERO
                 string asmDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 if (File.Exists(Path.Combine(asmDir, "TORLERO-WOOD.pat")))
                 {
-                    string acadPath = Application.GetSystemVariable("ACAD") as string;
+                    // 支持路径不是系统变量, 而是选项对象 (宿主中为 COM 对象, 后期绑定) 的 Files.SupportPath
+                    object files = Application.Preferences.GetType().InvokeMember("Files", BindingFlags.GetProperty, null, Application.Preferences, null);
+                    string acadPath = files.GetType().InvokeMember("SupportPath", BindingFlags.GetProperty, null, files, null) as string;
                     // The folder is appended only when the current support path does not already
-                    // contain it. Running LX_INIT repeatedly therefore does not grow the ACAD
-                    // variable. Any failure here is ignored and does not stop initialisation.
-                    if (acadPath != null && !acadPath.Contains(asmDir))
-                        Application.SetSystemVariable("ACAD", acadPath + ";" + asmDir);
+                    // list it (a listed subfolder such as asmDir\Support does not count). Running
+                    // LX_INIT repeatedly therefore does not grow the support path. Any failure here
+                    // is ignored and does not stop initialisation.
+                    if (acadPath != null && !acadPath.Split(';').Contains(asmDir, StringComparer.OrdinalIgnoreCase))
+                        files.GetType().InvokeMember("SupportPath", BindingFlags.SetProperty, null, files, new object[] { acadPath + ";" + asmDir });
                 }
             }
             catch

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Xunit;
 
@@ -8,6 +9,7 @@ namespace TORLERO.Tests
     public class StartTests
     {
         static string ConfigFile => Path.Combine(AddIn.Dir, "lx_config.txt");
+        static string PatFile => Path.Combine(AddIn.Dir, "TORLERO-WOOD.pat");
 
         [Fact]
         public void InitMakesStylesAndRegistersAliases()
@@ -17,7 +19,10 @@ namespace TORLERO.Tests
             {
                 LXSettings.Aliases["LX_XX"] = "XX";
                 LXSettings.SaveConfig();
+                File.WriteAllText(PatFile, "*TORLERO-WOOD\n0, 0,0, 0,10\n");
                 var (host, output) = AddIn.Run(null, "LX_INIT", "XX", "ESC");
+                // The pattern file beside the add-in put its folder once on the host's support path.
+                Assert.Single(((HostPreferences)Application.Preferences).Files.SupportPath.Split(';'), AddIn.Dir);
                 Assert.Contains("板厚=18.0", output);
                 Assert.Contains("XX -> LX_XX", output);
                 // The alias file LX_INIT queued was loaded, so typing the alias ran the command.
@@ -34,6 +39,7 @@ namespace TORLERO.Tests
             }
             finally
             {
+                File.Delete(PatFile);
                 LXSettings.Aliases.Remove("LX_XX");
                 File.WriteAllText(ConfigFile, saved);
                 LXSettings.LoadParams();

@@ -58,6 +58,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public static DialogResult ShowModalDialog(Form form) => Core.Application.ShowModalDialog(form);
         public static void ShowModelessDialog(Form form) => Core.Application.ShowModelessDialog(form);
         public static IWin32Window MainWindow => null;
+        /// <summary>The host's options (a COM object in the host, reached by late binding): Files.SupportPath.</summary>
+        public static object Preferences { get; } = new HostPreferences();
+    }
+
+    /// <summary>The options Application.Preferences gives (stand-in only): Files.SupportPath, the folders FindFile searches, ';' between them.</summary>
+    public sealed class HostPreferences
+    {
+        public sealed class FilesPreferences
+        {
+            public string SupportPath { get; set; } = Path.Combine(Path.GetDirectoryName(typeof(HostPreferences).Assembly.Location), "Support");
+        }
+        public FilesPreferences Files { get; } = new FilesPreferences();
     }
 }
 

@@ -176,12 +176,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class HostServices
     {
-        /// <summary>Finds a file by name: as given, beside the working drawing, in the current folder or the host's support folder.</summary>
+        /// <summary>Finds a file by name: as given, beside the working drawing, in the current folder or the folders of the host's support path.</summary>
         public string FindFile(string fileName, Database db, FindFileHint hint)
         {
             if (System.IO.File.Exists(fileName)) return System.IO.Path.GetFullPath(fileName);
-            string support = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(HostServices).Assembly.Location), "Support");
-            foreach (var dir in new[] { System.IO.Path.GetDirectoryName(db?.Filename ?? "") ?? "", Environment.CurrentDirectory, support })
+            var support = ((ApplicationServices.HostPreferences)ApplicationServices.Application.Preferences).Files.SupportPath.Split(';');
+            foreach (var dir in new[] { System.IO.Path.GetDirectoryName(db?.Filename ?? "") ?? "", Environment.CurrentDirectory }.Concat(support))
             {
                 if (dir == "") continue;
                 string p = System.IO.Path.Combine(dir, fileName);
