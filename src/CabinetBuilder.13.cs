@@ -131,7 +131,7 @@ namespace TORLERO
                 try
                 {
                     // This throws when no drawing is open. The outer catch then leaves the style
-                    // list empty, but the dialog still opens.
+                    // list empty, but the dialog still opens with the saved style.
                     var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
                     using (Autodesk.AutoCAD.DatabaseServices.Transaction tr = db.TransactionManager.StartTransaction())
                     {
@@ -143,12 +143,12 @@ namespace TORLERO
                         }
                         tr.Commit();
                     }
-                    // The style is set after the items are filled. Because the box uses DropDown
-                    // style, a saved name that is not in this drawing is still shown and saved
-                    // unchanged.
-                    if (!string.IsNullOrEmpty(LXSettings.TjysTextStyle)) cmbTextStyle.Text = LXSettings.TjysTextStyle;
                 }
                 catch { }
+                // The style is set after the items are filled, and also when they could not be.
+                // Because the box uses DropDown style, a saved name that is not in this drawing is
+                // still shown and saved unchanged.
+                if (!string.IsNullOrEmpty(LXSettings.TjysTextStyle)) cmbTextStyle.Text = LXSettings.TjysTextStyle;
 
                 lstColorResults.MouseDoubleClick += (a, b) => {
                     // Row 0 of the result list is never passed on. List row i maps to library
@@ -265,11 +265,12 @@ namespace TORLERO
                 btnCancel.ForeColor = System.Drawing.Color.FromArgb(30, 35, 45);
                 btnCancel.FlatStyle = FlatStyle.Flat; btnCancel.FlatAppearance.BorderSize = 0;
                 btnCancel.Click += (a,b) => { DialogResult = DialogResult.Cancel; Close(); }; Controls.Add(btnCancel);
-                // KeyPreview lets the form see keys before the focused control, so Space saves and
-                // Esc cancels from any field. Handled stops the key from reaching that control.
+                // KeyPreview lets the form see keys before the focused control, so Space saves from
+                // any control but a text or style box (where it is typed) and Esc cancels from any
+                // field. Handled stops the key from reaching that control.
                 KeyPreview = true;
                 KeyDown += (s, e) => {
-                    if (e.KeyCode == Keys.Space) { SaveAndClose(); e.Handled = true; }
+                    if (e.KeyCode == Keys.Space && !(ActiveControl is TextBoxBase || ActiveControl is ComboBox)) { SaveAndClose(); e.Handled = true; }
                     else if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); e.Handled = true; }
                 };
 

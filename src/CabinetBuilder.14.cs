@@ -187,11 +187,16 @@ namespace TORLERO
                     // still gets six comma-separated fields.
                     if (string.IsNullOrWhiteSpace(_txtColorName.Text))
                     { MessageBox.Show("请输入颜色名字", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    // A comma inside a field would split the saved line into extra fields.
+                    if (ColorLine.Split(',').Length != 6)
+                    { MessageBox.Show("各项内容中不能含逗号", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     try
                     {
                         // Appends without checking for an existing identical line, so duplicates
                         // can be added. Delete later removes every copy at once.
-                        System.IO.File.AppendAllText(LibPath, ColorLine + Environment.NewLine, System.Text.Encoding.UTF8);
+                        // A last line without its newline (file edited by hand) is ended first.
+                        string text = File.Exists(LibPath) ? File.ReadAllText(LibPath, System.Text.Encoding.UTF8) : "";
+                        System.IO.File.AppendAllText(LibPath, (text.Length > 0 && !text.EndsWith("\n") ? Environment.NewLine : "") + ColorLine + Environment.NewLine, System.Text.Encoding.UTF8);
                         _txtColorCode.Clear(); _txtColorName.Clear(); _txtMaterial.Clear();
                         _txtTexture.Clear(); _txtVendor.Clear(); _txtSize.Clear();
                         ReloadList();
@@ -330,8 +335,8 @@ namespace TORLERO
             }
 
             /// <summary>
-            /// Joins the six trimmed fields in library order. A comma typed into any field adds
-            /// extra fields when the line is read back.
+            /// Joins the six trimmed fields in library order. A comma typed into any field would add
+            /// extra fields when the line is read back, so the add button refuses it.
             /// </summary>
             private string ColorLine
             {

@@ -20,7 +20,17 @@ namespace TORLERO.Tests
             LXSettings.TjysCabEnabled = LXSettings.TjysDoorEnabled = true;
             LXSettings.TjysSkipEnabled = false;
             LXSettings.TjysTextHeight = 50; LXSettings.TjysDoorThick = 18;
-            AddIn.WhenShown<Form>(f => f.Controls.OfType<Button>().First(b => b.Text == "确定").PerformClick());
+            AddIn.WhenShown<Form>(f =>
+            {
+                // A name with a space is typed into the cabinet name field (key down, then its character), then OK.
+                var name = (TextBox)f.GetType().GetField("txtCabName", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+                name.Text = ""; name.Focus();
+                var wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+                foreach (char c in "A B")
+                    foreach (int msg in new[] { 0x100, 0x102 })
+                        wndProc.Invoke(name, new object[] { Message.Create(name.Handle, msg, (System.IntPtr)(msg == 0x100 ? char.ToUpper(c) : c), System.IntPtr.Zero) });
+                if (!f.IsDisposed) f.Controls.OfType<Button>().First(b => b.Text == "确定").PerformClick();
+            });
             var (host, _) = AddIn.Run(db => AddIn.Add(db, Rect(0, 0, 600, 800)), "LX_TJYS", "1000,1000");
             var added = Added(host.Database);
             // Squares of 10 text heights, one text height apart, each with its fill and texts.
@@ -28,6 +38,7 @@ namespace TORLERO.Tests
             Assert.Equal(2, added.OfType<Hatch>().Count());
             Assert.EndsWith(" 18厚", added.OfType<DBText>().Last().TextString);
             Assert.StartsWith("柜门：", added.OfType<DBText>().Last().TextString);
+            Assert.Contains(added.OfType<DBText>(), t => t.TextString.StartsWith("柜体：") && t.TextString.Contains("A B"));
         }
 
         [Fact]
