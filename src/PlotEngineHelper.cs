@@ -90,7 +90,7 @@ namespace TORLERO
             {
                 string safeName = (systemPrinterName ?? "").Replace("\"", "").Replace("%", "");
                 using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd",
-                    $"/c dir /b \"%APPDATA%\\Autodesk\\*\\*\\Plotters\\{safeName}*.pc3\" 2>nul")
+                    $"/c dir /s /b \"%APPDATA%\\Autodesk\\{safeName}*.pc3\" 2>nul")
                 {
                     RedirectStandardOutput = true,
                     UseShellExecute = false,
@@ -103,7 +103,7 @@ namespace TORLERO
                     foreach (string? line in output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         ed.WriteMessage($"\n[DIAG] Found PC3: {line}");
-                        pc3Name = line;
+                        pc3Name = System.IO.Path.GetFileName(line);
                     }
                 }
                 if (!string.IsNullOrEmpty(pc3Name)) return pc3Name;
