@@ -127,6 +127,7 @@ namespace TORLERO
                 ed.WriteMessage($"\n外层图框: {frames.Count} 个");
 
                 // 第3步：匹配内容实体到图框（包围盒在范围内，或定位点在范围内即归入）
+                var placed = new HashSet<ObjectId>();
                 foreach (FrameInfo frame in frames)
                 {
                     // A content entity goes to one frame only: the first frame whose box holds its
@@ -134,7 +135,7 @@ namespace TORLERO
                     // anchor point. An entity without valid extents is skipped.
                     foreach (ObjectId cid in contentIds)
                     {
-                        if (frames.Any(f => f.ContentIds.Contains(cid))) continue;
+                        if (placed.Contains(cid)) continue;
                         Entity ce = tr.GetObject(cid, OpenMode.ForRead) as Entity;
                         if (ce == null) continue;
                         Extents3d cBounds;
@@ -144,6 +145,7 @@ namespace TORLERO
                         if (IsInside(cBounds, frame.BBox))
                         {
                             frame.ContentIds.Add(cid);
+                            placed.Add(cid);
                         }
                         else
                         {
@@ -156,7 +158,10 @@ namespace TORLERO
                                 && cCenter.Y >= frame.BBox.MinPoint.Y - BBoxTolerance
                                 && cCenter.Y <= frame.BBox.MaxPoint.Y + BBoxTolerance
                                 && !frames.Any(f => IsInside(cBounds, f.BBox)))
+                            {
                                 frame.ContentIds.Add(cid);
+                                placed.Add(cid);
+                            }
                         }
                     }
                 }
