@@ -747,13 +747,20 @@ namespace TORLERO
                         }
                     }
                 }
-                foreach (int stm in objStms) ReadObjStm(stm);
+                if (objStms.Count == 0) return;
+                using (var ms = new MemoryStream())
+                {
+                    ms.Write(Raw, 0, Raw.Length);
+                    foreach (int stm in objStms) ReadObjStm(stm, ms);
+                    Raw = ms.ToArray();
+                }
+                Text = Encoding.ASCII.GetString(Raw);
             }
 
             /// <summary>
-            /// 取出对象流 (/Type /ObjStm) 中的压缩对象: 以 "N 0 obj … endobj" 附在 Raw/Text 之后，Offsets 指向该处
+            /// 取出对象流 (/Type /ObjStm) 中的压缩对象: 以 "N 0 obj … endobj" 写在 ms（Raw 的副本）之后，Offsets 指向该处
             /// </summary>
-            private void ReadObjStm(int stmNum)
+            private void ReadObjStm(int stmNum, MemoryStream ms)
             {
                 if (stmNum <= 0 || stmNum >= Offsets.Length || Offsets[stmNum] < 0) return;
                 var dict = ReadDict(Offsets[stmNum]);
@@ -767,23 +774,17 @@ namespace TORLERO
                 dict.TryGetValue("/First", out string? firstStr);
                 int.TryParse(firstStr, out int first);
                 int[] pairs = ParseIntArray(Encoding.ASCII.GetString(data, 0, first)); // 对象号 偏移 对象号 偏移 …
-                using (var ms = new MemoryStream())
+                for (int k = 0; k + 1 < pairs.Length; k += 2)
                 {
-                    ms.Write(Raw, 0, Raw.Length);
-                    for (int k = 0; k + 1 < pairs.Length; k += 2)
-                    {
-                        int num = pairs[k], start = first + pairs[k + 1];
-                        int end = k + 3 < pairs.Length ? first + pairs[k + 3] : data.Length;
-                        if (num <= 0 || num >= Offsets.Length || Offsets[num] != -stmNum) continue;
-                        Offsets[num] = (int)ms.Length;
-                        byte[] hdr = Encoding.ASCII.GetBytes(num + " 0 obj\n");
-                        ms.Write(hdr, 0, hdr.Length);
-                        ms.Write(data, start, end - start);
-                        ms.Write(Encoding.ASCII.GetBytes("\nendobj\n"), 0, 8);
-                    }
-                    Raw = ms.ToArray();
+                    int num = pairs[k], start = first + pairs[k + 1];
+                    int end = k + 3 < pairs.Length ? first + pairs[k + 3] : data.Length;
+                    if (num <= 0 || num >= Offsets.Length || Offsets[num] != -stmNum) continue;
+                    Offsets[num] = (int)ms.Length;
+                    byte[] hdr = Encoding.ASCII.GetBytes(num + " 0 obj\n");
+                    ms.Write(hdr, 0, hdr.Length);
+                    ms.Write(data, start, end - start);
+                    ms.Write(Encoding.ASCII.GetBytes("\nendobj\n"), 0, 8);
                 }
-                Text = Encoding.ASCII.GetString(Raw);
             }
 
             /// <summary>
