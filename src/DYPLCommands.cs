@@ -332,10 +332,10 @@ namespace TORLERO
             {
                 SelectionFilter filter = new SelectionFilter(new[]
                 {
-                    new TypedValue(-4, "<OR"),
+                    new TypedValue((int)DxfCode.Operator, "<OR"),
                     new TypedValue((int)DxfCode.Start, "TEXT"),
                     new TypedValue((int)DxfCode.Start, "MTEXT"),
-                    new TypedValue(-4, "OR>")
+                    new TypedValue((int)DxfCode.Operator, "OR>")
                 });
                 Point3d ptMin = new Point3d(ext.MinPoint.X, ext.MinPoint.Y, ext.MinPoint.Z);
                 Point3d ptMax = new Point3d(ext.MaxPoint.X, ext.MaxPoint.Y, ext.MaxPoint.Z);
