@@ -90,11 +90,11 @@ namespace TORLERO
                             Extents3d lineBounds = line.GeometricExtents;
                             Point3d windowMin = new Point3d(lineBounds.MinPoint.X - 100, lineBounds.MinPoint.Y - 100, 0);
                             Point3d windowMax = new Point3d(lineBounds.MaxPoint.X + 100, lineBounds.MaxPoint.Y + 100, 0);
-                            PromptSelectionResult lwSel = ed.SelectCrossingWindow(windowMin, windowMax);
-                            if (lwSel.Status == PromptStatus.OK)
+                            PromptSelectionResult nearSel = ed.SelectCrossingWindow(windowMin, windowMax);
+                            if (nearSel.Status == PromptStatus.OK)
                             {
                                 List<Line> windowLines = new List<Line>();
-                                foreach (SelectedObject so in lwSel.Value)
+                                foreach (SelectedObject so in nearSel.Value)
                                 {
                                     if (so.ObjectId == id) continue;
                                     Line wl = tr.GetObject(so.ObjectId, OpenMode.ForRead) as Line;
@@ -181,10 +181,10 @@ namespace TORLERO
             {
                 for (int i = 0; i < frames.Count; i++)
                 {
-                    Extents3d ext3 = new Extents3d(frames[i].MinPt, frames[i].MaxPt);
+                    Extents3d frameExt = new Extents3d(frames[i].MinPt, frames[i].MaxPt);
                     // Labels are read before nested and duplicate frames are removed, so every
                     // selected frame is searched, including ones dropped below.
-                    frames[i].LabelVal = FindLabelStatic(tr, db, ext3);
+                    frames[i].LabelVal = FindLabelStatic(tr, db, frameExt);
                 }
                 tr.Commit();
             }
