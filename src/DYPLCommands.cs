@@ -337,12 +337,10 @@ namespace TORLERO
                     new TypedValue((int)DxfCode.Start, "MTEXT"),
                     new TypedValue((int)DxfCode.Operator, "OR>")
                 });
-                Point3d ptMin = new Point3d(ext.MinPoint.X, ext.MinPoint.Y, ext.MinPoint.Z);
-                Point3d ptMax = new Point3d(ext.MaxPoint.X, ext.MaxPoint.Y, ext.MaxPoint.Z);
                 // Only text lying fully inside the frame window is found, and the window search
                 // works on what is visible on screen, so text outside the current view may be
                 // missed.
-                PromptSelectionResult psr = Application.DocumentManager.MdiActiveDocument.Editor.SelectWindow(ptMin, ptMax, filter);
+                PromptSelectionResult psr = Application.DocumentManager.MdiActiveDocument.Editor.SelectWindow(ext.MinPoint, ext.MaxPoint, filter);
                 if (psr.Status == PromptStatus.OK)
                 {
                     foreach (SelectedObject so in psr.Value)
