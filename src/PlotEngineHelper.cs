@@ -50,9 +50,9 @@ namespace TORLERO
                 int redirectIdx = targetName.LastIndexOf("(已重定向");
                 if (redirectIdx > 0)
                 {
-                    string base1 = targetName.Substring(0, redirectIdx).Trim().ToUpperInvariant();
+                    string baseUpper = targetName.Substring(0, redirectIdx).Trim().ToUpperInvariant();
                     foreach (string? dev in devices)
-                        if (dev.ToUpperInvariant().Contains(base1)) return dev;
+                        if (dev.ToUpperInvariant().Contains(baseUpper)) return dev;
                 }
 
                 // 关键词匹配（至少 3 字符的词）
