@@ -83,7 +83,7 @@ namespace TORLERO
         /// <summary>
         /// 用 cmd.exe dir 查找与打印机名匹配的 PC3 文件
         /// </summary>
-        private static string? EnsurePrinterPc3(string systemPrinterName, Editor ed)
+        private static string? FindPrinterPc3(string systemPrinterName, Editor ed)
         {
             string pc3Name = "";
             try
