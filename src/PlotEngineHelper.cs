@@ -275,7 +275,7 @@ namespace TORLERO
 
         private static void MergePdfSources(List<SourceInfo> sources, string outputFile)
         {
-            // 3) 收集所有页面
+            // 收集所有页面
             int totalPagesExpected = 0;
             var parseErrors = new List<string>();
             for (int i = 0; i < sources.Count; i++)
@@ -297,7 +297,7 @@ namespace TORLERO
             if (parseErrors.Count > 0)
                 throw new System.Exception("以下PDF解析失败:\n" + string.Join("\n", parseErrors));
 
-            // 4) 构建对象重映射
+            // 构建对象重映射
             int nextNum = 1;
             var objMaps = new Dictionary<int, int>[sources.Count];
             var allObjs = new List<PdfObjData>();
@@ -313,7 +313,7 @@ namespace TORLERO
                 }
             }
 
-            // 5) 按新编号顺序写出所有对象
+            // 按新编号顺序写出所有对象
             for (int si = 0; si < sources.Count; si++)
             {
                 var src = sources[si];
@@ -346,7 +346,7 @@ namespace TORLERO
                 }
             }
 
-            // 6) 重写所有 obj 引用为新编号及 /Kids
+            // 重写所有 obj 引用为新编号及 /Kids
             var enc = Encoding.UTF8;
 
             foreach (var od in allObjs)
@@ -376,7 +376,7 @@ namespace TORLERO
 
             byte[] newCatalogBody = enc.GetBytes($"<< /Type /Catalog /Pages {newPagesNum} 0 R >>");
 
-            // 8) 写输出文件
+            // 写输出文件
             using (var fs = new FileStream(outputFile, FileMode.Create, FileAccess.Write))
             {
                 var newOffsets = new Dictionary<int, long>();
