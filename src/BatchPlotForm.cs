@@ -50,7 +50,7 @@ namespace TORLERO
             FormClosed += (s, e) =>
             {
                 RestoreLayout();
-                DYPLCommands.DeleteMarksStatic(_transientIds);
+                DYPLCommands.DeleteMarks(_transientIds);
                 ActiveInstance = null;
             };
             Win32.EnableAutoScroll(this);
@@ -185,7 +185,7 @@ namespace TORLERO
             List<string> files = new List<string>();
             RestoreLayout();
             // 标记是模型空间实体，打印前先删掉，打完再标
-            DYPLCommands.DeleteMarksStatic(_transientIds);
+            DYPLCommands.DeleteMarks(_transientIds);
             Application.SetSystemVariable("BACKGROUNDPLOT", 0);
             try
             {
@@ -243,7 +243,7 @@ namespace TORLERO
                 _lblStatus.Text = $"打印失败（已完成 {files.Count} 个）: " + ex.Message;
                 doc.Editor.WriteMessage("\n" + _lblStatus.Text);
             }
-            _transientIds.AddRange(DYPLCommands.MarkFramesStatic(_frames, 0.6));
+            _transientIds.AddRange(DYPLCommands.MarkFrames(_frames, 0.6));
         }
     }
 }

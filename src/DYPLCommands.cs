@@ -184,19 +184,19 @@ namespace TORLERO
                     Extents3d frameExt = new Extents3d(frames[i].MinPt, frames[i].MaxPt);
                     // Labels are read before nested and duplicate frames are removed, so every
                     // selected frame is searched, including ones dropped below.
-                    frames[i].LabelVal = FindLabelStatic(tr, db, frameExt);
+                    frames[i].LabelVal = FindLabel(tr, db, frameExt);
                 }
                 tr.Commit();
             }
 
             // Nested frames go first, then near-duplicates; both run before sorting so the numbers
             // written on the drawing have no gaps.
-            frames = RemoveContainedFramesStatic(frames);
-            frames = RemoveDuplicateFramesStatic(frames);
-            SortFramesStatic(frames);
+            frames = RemoveContainedFrames(frames);
+            frames = RemoveDuplicateFrames(frames);
+            SortFrames(frames);
             // The marks take 0.6 of the frame's shorter side as text height, not the method's
             // default of 0.08.
-            List<ObjectId> transientIds = MarkFramesStatic(frames, 0.6);
+            List<ObjectId> transientIds = MarkFrames(frames, 0.6);
 
             ed.WriteMessage($"\n共 {frames.Count} 个图框，打开设置窗口...");
 
@@ -299,7 +299,7 @@ namespace TORLERO
         }
 
         // ==================== 去掉被大框包含的小框 ====================
-        private static List<FrameInfo> RemoveContainedFramesStatic(List<FrameInfo> frames)
+        private static List<FrameInfo> RemoveContainedFrames(List<FrameInfo> frames)
         {
             List<FrameInfo> result = new List<FrameInfo>();
             double tol = 1.0;
@@ -325,7 +325,7 @@ namespace TORLERO
         }
 
         // ==================== 查找图框范围内的文本标签 ====================
-        private static string FindLabelStatic(Transaction tr, Database db, Extents3d ext)
+        private static string FindLabel(Transaction tr, Database db, Extents3d ext)
         {
             string result = "";
             try
@@ -373,7 +373,7 @@ namespace TORLERO
             return result;
         }
 
-        private static List<FrameInfo> RemoveDuplicateFramesStatic(List<FrameInfo> frames)
+        private static List<FrameInfo> RemoveDuplicateFrames(List<FrameInfo> frames)
         {
             List<FrameInfo> result = new List<FrameInfo>();
             for (int i = 0; i < frames.Count; i++)
@@ -402,7 +402,7 @@ namespace TORLERO
         }
 
         // ==================== 排序：先上后下、再左后右 ====================
-        private static void SortFramesStatic(List<FrameInfo> frames)
+        private static void SortFrames(List<FrameInfo> frames)
         {
             if (frames.Count == 0) return;
 
@@ -455,7 +455,7 @@ namespace TORLERO
         }
 
         // ==================== CAD 标记 ====================
-        internal static List<ObjectId> MarkFramesStatic(List<FrameInfo> frames, double markPercent = 0.08)
+        internal static List<ObjectId> MarkFrames(List<FrameInfo> frames, double markPercent = 0.08)
         {
             List<ObjectId> markIds = new List<ObjectId>();
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -507,7 +507,7 @@ namespace TORLERO
             return markIds;
         }
 
-        internal static void DeleteMarksStatic(List<ObjectId> markIds)
+        internal static void DeleteMarks(List<ObjectId> markIds)
         {
             if (markIds.Count == 0) return;
             Document doc = Application.DocumentManager.MdiActiveDocument;
