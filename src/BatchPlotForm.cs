@@ -139,7 +139,7 @@ namespace TORLERO
         {
             foreach (FrameInfo fi in _frames)
                 fi.PaperName = _cmbPaper.SelectedIndex > 0 ? (string)_cmbPaper.SelectedItem
-                    : PaperMatcher.FindBestFromList(_media, fi.WidthVal, fi.HeightVal, 5.0);
+                    : PaperMatcher.FindBestFromList(_media, fi.Width, fi.Height, 5.0);
             _grid.Invalidate();
         }
 
@@ -207,13 +207,13 @@ namespace TORLERO
                         pv.SetStdScaleType(ps, StdScaleType.ScaleToFit);
                         pv.SetPlotCentered(ps, true);
                         pv.SetPlotPaperUnits(ps, PlotPaperUnit.Millimeters);
-                        pv.SetPlotRotation(ps, fi.IsLandscapeVal ? PlotRotation.Degrees000 : PlotRotation.Degrees090);
+                        pv.SetPlotRotation(ps, fi.IsLandscape ? PlotRotation.Degrees000 : PlotRotation.Degrees090);
                         if (!string.IsNullOrEmpty(style)) pv.SetCurrentStyleSheet(ps, style);
 
                         PlotInfo pi = new PlotInfo { Layout = ms.LayoutId, OverrideSettings = ps };
                         new PlotInfoValidator { MediaMatchingPolicy = MatchingPolicy.MatchEnabled }.Validate(pi);
-                        string label = Regex.Replace(fi.LabelVal ?? "", @"[\\/:*?""<>|\s]+", "_");
-                        fi.OutputFile = Path.Combine(folder, $"{baseName}_{fi.SortIndexVal:D2}{(label.Length > 0 ? "_" + label : "")}.pdf");
+                        string label = Regex.Replace(fi.Label ?? "", @"[\\/:*?""<>|\s]+", "_");
+                        fi.OutputFile = Path.Combine(folder, $"{baseName}_{fi.SortIndex:D2}{(label.Length > 0 ? "_" + label : "")}.pdf");
                         using (PlotEngine pe = PlotFactory.CreatePublishEngine())
                         {
                             pe.BeginPlot(null, null);

@@ -154,8 +154,8 @@ namespace TORLERO
                                     // such as a block and a polyline drawn on top of each other.
                                     if (Math.Abs(fi.MinPt.X - ext.MinPoint.X) < 1.0
                                      && Math.Abs(fi.MinPt.Y - ext.MinPoint.Y) < 1.0
-                                     && Math.Abs(fi.WidthVal - width) < 1.0
-                                     && Math.Abs(fi.HeightVal - height) < 1.0)
+                                     && Math.Abs(fi.Width - width) < 1.0
+                                     && Math.Abs(fi.Height - height) < 1.0)
                                     { isDup = true; break; }
                                 }
                                 if (!isDup)
@@ -184,7 +184,7 @@ namespace TORLERO
                     Extents3d frameExt = new Extents3d(frames[i].MinPt, frames[i].MaxPt);
                     // Labels are read before nested and duplicate frames are removed, so every
                     // selected frame is searched, including ones dropped below.
-                    frames[i].LabelVal = FindLabel(tr, db, frameExt);
+                    frames[i].Label = FindLabel(tr, db, frameExt);
                 }
                 tr.Commit();
             }
@@ -316,7 +316,7 @@ namespace TORLERO
                     // for the duplicate pass, so neither removes the other.
                     if (outer.MinPt.X - tol <= fi.MinPt.X && outer.MaxPt.X + tol >= fi.MaxPt.X
                      && outer.MinPt.Y - tol <= fi.MinPt.Y && outer.MaxPt.Y + tol >= fi.MaxPt.Y
-                     && (Math.Abs(outer.WidthVal - fi.WidthVal) > tol || Math.Abs(outer.HeightVal - fi.HeightVal) > tol))
+                     && (Math.Abs(outer.Width - fi.Width) > tol || Math.Abs(outer.Height - fi.Height) > tol))
                     { isContained = true; break; }
                 }
                 if (!isContained) result.Add(fi);
@@ -382,17 +382,17 @@ namespace TORLERO
                 // Frames count as duplicates when their areas differ by under 5% of the smaller
                 // area and their centres are closer than 3% of the smaller diagonal, never less
                 // than 3 units.
-                double curArea = frames[i].WidthVal * frames[i].HeightVal;
-                double curDiag = Math.Sqrt(frames[i].WidthVal * frames[i].WidthVal + frames[i].HeightVal * frames[i].HeightVal);
+                double curArea = frames[i].Width * frames[i].Height;
+                double curDiag = Math.Sqrt(frames[i].Width * frames[i].Width + frames[i].Height * frames[i].Height);
                 for (int j = 0; j < result.Count; j++)
                 {
-                    double resArea = result[j].WidthVal * result[j].HeightVal;
+                    double resArea = result[j].Width * result[j].Height;
                     double areaDiff = Math.Abs(curArea - resArea);
                     double centerDist = frames[i].Center.DistanceTo(result[j].Center);
                     double minArea = Math.Min(curArea, resArea);
                     // For 3000 by 4000 frames the diagonal is 5000, so centres within 150 units
                     // count as the same frame.
-                    double tolerance = Math.Max(Math.Min(curDiag, Math.Sqrt(result[j].WidthVal * result[j].WidthVal + result[j].HeightVal * result[j].HeightVal)) * 0.03, 3.0);
+                    double tolerance = Math.Max(Math.Min(curDiag, Math.Sqrt(result[j].Width * result[j].Width + result[j].Height * result[j].Height)) * 0.03, 3.0);
                     if (areaDiff < minArea * 0.05 && centerDist < tolerance)
                     { isDup = true; break; }
                 }
@@ -451,7 +451,7 @@ namespace TORLERO
             frames.Clear();
             frames.AddRange(sorted);
             for (int i = 0; i < frames.Count; i++)
-                frames[i].SortIndexVal = i + 1;
+                frames[i].SortIndex = i + 1;
         }
 
         // ==================== CAD 标记 ====================
@@ -471,7 +471,7 @@ namespace TORLERO
                 BlockTableRecord ms = tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite) as BlockTableRecord;
                 foreach (FrameInfo fi in frames)
                 {
-                    double w = Math.Min(fi.WidthVal, fi.HeightVal);
+                    double w = Math.Min(fi.Width, fi.Height);
                     double textSize = w * markPercent;
                     // Text height never falls below 20 units, so small frames still show a
                     // readable number.
@@ -497,7 +497,7 @@ namespace TORLERO
                     mtxt.Attachment = AttachmentPoint.MiddleCenter;
                     mtxt.ColorIndex = 6;
                     mtxt.TextStyleId = GetBoldTextStyle(db, tr);
-                    mtxt.Contents = fi.SortIndexVal.ToString();
+                    mtxt.Contents = fi.SortIndex.ToString();
                     ms.AppendEntity(mtxt);
                     tr.AddNewlyCreatedDBObject(mtxt, true);
                     markIds.Add(mtxt.ObjectId);

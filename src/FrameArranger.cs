@@ -455,22 +455,22 @@ namespace TORLERO
         public Point3d MinPt { get; set; }
         public Point3d MaxPt { get; set; }
         public Point3d Center { get; set; }
-        public double WidthVal { get; set; }
-        public double HeightVal { get; set; }
-        public bool IsLandscapeVal { get; set; }
-        public string LabelVal { get; set; }
-        public int SortIndexVal { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public bool IsLandscape { get; set; }
+        public string Label { get; set; }
+        public int SortIndex { get; set; }
         public string OutputFile { get; set; }
         public string PaperName { get; set; }
 
-        public int 序号 => SortIndexVal;
-        public string 标签 => LabelVal;
+        public int 序号 => SortIndex;
+        public string 标签 => Label;
         /// <summary>
         /// Sizes are shown rounded to whole units, for example 419.6 becomes "420".
         /// </summary>
-        public string 宽mm => WidthVal.ToString("F0");
-        public string 高mm => HeightVal.ToString("F0");
-        public string 方向 => IsLandscapeVal ? "横" : "竖";
+        public string 宽mm => Width.ToString("F0");
+        public string 高mm => Height.ToString("F0");
+        public string 方向 => IsLandscape ? "横" : "竖";
         public string 纸张 => PaperName;
         public double CenterX => Center.X;
         public double CenterY => Center.Y;
@@ -483,13 +483,13 @@ namespace TORLERO
             // Center Z is always 0, whatever the Z values of min and max are. For example, min
             // (0,0) and max (420,297) give center (210,148.5), width 420, height 297, landscape.
             Center = new Point3d((min.X + max.X) / 2.0, (min.Y + max.Y) / 2.0, 0);
-            WidthVal = max.X - min.X;
-            HeightVal = max.Y - min.Y;
+            Width = max.X - min.X;
+            Height = max.Y - min.Y;
             // A square frame counts as portrait ("竖"), because only a strictly wider frame is
             // landscape.
-            IsLandscapeVal = WidthVal > HeightVal;
-            LabelVal = "";
-            SortIndexVal = 0;
+            IsLandscape = Width > Height;
+            Label = "";
+            SortIndex = 0;
             OutputFile = "";
             PaperName = "";
         }

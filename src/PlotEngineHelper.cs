@@ -197,7 +197,7 @@ namespace TORLERO
                     catch (System.Exception ex) { ed.WriteMessage($"\n[DIAG] SetPlotPaperUnits error: {ex.Message}"); throw; }
 
                     // 8. 旋转
-                    if (frame.IsLandscapeVal)
+                    if (frame.IsLandscape)
                     {
                         try { pv.SetPlotRotation(frameSettings, PlotRotation.Degrees000); }
                         catch (System.Exception ex) { ed.WriteMessage($"\n[DIAG] SetPlotRotation(0) error: {ex.Message}"); throw; }
