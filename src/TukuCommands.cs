@@ -193,7 +193,7 @@ namespace TORLERO
                 }
                 else
                 {
-                    InsertTukuAsSingleLine(newBrId, dwgName);
+                    InsertTukuExploded(newBrId, dwgName);
                 }
             }
         }
@@ -231,7 +231,7 @@ namespace TORLERO
         /// <summary>
         /// 插入模式：炸开插入 - 反复炸开所有非动态块引用，擦除已炸开的块引用
         /// </summary>
-        private void InsertTukuAsSingleLine(ObjectId brId, string dwgName)
+        private void InsertTukuExploded(ObjectId brId, string dwgName)
         {
             using (Transaction tr = _db.TransactionManager.StartTransaction())
             {
