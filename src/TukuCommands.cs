@@ -423,7 +423,7 @@ namespace TORLERO
 
                     // Every new reference that is not dynamic is erased, so only dynamic blocks
                     // from the file remain.
-                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference zjbBr && !zjbBr.IsErased && !zjbBr.IsDynamicBlock)
+                    if (tr.GetObject(id, OpenMode.ForRead) is BlockReference newBr && !newBr.IsErased && !newBr.IsDynamicBlock)
                     {
                         nonDynamicIds.Add(id);
                     }
@@ -455,10 +455,10 @@ namespace TORLERO
                         {
                             if (preExisting.Contains(id)) continue;
 
-                            if (tr.GetObject(id, OpenMode.ForRead) is BlockReference zjbBr && !zjbBr.IsErased && zjbBr.IsDynamicBlock)
+                            if (tr.GetObject(id, OpenMode.ForRead) is BlockReference newBr && !newBr.IsErased && newBr.IsDynamicBlock)
                             {
-                                zjbBr.UpgradeOpen();
-                                zjbBr.Layer = cfg.LayerName;
+                                newBr.UpgradeOpen();
+                                newBr.Layer = cfg.LayerName;
                             }
                         }
                     }
