@@ -210,8 +210,7 @@ namespace TORLERO
                 using (Transaction tr = _db.TransactionManager.StartTransaction())
                 {
                     LayerTable lt = (LayerTable)tr.GetObject(_db.LayerTableId, OpenMode.ForRead);
-                    bool layerExists = lt.Has(cfg.LayerName);
-                    if (!layerExists)
+                    if (!lt.Has(cfg.LayerName))
                     {
                         // If the configured layer is missing, the reference keeps its current
                         // layer and the same success message is written.
@@ -442,9 +441,7 @@ namespace TORLERO
 
                 // 设置所有新增动态块引用的图层（如果 config 存在）
                 LXSettings.LayerConfig cfg = null;
-                bool hasLayerCfg = LXSettings.LayerConfigs.TryGetValue("LX_TUKU", out cfg);
-
-                if (hasLayerCfg && cfg != null && !string.IsNullOrEmpty(cfg.LayerName))
+                if (LXSettings.LayerConfigs.TryGetValue("LX_TUKU", out cfg) && cfg != null && !string.IsNullOrEmpty(cfg.LayerName))
                 {
                     LayerTable lt = (LayerTable)tr.GetObject(_db.LayerTableId, OpenMode.ForRead);
                     if (lt.Has(cfg.LayerName))
