@@ -496,7 +496,7 @@ public class HTJCommands
         var topH = hLines.GroupBy(h => Math.Round(h.y, 1))
             .Select(g => g.OrderByDescending(h => h.len).First())
             .OrderByDescending(h => h.len).Take(2).ToList();
-        var rightV = vLines.GroupBy(v => Math.Round(v.x, 1))
+        var topV = vLines.GroupBy(v => Math.Round(v.x, 1))
             .Select(g => g.OrderByDescending(v => v.len).First())
             .OrderByDescending(v => v.len).Take(2).ToList();
 
@@ -504,7 +504,7 @@ public class HTJCommands
         (Point3d pt, double score)? best = null;
         foreach (var hl in topH)
         {
-            foreach (var vl in rightV)
+            foreach (var vl in topV)
             {
                 var pt = new Point3d(vl.x, hl.y, 0);
                 if (pt.X >= hl.minX - 0.01 && pt.X <= hl.maxX + 0.01 &&
@@ -523,7 +523,7 @@ public class HTJCommands
         // 交叉豁免：如果严格交点找不到，放宽到10mm找最佳
         foreach (var hl in topH)
         {
-            foreach (var vl in rightV)
+            foreach (var vl in topV)
             {
                 var pt = new Point3d(vl.x, hl.y, 0);
                 double distX = pt.X < hl.minX - 0.01 || pt.X > hl.maxX + 0.01
