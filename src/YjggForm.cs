@@ -120,7 +120,7 @@ namespace TORLERO
             this.MinimizeBox = false;
             
             Font f = new Font("Microsoft YaHei UI", 9f);
-            Font fBold = new Font("Microsoft YaHei UI", 9.5f);
+            Font fInput = new Font("Microsoft YaHei UI", 9.5f);
             // y is the running top of the next row, and each block adds its own height plus a gap.
             int y = 16;
 
@@ -144,13 +144,13 @@ namespace TORLERO
 
             _lblW = new Label { Text = "总宽 (mm):", Location = new Point(20, y), Size = new Size(120, 24), Font = f };
             Controls.Add(_lblW);
-            _txtWidth = new TextBox { Location = new Point(140, y), Size = new Size(140, 26), Font = fBold };
+            _txtWidth = new TextBox { Location = new Point(140, y), Size = new Size(140, 26), Font = fInput };
             Controls.Add(_txtWidth);
             y += 34;
 
             _lblH = new Label { Text = "总高 (mm):", Location = new Point(20, y), Size = new Size(120, 24), Font = f };
             Controls.Add(_lblH);
-            _txtHeight = new TextBox { Location = new Point(140, y), Size = new Size(140, 26), Font = fBold };
+            _txtHeight = new TextBox { Location = new Point(140, y), Size = new Size(140, 26), Font = fInput };
             Controls.Add(_txtHeight);
             y += 40;
 
