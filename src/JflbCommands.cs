@@ -130,7 +130,6 @@ namespace TORLERO
         private List<double> CollectHLevelsGlobal(double cx)
         {
             List<double> levels = new List<double>();
-            List<double> result;
             using (Transaction tr = _db.TransactionManager.StartTransaction())
             {
                 BlockTable bt = (BlockTable)tr.GetObject(_db.BlockTableId, OpenMode.ForRead);
@@ -174,12 +173,11 @@ namespace TORLERO
                         }
                     }
                 }
-                result = levels;
             }
             // 排序去重(容差1mm)
-            result.Sort();
+            levels.Sort();
             List<double> uniq = new List<double>();
-            foreach (double v in result)
+            foreach (double v in levels)
             {
                 // Each value is compared only with the last value kept. For example, 0, 0.8 and
                 // 1.6 keep 0 and 1.6, because 1.6 is more than 1 away from 0 even though it is
