@@ -190,9 +190,9 @@ namespace TORLERO
 
         /// 从已排序水平线列表里, 选出紧贴 cursorY 上下两侧的两条线作为顶底边界
         private bool GetInnerRangeAtY(double cursorY, List<double> levels,
-                                      out double bottomTop, out double topBottom)
+                                      out double yBottom, out double yTop)
         {
-            bottomTop = 0; topBottom = 0;
+            yBottom = 0; yTop = 0;
             if (levels.Count == 0) return false;
 
             // The search starts from the outermost levels. If no level lies on one side of
@@ -216,8 +216,8 @@ namespace TORLERO
                 }
                 if (top == double.MaxValue) return false;
             }
-            bottomTop = bottom;
-            topBottom = top;
+            yBottom = bottom;
+            yTop = top;
             return true;
         }
 
