@@ -501,10 +501,10 @@ namespace TORLERO
             cmbPageOrder.MouseWheel += (s, e) => ((HandledMouseEventArgs)e).Handled = true;
 
             AddParamLabel(tabParams, "文字样式:", 385, y);
-            txtPageTextStyle = new ComboBox();
-            txtPageTextStyle.Left = 460; txtPageTextStyle.Top = y - 2; txtPageTextStyle.Width = 120;
-            txtPageTextStyle.DropDownStyle = ComboBoxStyle.DropDown;
-            txtPageTextStyle.Items.Clear();
+            cmbPageTextStyle = new ComboBox();
+            cmbPageTextStyle.Left = 460; cmbPageTextStyle.Top = y - 2; cmbPageTextStyle.Width = 120;
+            cmbPageTextStyle.DropDownStyle = ComboBoxStyle.DropDown;
+            cmbPageTextStyle.Items.Clear();
             try
             {
                 // With no active drawing, doc is null and the resulting exception falls through to
@@ -521,30 +521,30 @@ namespace TORLERO
                         try
                         {
                             var tsr = (TextStyleTableRecord)tr.GetObject(id, OpenMode.ForRead);
-                            txtPageTextStyle.Items.Add(tsr.Name);
+                            cmbPageTextStyle.Items.Add(tsr.Name);
                         }
                         catch { }
                     }
                     tr.Commit();
                 }
             }
-            catch { txtPageTextStyle.Items.Add("Standard"); }
+            catch { cmbPageTextStyle.Items.Add("Standard"); }
             if (!string.IsNullOrEmpty(LXSettings.PageTextStyle))
             {
                 bool found = false;
-                for (int ci = 0; ci < txtPageTextStyle.Items.Count; ci++)
-                    if (txtPageTextStyle.Items[ci].ToString() == LXSettings.PageTextStyle) { txtPageTextStyle.SelectedIndex = ci; found = true; break; }
+                for (int ci = 0; ci < cmbPageTextStyle.Items.Count; ci++)
+                    if (cmbPageTextStyle.Items[ci].ToString() == LXSettings.PageTextStyle) { cmbPageTextStyle.SelectedIndex = ci; found = true; break; }
                 // A saved style missing from this drawing is still added and selected, so the
                 // setting is kept rather than silently replaced.
-                if (!found) { txtPageTextStyle.Items.Add(LXSettings.PageTextStyle); txtPageTextStyle.SelectedIndex = txtPageTextStyle.Items.Count - 1; }
+                if (!found) { cmbPageTextStyle.Items.Add(LXSettings.PageTextStyle); cmbPageTextStyle.SelectedIndex = cmbPageTextStyle.Items.Count - 1; }
             }
-            else if (txtPageTextStyle.Items.Count > 0)
+            else if (cmbPageTextStyle.Items.Count > 0)
             {
-                txtPageTextStyle.SelectedIndex = 0;
+                cmbPageTextStyle.SelectedIndex = 0;
             }
-            if (txtPageTextStyle.SelectedIndex < 0) txtPageTextStyle.SelectedIndex = 0;
-            tabParams.Controls.Add(txtPageTextStyle);
-            txtPageTextStyle.MouseWheel += (s, e) => ((HandledMouseEventArgs)e).Handled = true;
+            if (cmbPageTextStyle.SelectedIndex < 0) cmbPageTextStyle.SelectedIndex = 0;
+            tabParams.Controls.Add(cmbPageTextStyle);
+            cmbPageTextStyle.MouseWheel += (s, e) => ((HandledMouseEventArgs)e).Handled = true;
             y += 30;
 
             numPageTextHeight = new NumericUpDown();

@@ -23,7 +23,7 @@ namespace TORLERO
         internal NumericUpDown numGlassDoorInset, numGlassDoorAngle, numGlassDoorScale, numGlassDoorColor;
         internal NumericUpDown numFrameGap, numCutDepth, numCutWidth, numPageColor, numPageTextHeight, numTTTextHeight, numHBBZPrecision;
         internal ComboBox cboDoorMode, cboShelfMode, cboWallMode, cmbActiveShelfTextStyle, cmbGlassDoorPattern;
-        internal ComboBox cmbFrameName, cmbFrameOffsetDir, cmbPageOrder, txtPageTextStyle, cmbTTTextStyle;
+        internal ComboBox cmbFrameName, cmbFrameOffsetDir, cmbPageOrder, cmbPageTextStyle, cmbTTTextStyle;
         internal TextBox txtHandleGap, txtLightText, txtActiveShelfText, txtPageKeywords;
         internal CheckBox chkActiveShelfText, chkPmFollowLayer;
 
@@ -128,7 +128,7 @@ namespace TORLERO
             LXSettings.PageKeywords = txtPageKeywords.Text.Trim();
             LXSettings.PageColor = (int)numPageColor.Value;
             LXSettings.PageOrder = cmbPageOrder.SelectedIndex;
-            LXSettings.PageTextStyle = txtPageTextStyle.Text.Trim();
+            LXSettings.PageTextStyle = cmbPageTextStyle.Text.Trim();
             // 界面显示百分数，存为比例：60 → 0.6
             LXSettings.PageTextHeight = (double)numPageTextHeight.Value / 100.0;
             LXSettings.TTTextStyle = cmbTTTextStyle.Text.Trim();
