@@ -17,43 +17,43 @@ namespace TORLERO
             // The panel starts hidden. AutoScroll lets the long command list scroll inside it.
             tabLayers.Visible = false;
 
-            // c is the running y position in pixels. Each command row adds 28, for example 35 rows
-            // take 980 pixels below the header.
-            int c = 10;
-            AddSectionLabel(tabLayers, "图层设置", 10, c); c += 24;
-            AddSeparator(tabLayers, 10, c, 596); c += 12;
+            // y is the running vertical position in pixels. Each command row adds 28, for example
+            // 35 rows take 980 pixels below the header.
+            int y = 10;
+            AddSectionLabel(tabLayers, "图层设置", 10, y); y += 24;
+            AddSeparator(tabLayers, 10, y, 596); y += 12;
 
             System.Windows.Forms.Label info = new System.Windows.Forms.Label
             {
                 Text = "每个命令自动匹配图层，未修改则使用默认值。",
-                Location = new Point(10, c), Size = new Size(580, 20),
+                Location = new Point(10, y), Size = new Size(580, 20),
                 Font = new Font("Microsoft YaHei UI", 8.5f),
                 ForeColor = Color.FromArgb(120, 130, 150),
             };
-            tabLayers.Controls.Add(info); c += 24;
+            tabLayers.Controls.Add(info); y += 24;
 
             // 表头
-            System.Windows.Forms.Label h1 = new System.Windows.Forms.Label { Text = "命令", Location = new Point(10, c), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
-            System.Windows.Forms.Label h2 = new System.Windows.Forms.Label { Text = "图层名", Location = new Point(94, c), Size = new Size(100, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
-            System.Windows.Forms.Label h3 = new System.Windows.Forms.Label { Text = "颜色", Location = new Point(198, c), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
-            System.Windows.Forms.Label h5 = new System.Windows.Forms.Label { Text = "线型", Location = new Point(284, c), Size = new Size(100, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
-            System.Windows.Forms.Label h6 = new System.Windows.Forms.Label { Text = "比例", Location = new Point(390, c), Size = new Size(60, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
-            System.Windows.Forms.Label h4 = new System.Windows.Forms.Label { Text = "说明", Location = new Point(454, c), Size = new Size(140, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h1 = new System.Windows.Forms.Label { Text = "命令", Location = new Point(10, y), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h2 = new System.Windows.Forms.Label { Text = "图层名", Location = new Point(94, y), Size = new Size(100, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h3 = new System.Windows.Forms.Label { Text = "颜色", Location = new Point(198, y), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h5 = new System.Windows.Forms.Label { Text = "线型", Location = new Point(284, y), Size = new Size(100, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h6 = new System.Windows.Forms.Label { Text = "比例", Location = new Point(390, y), Size = new Size(60, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
+            System.Windows.Forms.Label h4 = new System.Windows.Forms.Label { Text = "说明", Location = new Point(454, y), Size = new Size(140, 22), Font = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold), ForeColor = Color.FromArgb(66, 139, 237) };
             tabLayers.Controls.Add(h1); tabLayers.Controls.Add(h2); tabLayers.Controls.Add(h3); tabLayers.Controls.Add(h5); tabLayers.Controls.Add(h6); tabLayers.Controls.Add(h4);
-            c += 26;
+            y += 26;
 
             string[] layerCmds = { "LX_BJBF", "LX_ZLB", "LX_SCGM", "LX_BLM", "LX_SCCB", "LX_PYDX", "LX_GZX", "LX_YJBZ", "LX_MLS", "LX_CML", "LX_SCDD", "LX_SCBB", "LX_SCYG", "LX_WCT", "LX_NCT", "LX_XX", "LX_KMX", "LX_HDCB", "LX_ZDX", "LX_SCSX", "LX_DYT", "LX_HQT", "LX_NKBZ", "LX_HBBZ", "LX_PM", "LX_DDBJ", "LX_DDJF", "LX_TT", "LX_XQ", "LX_FZB", "LX_CHE", "LX_JFLB", "LX_JX", "LX_KJ", "LX_SCLB" };
             foreach (string cmd in layerCmds)
             {
-                // Commands with no entry in LayerConfigs get no row, and c does not advance, so
+                // Commands with no entry in LayerConfigs get no row, and y does not advance, so
                 // the remaining rows close up with no gaps.
                 if (!LXSettings.LayerConfigs.ContainsKey(cmd)) continue;
                 var cfg = LXSettings.LayerConfigs[cmd];
 
-                System.Windows.Forms.Label label = new System.Windows.Forms.Label { Text = cfg.Description, Location = new Point(10, c), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 8.5f), ForeColor = Color.FromArgb(60, 70, 90) };
+                System.Windows.Forms.Label label = new System.Windows.Forms.Label { Text = cfg.Description, Location = new Point(10, y), Size = new Size(80, 22), Font = new Font("Microsoft YaHei UI", 8.5f), ForeColor = Color.FromArgb(60, 70, 90) };
                 tabLayers.Controls.Add(label);
 
-                System.Windows.Forms.TextBox tb = new System.Windows.Forms.TextBox { Text = cfg.LayerName, Location = new Point(94, c), Size = new Size(100, 24), BackColor = Color.White, ForeColor = Color.FromArgb(30, 35, 45), BorderStyle = BorderStyle.FixedSingle };
+                System.Windows.Forms.TextBox tb = new System.Windows.Forms.TextBox { Text = cfg.LayerName, Location = new Point(94, y), Size = new Size(100, 24), BackColor = Color.White, ForeColor = Color.FromArgb(30, 35, 45), BorderStyle = BorderStyle.FixedSingle };
                 // Every control in the row carries the command name in Tag. The layer lists are
                 // appended in the same order, so index i in each list belongs to the same command.
                 tb.Tag = cmd;
@@ -64,14 +64,14 @@ namespace TORLERO
                 // The stored index is kept only in 1 to 256; anything else, including negatives,
                 // shows as 0, so the Value setter never gets a number outside the control's range.
                 numColor.Value = (cfg.ColorIndex > 0 && cfg.ColorIndex <= 256) ? cfg.ColorIndex : 0;
-                numColor.Location = new Point(198, c); numColor.Size = new Size(58, 24);
+                numColor.Location = new Point(198, y); numColor.Size = new Size(58, 24);
                 numColor.BackColor = Color.White; numColor.ForeColor = Color.FromArgb(30, 35, 45);
                 numColor.Tag = cmd;
                 DisableMouseWheel(numColor);
                 tabLayers.Controls.Add(numColor);
                 layerColorNums.Add(numColor);
                 Panel colorBox = new Panel();
-                colorBox.Location = new Point(260, c + 2);
+                colorBox.Location = new Point(260, y + 2);
                 colorBox.Size = new Size(18, 18);
                 colorBox.BorderStyle = BorderStyle.FixedSingle;
                 int cidx = (int)numColor.Value;
@@ -93,7 +93,7 @@ namespace TORLERO
                 // 线型下拉框：固定宽度
                 ComboBox ltCombo = new ComboBox();
                 ltCombo.DropDownStyle = ComboBoxStyle.DropDownList;
-                ltCombo.Location = new Point(284, c); ltCombo.Size = new Size(100, 24);
+                ltCombo.Location = new Point(284, y); ltCombo.Size = new Size(100, 24);
                 ltCombo.Font = new Font("Microsoft YaHei UI", 8.5f);
                 for (int i = 0; i < LXSettings.LineTypeNames.GetLength(0); i++) { ltCombo.Items.Add(LXSettings.LineTypeNames[i, 1]); }
                 // An empty line type is shown as continuous. Otherwise, the stored name is
@@ -111,7 +111,7 @@ namespace TORLERO
 
                 // 比例输入框：固定宽度
                 NumericUpDown numLTScale = new NumericUpDown();
-                numLTScale.Location = new Point(390, c); numLTScale.Size = new Size(60, 24);
+                numLTScale.Location = new Point(390, y); numLTScale.Size = new Size(60, 24);
                 // Minimum and Maximum are set before Value so the range check uses these bounds.
                 numLTScale.Minimum = 0.1m; numLTScale.Maximum = 100; numLTScale.DecimalPlaces = 1; numLTScale.Increment = 0.1m;
                 // A zero or negative scale falls back to 1.0. A positive stored scale is clamped
@@ -124,9 +124,9 @@ namespace TORLERO
                 tabLayers.Controls.Add(numLTScale);
                 layerLTScaleNums.Add(numLTScale);
 
-                System.Windows.Forms.Label lblDesc = new System.Windows.Forms.Label { Text = "[" + cmd + "]", Location = new Point(454, c), Size = new Size(150, 22), Font = new Font("Microsoft YaHei UI", 7.5f), ForeColor = Color.FromArgb(150, 155, 170) };
+                System.Windows.Forms.Label lblDesc = new System.Windows.Forms.Label { Text = "[" + cmd + "]", Location = new Point(454, y), Size = new Size(150, 22), Font = new Font("Microsoft YaHei UI", 7.5f), ForeColor = Color.FromArgb(150, 155, 170) };
                 tabLayers.Controls.Add(lblDesc);
-                c += 28;
+                y += 28;
             }
         }
 
