@@ -260,7 +260,7 @@ namespace TORLERO
             // The "未分类" group is listed first, but only when some item has no category. Configured
             // categories follow in their saved order. Empty names and duplicates are skipped.
             if (cfg.Items.Any(i => string.IsNullOrEmpty(i.Category)))
-                order.Add("未分类");
+                order.Add(KjkbPanel.Unclassified);
             foreach (var c in cfg.Categories)
                 if (!string.IsNullOrEmpty(c) && !order.Contains(c))
                     order.Add(c);
@@ -268,11 +268,11 @@ namespace TORLERO
             foreach (var cat in order)
             {
                 var items = cfg.Items
-                    .Where(i => string.IsNullOrEmpty(i.Category) ? cat == "未分类" : i.Category == cat)
+                    .Where(i => string.IsNullOrEmpty(i.Category) ? cat == KjkbPanel.Unclassified : i.Category == cat)
                     .ToList();
                 // Categories with no commands are hidden. "未分类" never reaches this point empty,
                 // because it is only added to order when it has items.
-                if (items.Count == 0 && cat != "未分类") continue;
+                if (items.Count == 0 && cat != KjkbPanel.Unclassified) continue;
                 _groupsHost.Controls.Add(CreateCategoryBlock(cat, items, btnW, panelW));
             }
 
@@ -313,7 +313,7 @@ namespace TORLERO
             };
             // The pseudo-category "未分类" cannot be renamed or deleted. It has no entry in
             // Categories to change.
-            if (_editMode && cat != "未分类")
+            if (_editMode && cat != KjkbPanel.Unclassified)
             {
                 lbl.Cursor = Cursors.Hand;
                 // A copy is kept for the click handler, so each handler holds its own category
@@ -323,7 +323,7 @@ namespace TORLERO
                 lbl.ForeColor = Color.FromArgb(0, 160, 255);
             }
             header.Controls.Add(lbl);
-            if (_editMode && cat != "未分类")
+            if (_editMode && cat != KjkbPanel.Unclassified)
             {
                 var dcat = cat;
                 var del = new Button
@@ -456,7 +456,7 @@ namespace TORLERO
 
                 // "未分类" is only a display name. In the data, an empty Category means
                 // uncategorised, so the name is mapped back to "" before it is compared or stored.
-                string newCat = targetCat == "未分类" ? "" : targetCat;
+                string newCat = targetCat == KjkbPanel.Unclassified ? "" : targetCat;
                 // Dropping into the command's own area reorders it. Dropping into another area
                 // only changes its Category, and the item then sits at its existing position in
                 // Items within the new group.
@@ -537,7 +537,7 @@ namespace TORLERO
                 }
                 var lblCat = new Label { Text = "分类:", Left = 10, Top = 358, Width = 440 };
                 var cbCat = new ComboBox { Left = 10, Top = 378, Width = 440, DropDownStyle = ComboBoxStyle.DropDownList };
-                cbCat.Items.Add("未分类");
+                cbCat.Items.Add(KjkbPanel.Unclassified);
                 foreach (var c in _owner.Config.Categories)
                     if (!string.IsNullOrEmpty(c)) cbCat.Items.Add(c);
                 cbCat.SelectedIndex = 0;
@@ -560,7 +560,7 @@ namespace TORLERO
                     if (list.SelectedIndex < 0 || list.SelectedIndex >= rest.Count) return;
                     string cmd = rest[list.SelectedIndex][0];
                     string cat = cbCat.SelectedItem as string;
-                    if (cat == "未分类") cat = "";
+                    if (cat == KjkbPanel.Unclassified) cat = "";
                     _owner.Config.Items.Add(new KjkbPanel.PanelItem
                     {
                         Command = cmd,
@@ -605,7 +605,7 @@ namespace TORLERO
                     string v = tb.Text.Trim();
                     // Blank names and the reserved "未分类" are rejected without a message. Only real
                     // duplicates get a notice.
-                    if (string.IsNullOrEmpty(v) || v == "未分类") return;
+                    if (string.IsNullOrEmpty(v) || v == KjkbPanel.Unclassified) return;
                     if (_owner.Config.Categories.Contains(v))
                     {
                         MessageBox.Show("分类 \"" + v + "\" 已存在。", "添加分类", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -644,7 +644,7 @@ namespace TORLERO
             string v = PromptText("添加分类", "分类名称:");
             if (string.IsNullOrEmpty(v)) return;
             v = v.Trim();
-            if (v == "未分类") return;
+            if (v == KjkbPanel.Unclassified) return;
             if (_owner.Config.Categories.Contains(v)) return;
             _owner.Config.Categories.Add(v);
             _owner.NotifyChanged();
@@ -657,7 +657,7 @@ namespace TORLERO
             v = v.Trim();
             // An unchanged name or the reserved name is ignored. Renaming to an existing category
             // name is refused with a notice, as adding one is.
-            if (v == cat || v == "未分类") return;
+            if (v == cat || v == KjkbPanel.Unclassified) return;
             if (_owner.Config.Categories.Contains(v))
             {
                 MessageBox.Show("分类 \"" + v + "\" 已存在。", "重命名分类", MessageBoxButtons.OK, MessageBoxIcon.Information);
