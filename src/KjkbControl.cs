@@ -171,7 +171,7 @@ namespace TORLERO
 
         private static Button MakeCellButton(string text, Color back)
         {
-            var b = new Button
+            return new Button
             {
                 Text = text,
                 Dock = DockStyle.Fill,
@@ -181,7 +181,6 @@ namespace TORLERO
                 FlatAppearance = { BorderSize = 0 },
                 Margin = new Padding(1)
             };
-            return b;
         }
 
         // 根据列数/行数重新设置网格尺寸并清空现有行列造型
@@ -250,10 +249,10 @@ namespace TORLERO
             _groupsHost.Controls.Clear();
 
             var cfg = _owner.Config;
-            const int minBtn = 60;
+            const int minPanelW = 60;
             // Block width follows the control's width, with a floor of 60 px. Button width stays
             // fixed at 84, and the area wraps buttons onto more rows.
-            int panelW = Math.Max(minBtn, ClientSize.Width);
+            int panelW = Math.Max(minPanelW, ClientSize.Width);
             int btnW = 84;
 
             var order = new List<string>();
@@ -316,16 +315,12 @@ namespace TORLERO
             if (_editMode && cat != KjkbPanel.Unclassified)
             {
                 lbl.Cursor = Cursors.Hand;
-                // A copy is kept for the click handler, so each handler holds its own category
-                // name.
-                var tcat = cat;
-                lbl.Click += (s, e) => OnRenameCategory(tcat);
+                lbl.Click += (s, e) => OnRenameCategory(cat);
                 lbl.ForeColor = Color.FromArgb(0, 160, 255);
             }
             header.Controls.Add(lbl);
             if (_editMode && cat != KjkbPanel.Unclassified)
             {
-                var dcat = cat;
                 var del = new Button
                 {
                     Text = "×",
@@ -337,7 +332,7 @@ namespace TORLERO
                     FlatAppearance = { BorderSize = 0 },
                     Margin = new Padding(4, 2, 0, 0)
                 };
-                del.Click += (s, e) => OnDeleteCategory(dcat);
+                del.Click += (s, e) => OnDeleteCategory(cat);
                 header.Controls.Add(del);
             }
             block.Controls.Add(header);
@@ -389,10 +384,9 @@ namespace TORLERO
                     FlatAppearance = { BorderSize = 0 }
                 };
                 _tooltip.SetToolTip(btn, btnTip);
-                var b = btn;
                 btn.Click += (s, e) => OnCmdClick((CmdButton)s);
-                AttachDrag(b, area);
-                area.Controls.Add(b);
+                AttachDrag(btn, area);
+                area.Controls.Add(btn);
             }
             block.Controls.Add(area);
             return block;
@@ -532,8 +526,7 @@ namespace TORLERO
                 var list = new ListBox { Left = 10, Top = 28, Width = 440, Height = 320 };
                 foreach (var c in rest)
                 {
-                    string item = c.Length > 1 ? c[0] + "  " + c[1] : c[0];
-                    list.Items.Add(item);
+                    list.Items.Add(c.Length > 1 ? c[0] + "  " + c[1] : c[0]);
                 }
                 var lblCat = new Label { Text = "分类:", Left = 10, Top = 358, Width = 440 };
                 var cbCat = new ComboBox { Left = 10, Top = 378, Width = 440, DropDownStyle = ComboBoxStyle.DropDownList };
