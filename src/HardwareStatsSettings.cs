@@ -13,19 +13,19 @@ namespace TORLERO
     {
         private static string _configPath;
 
-        // 0. 灯带识别关键词（图块名中包含此关键词即视为灯带）
+        // 灯带识别关键词（图块名中包含此关键词即视为灯带）
         public static string LightStripKeyword = "灯带";
 
-        // 1. 功率设置 - 每厘米用电量（瓦/厘米）
+        // 功率设置 - 每厘米用电量（瓦/厘米）
         public static double LightPowerDensity = 10.0;
 
-        // 2. 电源规格列表
+        // 电源规格列表
         public static List<int> PowerSpecs = new List<int> { 36, 60, 100 };
 
         // 电源利用率（实际功率 = 额定功率 × 此比例）
         public static double PowerUsageRatio = 0.8;
 
-        // 3. 夹子个数规则
+        // 夹子个数规则
         public static List<ClipRule> ClipRules = new List<ClipRule>
         {
             new ClipRule { MaxLength = 1000, Count = 2 },
@@ -34,32 +34,32 @@ namespace TORLERO
             new ClipRule { MaxLength = 6000, Count = 8 },
         };
 
-        // 4. 接线盒门槛（每定个数）
+        // 接线盒门槛（每定个数）
         public static int JunctionBoxThreshold = 6;
 
-        // 5. 开关选项
+        // 开关选项
         public static string SwitchWireType = "无线";   // 无线 / 有线
         public static string SwitchType = "触摸";       // 触摸 / 按钮
 
-        // 6. 合页志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"合页"行）
+        // 合页志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"合页"行）
         public static string HingeSetting = "";
 
-        // 6. 导轨志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"导轨"行）
+        // 导轨志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"导轨"行）
         public static string RailSetting = "";
 
-        // 6. 拉手志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"拉手"行）
+        // 拉手志数（空=未设置，统计时跳过，否则按 value*4 统计，同规格累加到"拉手"行）
         public static string HandleSetting = "";
 
-        // 7. 衣杆关键词（图块名中包含此关键词即视为衣杆）
+        // 衣杆关键词（图块名中包含此关键词即视为衣杆）
         public static string RodKeyword = "衣杆";
 
-        // 7. 衣杆头厚度（左右两端各减去此值得到有效长度，单位 mm）
+        // 衣杆头厚度（左右两端各减去此值得到有效长度，单位 mm）
         public static double RodHeadThickness = 5.0;
 
-        // 7. 衣杆规格（直径，单位 mm，用于统计规格文字）
+        // 衣杆规格（直径，单位 mm，用于统计规格文字）
         public static double RodDiameter = 30.0;
 
-        // 7. 衣杆中间挂椅门槛（长度 ≥ 此值时在坐标原点插入挂椅图块，单位 mm）
+        // 衣杆中间挂椅门槛（长度 ≥ 此值时在坐标原点插入挂椅图块，单位 mm）
         public static double RodCenterHangerThreshold = 1100.0;
 
         static HardwareStatsSettings()
