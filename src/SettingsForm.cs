@@ -630,8 +630,7 @@ namespace TORLERO
                 // 没有保存的配置，用传入的图层名
                 if (!string.IsNullOrEmpty(layerName))
                 {
-                    var layerId = EnsureLayer(layerName, db, tr);
-                    ent.LayerId = layerId;
+                    ent.LayerId = EnsureLayer(layerName, db, tr);
                 }
                 return;
             }
@@ -643,8 +642,7 @@ namespace TORLERO
             
             if (!string.IsNullOrEmpty(actualLayerName))
             {
-                var layerId = EnsureLayer(actualLayerName, db, tr);
-                ent.LayerId = layerId;
+                ent.LayerId = EnsureLayer(actualLayerName, db, tr);
             }
             
             // Colour index 0 or below means "not set", so the entity keeps its default colour.
