@@ -55,19 +55,19 @@ namespace TORLERO
                         {
                             // 双线模式：每块层板画两条垂直线
                             // 右线
-                            Autodesk.AutoCAD.DatabaseServices.Line lineLeft = new Autodesk.AutoCAD.DatabaseServices.Line(
+                            Autodesk.AutoCAD.DatabaseServices.Line lineRight = new Autodesk.AutoCAD.DatabaseServices.Line(
                                 new Point3d(x + board, r.MinY, 0),
                                 new Point3d(x + board, r.MaxY, 0)
                             );
-                            lineLeft.ColorIndex = colorIdx;
-                            AddEntity(lineLeft, btr, tr);
+                            lineRight.ColorIndex = colorIdx;
+                            AddEntity(lineRight, btr, tr);
                             // 左线
-                            Autodesk.AutoCAD.DatabaseServices.Line lineRight = new Autodesk.AutoCAD.DatabaseServices.Line(
+                            Autodesk.AutoCAD.DatabaseServices.Line lineLeft = new Autodesk.AutoCAD.DatabaseServices.Line(
                                 new Point3d(x, r.MinY, 0),
                                 new Point3d(x, r.MaxY, 0)
                             );
-                            lineRight.ColorIndex = colorIdx;
-                            AddEntity(lineRight, btr, tr);
+                            lineLeft.ColorIndex = colorIdx;
+                            AddEntity(lineLeft, btr, tr);
                         }
                         else
                         {
