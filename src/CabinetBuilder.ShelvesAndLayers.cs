@@ -201,13 +201,13 @@ namespace TORLERO
         // 确保图层存在，返回图层 ObjectId
         private ObjectId EnsureLayer(string layerName, Database db, Transaction tr)
         {
-            var ltedLayerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (ltedLayerTable.Has(layerName))
-                return ltedLayerTable[layerName];
+            var layerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+            if (layerTable.Has(layerName))
+                return layerTable[layerName];
 
             // The table is opened read-only at first and upgraded only when a layer has to be
             // added. It is downgraded again after the add.
-            ltedLayerTable.UpgradeOpen();
+            layerTable.UpgradeOpen();
             LayerTableRecord newLayer = new LayerTableRecord();
             newLayer.Name = layerName;
 
@@ -234,9 +234,9 @@ namespace TORLERO
 
             // The linetype and colour are taken from the first LayerConfigs entry whose LayerName
             // matches. A name with no matching entry gets a plain layer.
-            ObjectId id = ltedLayerTable.Add(newLayer);
+            ObjectId id = layerTable.Add(newLayer);
             tr.AddNewlyCreatedDBObject(newLayer, true);
-            ltedLayerTable.DowngradeOpen();
+            layerTable.DowngradeOpen();
             return id;
         }
 
