@@ -538,15 +538,15 @@ namespace TORLERO
 
             // The outer outline uses colour 3 and the inner one colour 1, as the comments above
             // note.
-            ents.Add(AddPreviewPl(outerPts, 3));
+            ents.Add(MakePreviewPl(outerPts, 3));
 
             // 内侧线段：仅在检测到时添加
             if (innerPts.Count > 0)
-                ents.Add(AddPreviewPl(innerPts, 1));
+                ents.Add(MakePreviewPl(innerPts, 1));
 
             ShowPreview(ents);
 
-            Polyline AddPreviewPl(List<Point2d> pts, short color)
+            Polyline MakePreviewPl(List<Point2d> pts, short color)
             {
                 var pl = new Polyline();
                 for (int j = 0; j < pts.Count; j++)
