@@ -536,19 +536,19 @@ namespace TORLERO
 
             if (!string.IsNullOrEmpty(sizeText))
             {
-                DBText szRedText = new DBText();
-                szRedText.SetDatabaseDefaults(_db);
-                szRedText.Height = LXSettings.TjysTextHeight;
+                DBText sizeLabel = new DBText();
+                sizeLabel.SetDatabaseDefaults(_db);
+                sizeLabel.Height = LXSettings.TjysTextHeight;
             if (!string.IsNullOrEmpty(LXSettings.TjysTextStyle))
-                szRedText.TextStyleId = GetTextStyleId(_db, tr, LXSettings.TjysTextStyle);
-                szRedText.TextString = sizeText;
-                szRedText.ColorIndex = 7;
-                szRedText.Justify = AttachmentPoint.MiddleCenter;
-                szRedText.AlignmentPoint = new Point3d(cx, cy, 0);
-                szRedText.Position = new Point3d(cx, cy, 0);
-                btr.AppendEntity(szRedText);
-                tr.AddNewlyCreatedDBObject(szRedText, true);
-                SetEntityLayerByCommand(szRedText, _db, tr, layerCommand);
+                sizeLabel.TextStyleId = GetTextStyleId(_db, tr, LXSettings.TjysTextStyle);
+                sizeLabel.TextString = sizeText;
+                sizeLabel.ColorIndex = 7;
+                sizeLabel.Justify = AttachmentPoint.MiddleCenter;
+                sizeLabel.AlignmentPoint = new Point3d(cx, cy, 0);
+                sizeLabel.Position = new Point3d(cx, cy, 0);
+                btr.AppendEntity(sizeLabel);
+                tr.AddNewlyCreatedDBObject(sizeLabel, true);
+                SetEntityLayerByCommand(sizeLabel, _db, tr, layerCommand);
             }
 
             double infoX = baseX + rectSize + 10;
