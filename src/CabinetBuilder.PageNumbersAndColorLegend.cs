@@ -524,11 +524,9 @@ namespace TORLERO
             tr.AddNewlyCreatedDBObject(hatch, true);
             SetEntityLayerByCommand(hatch, _db, tr, layerCommand);
 
-            Hatch hatchObj = hatch;
-            HatchLoopTypes lt = HatchLoopTypes.Default;
             ObjectIdCollection idc = new ObjectIdCollection();
             idc.Add(recId);
-            hatchObj.AppendLoop(lt, idc);
+            hatch.AppendLoop(HatchLoopTypes.Default, idc);
             try { hatch.EvaluateHatch(true); } catch { }
 
             double cx = baseX + rectSize / 2;
