@@ -347,11 +347,11 @@ namespace TORLERO
                         // grouping as the frames, so numbers within a frame also follow reading
                         // order.
                         uniqueCells.Sort(delegate(int a, int b) {
-                            RectInfo rowA = cellRects[a];
-                            RectInfo rowB = cellRects[b];
-                            int c = rowB.MaxY.CompareTo(rowA.MaxY);
+                            RectInfo cellA = cellRects[a];
+                            RectInfo cellB = cellRects[b];
+                            int c = cellB.MaxY.CompareTo(cellA.MaxY);
                             if (c != 0) return c;
-                            return rowA.MinX.CompareTo(rowB.MinX);
+                            return cellA.MinX.CompareTo(cellB.MinX);
                         });
 
                         List<List<int>> cellRows = new List<List<int>>();
@@ -428,8 +428,8 @@ namespace TORLERO
                             {
                                 try
                                 {
-                                    TextStyleTable ts2 = (TextStyleTable)tr.GetObject(_db.TextStyleTableId, OpenMode.ForRead);
-                                    if (ts2.Has(pgStyle)) dt.TextStyleId = ts2[pgStyle];
+                                    TextStyleTable styleTable = (TextStyleTable)tr.GetObject(_db.TextStyleTableId, OpenMode.ForRead);
+                                    if (styleTable.Has(pgStyle)) dt.TextStyleId = styleTable[pgStyle];
                                 }
                                 catch { }
                             }
