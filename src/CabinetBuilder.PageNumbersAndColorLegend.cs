@@ -319,8 +319,8 @@ namespace TORLERO
                                 RectInfo cr = cellRects[ci];
                                 // The one-unit tolerance catches labels whose insertion point sits
                                 // on or just outside a cell border after transformation.
-                                if (pp.X >= cr.MinX - 1 && pp.X <= cr.MaxX + 1 &&
-                                    pp.Y >= cr.MinY - 1 && pp.Y <= cr.MaxY + 1)
+                                if (pp.X >= cr.MinX - TOL && pp.X <= cr.MaxX + TOL &&
+                                    pp.Y >= cr.MinY - TOL && pp.Y <= cr.MaxY + TOL)
                                 {
                                     // The smallest enclosing rectangle wins, so a label inside
                                     // both the whole frame outline and a small cell maps to the

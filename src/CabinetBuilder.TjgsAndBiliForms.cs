@@ -331,8 +331,8 @@ namespace TORLERO
             Action<Point3d, Point3d> addSeg = (a, b) =>
             {
                 if (Math.Min(a.X, b.X) < minX - TOL || Math.Max(a.X, b.X) > maxX + TOL || Math.Min(a.Y, b.Y) < minY - TOL || Math.Max(a.Y, b.Y) > maxY + TOL) return;
-                if (Math.Abs(a.Y - b.Y) < 1.0) hLines.Add(new InnerLineInfo(a, b));
-                else if (Math.Abs(a.X - b.X) < 1.0) vLines.Add(new InnerLineInfo(a, b));
+                if (Math.Abs(a.Y - b.Y) < TOL) hLines.Add(new InnerLineInfo(a, b));
+                else if (Math.Abs(a.X - b.X) < TOL) vLines.Add(new InnerLineInfo(a, b));
             };
             using (var tr = _db.TransactionManager.StartTransaction())
             {
