@@ -21,7 +21,7 @@ namespace TORLERO
             private TextBox txtCabSize, txtCabName, txtCabBase, txtCabFactory;
             private TextBox txtDoorSize, txtDoorName, txtDoorBase, txtDoorFactory;
             private TextBox txtSkipSize, txtSkipName, txtSkipBase, txtSkipFactory;
-            private NumericUpDown numBoardThick;
+            private NumericUpDown numDoorThick;
             private ComboBox cmbTextStyle;
             private NumericUpDown numTextHeight;
             private RadioButton rbCabTarget, rbDoorTarget, rbSkipTarget;
@@ -214,8 +214,8 @@ namespace TORLERO
                 // other two columns.
                 colTop += 28;
                 var lblDoorThick = new Label(); lblDoorThick.Text = "柜门厚度:"; lblDoorThick.Location = new Point(x2, colTop); lblDoorThick.Size = new Size(labelW, 22); Controls.Add(lblDoorThick);
-                numBoardThick = NewNumUp(x2 + fieldX, colTop, 80, 1, 100, 1, (decimal)LXSettings.TjysDoorThick);
-                Controls.Add(numBoardThick);
+                numDoorThick = NewNumUp(x2 + fieldX, colTop, 80, 1, 100, 1, (decimal)LXSettings.TjysDoorThick);
+                Controls.Add(numDoorThick);
                 // colTop has already moved to the thickness row, so subtracting 28 puts the enable
                 // box beside the texture box, in line with the other columns.
                 chkDoor = new CheckBox(); chkDoor.Text = "启用"; chkDoor.Location = new Point(x2 + fieldX + 62, colTop - 28); chkDoor.Checked = LXSettings.TjysDoorEnabled; Controls.Add(chkDoor);
@@ -304,7 +304,7 @@ namespace TORLERO
                 LXSettings.TjysSkipFactory = txtSkipFactory.Text;
                 // The decimal values are converted to double for settings, and both controls show
                 // one decimal place.
-                LXSettings.TjysDoorThick = (double)numBoardThick.Value;
+                LXSettings.TjysDoorThick = (double)numDoorThick.Value;
                 LXSettings.TjysTextStyle = cmbTextStyle.Text;
                 LXSettings.TjysTextHeight = (double)numTextHeight.Value;
                 // If the save throws, the dialog stays open and no result is set.
