@@ -111,10 +111,10 @@ namespace TORLERO
                         // per horizontal dialog unit, because LB_SETTABSTOPS takes dialog units,
                         // not pixels. For example, a string width of 434 px gives 7 px per
                         // character, or 1.75 px per unit.
-                        float dluPerPx = strSize.Width / 62.0f / 4.0f;
+                        float pxPerDlu = strSize.Width / 62.0f / 4.0f;
                         // This converts the padded pixel width into dialog units. With 1.75 px per
                         // unit, a spaceW of 120 px gives a tab1 of 68.
-                        int tab1 = (int)(spaceW / dluPerPx);
+                        int tab1 = (int)(spaceW / pxPerDlu);
                         // The tab stops are cumulative positions, not widths, so each one adds the
                         // previous column's width. With a tab1 of 68 they are 40, 108, 148, 178
                         // and 238.
