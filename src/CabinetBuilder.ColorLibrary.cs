@@ -161,16 +161,16 @@ namespace TORLERO
                 this.StartPosition = FormStartPosition.CenterParent;
                 this.MaximizeBox = false; this.MinimizeBox = false;
 
-                // y is the running top of the next row. go() advances it by 35 per label and
+                // y is the running top of the next row. AddField() advances it by 35 per label and
                 // textbox pair, so the six fields take 210 pixels before the buttons.
                 int y = 12, lblW = 72, txtW = 360, hi = 24;
 
-                go("色号:", out _txtColorCode);
-                go("颜色名字:", out _txtColorName);
-                go("基材:", out _txtMaterial);
-                go("纹理:", out _txtTexture);
-                go("厂家:", out _txtVendor);
-                go("尺寸:", out _txtSize);
+                AddField("色号:", out _txtColorCode);
+                AddField("颜色名字:", out _txtColorName);
+                AddField("基材:", out _txtMaterial);
+                AddField("纹理:", out _txtTexture);
+                AddField("厂家:", out _txtVendor);
+                AddField("尺寸:", out _txtSize);
                 y += 2;
 
                 var btnAdd = new Button()
@@ -297,7 +297,7 @@ namespace TORLERO
 
                 // Local helper that adds a right-aligned label and a textbox at the current y and
                 // then advances y. It captures y, lblW and txtW from the constructor.
-                void go(string label, out TextBox txt)
+                void AddField(string label, out TextBox txt)
                 {
                     var lbl = new Label()
                     {
