@@ -106,7 +106,7 @@ namespace TORLERO
             public int FillColor = 8;
             public double PatternScale = 1.0;
             private RadioButton rbPlan, rbElev, rbType1, rbType2, rbMarginLeft, rbMarginRight, rbFixedGap, rbFixedCount;
-            private NumericUpDown numBoardThick, numDepth, numSlotDepth, numLeftMargin, numGap, numCount;
+            private NumericUpDown numBoardThick, numDepth, numSlotDepth, numMargin, numGap, numCount;
             private CheckBox chkFill;
             private ComboBox cmbPattern;
             private NumericUpDown numFillColor;
@@ -153,10 +153,10 @@ namespace TORLERO
                 // One input box serves both margins. It starts from whichever margin the current
                 // margin mode selects.
                 double initMgn = (marginMode == 0) ? leftMargin : rightMargin;
-                numLeftMargin = new NumericUpDown { Location = new Point(55, 46), Size = new Size(70, 22) };
-                numLeftMargin.DecimalPlaces = 1; numLeftMargin.Minimum = 0; numLeftMargin.Maximum = 5000; numLeftMargin.Value = (decimal)initMgn;
-                DisableMouseWheel(numLeftMargin);
-                grpMargin.Controls.AddRange(new Control[] { rbMarginLeft, rbMarginRight, lblMgn, numLeftMargin }); Controls.Add(grpMargin); y += 88;
+                numMargin = new NumericUpDown { Location = new Point(55, 46), Size = new Size(70, 22) };
+                numMargin.DecimalPlaces = 1; numMargin.Minimum = 0; numMargin.Maximum = 5000; numMargin.Value = (decimal)initMgn;
+                DisableMouseWheel(numMargin);
+                grpMargin.Controls.AddRange(new Control[] { rbMarginLeft, rbMarginRight, lblMgn, numMargin }); Controls.Add(grpMargin); y += 88;
                 var grpSpacing = new GroupBox { Text = "分布", Location = new Point(10, y), Size = new Size(350, 80) };
                 rbFixedGap = new RadioButton { Text = "固定间距", Location = new Point(15, 20), Size = new Size(85, 22) };
                 rbFixedCount = new RadioButton { Text = "固定数量", Location = new Point(110, 20), Size = new Size(85, 22) };
@@ -199,7 +199,7 @@ namespace TORLERO
                 // Integer codes use 0 for the first radio button of each pair and 1 for the
                 // second. The single margin value goes to LeftMargin or RightMargin according to
                 // MarginMode, and the other margin is set to 0.
-                btnOk.Click += (a, b) => { Mode = rbPlan.Checked ? 0 : 1; Type = rbType1.Checked ? 0 : 1; MarginMode = rbMarginLeft.Checked ? 0 : 1; SpacingMode = rbFixedGap.Checked ? 0 : 1; BoardThick = (double)numBoardThick.Value; Depth = (double)numDepth.Value; SlotDepth = (double)numSlotDepth.Value; LeftMargin = (MarginMode == 0) ? (double)numLeftMargin.Value : 0; RightMargin = (MarginMode == 1) ? (double)numLeftMargin.Value : 0; Gap = (double)numGap.Value; Count = (int)numCount.Value; Fill = chkFill.Checked; Pattern = cmbPattern.SelectedItem != null ? cmbPattern.SelectedItem.ToString() : "ANGLE"; FillColor = (int)numFillColor.Value; PatternScale = (double)numPatternScale.Value; DialogResult = DialogResult.OK; Close(); };
+                btnOk.Click += (a, b) => { Mode = rbPlan.Checked ? 0 : 1; Type = rbType1.Checked ? 0 : 1; MarginMode = rbMarginLeft.Checked ? 0 : 1; SpacingMode = rbFixedGap.Checked ? 0 : 1; BoardThick = (double)numBoardThick.Value; Depth = (double)numDepth.Value; SlotDepth = (double)numSlotDepth.Value; LeftMargin = (MarginMode == 0) ? (double)numMargin.Value : 0; RightMargin = (MarginMode == 1) ? (double)numMargin.Value : 0; Gap = (double)numGap.Value; Count = (int)numCount.Value; Fill = chkFill.Checked; Pattern = cmbPattern.SelectedItem != null ? cmbPattern.SelectedItem.ToString() : "ANGLE"; FillColor = (int)numFillColor.Value; PatternScale = (double)numPatternScale.Value; DialogResult = DialogResult.OK; Close(); };
                 var btnCancel = new Button { Text = "取消", Size = new Size(80, 30), Location = new Point(210, y), FlatStyle = FlatStyle.Flat };
                 btnCancel.Click += (a, b) => { DialogResult = DialogResult.Cancel; Close(); };
                 Controls.AddRange(new Control[] { btnOk, btnCancel }); AcceptButton = btnOk; CancelButton = btnCancel;
