@@ -167,7 +167,7 @@ namespace TORLERO
                 DisableMouseWheel(numGap);
                 var lblCount = new Label { Text = "数量:", Location = new Point(140, 50), Size = new Size(40, 22) };
                 numCount = new NumericUpDown { Location = new Point(180, 48), Size = new Size(70, 22) };
-                numCount.DecimalPlaces = 0; numCount.Minimum = 1; numCount.Maximum = 500; numCount.Value = (decimal)count;
+                numCount.DecimalPlaces = 0; numCount.Minimum = 1; numCount.Maximum = 500; numCount.Value = count;
                 DisableMouseWheel(numCount);
                 grpSpacing.Controls.AddRange(new Control[] { rbFixedGap, rbFixedCount, lblGap, numGap, lblCount, numCount }); Controls.Add(grpSpacing); y += 88;
                 chkFill = new CheckBox { Text = "格栅填充", Location = new Point(15, y), Size = new Size(100, 22) }; chkFill.Checked = fill; Controls.Add(chkFill); y += 28;
@@ -183,7 +183,7 @@ namespace TORLERO
                 cmbPattern.SelectedIndex = patIdx;
                 var lblPatColor = new Label { Text = "颜色:", Location = new Point(190, y), Size = new Size(40, 22) };
                 numFillColor = new NumericUpDown { Location = new Point(230, y - 2), Size = new Size(60, 22) };
-                numFillColor.DecimalPlaces = 0; numFillColor.Minimum = 0; numFillColor.Maximum = 256; numFillColor.Value = (decimal)fillColor;
+                numFillColor.DecimalPlaces = 0; numFillColor.Minimum = 0; numFillColor.Maximum = 256; numFillColor.Value = fillColor;
                 DisableMouseWheel(numFillColor);
                 // chkFill was already added above. Adding it again to the same collection does not
                 // duplicate it.
