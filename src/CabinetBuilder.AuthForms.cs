@@ -65,9 +65,9 @@ namespace TORLERO {
         // 图纸自动 LoadParams 防重入时间戳
         private static DateTime _lastLoadParams = DateTime.MinValue;
 
-        internal struct Line3dSeg {
+        internal struct Line2dSeg {
             public double X1, Y1, X2, Y2;
-            public Line3dSeg(double x1, double y1, double x2, double y2) { X1 = x1; Y1 = y1; X2 = x2; Y2 = y2; }
+            public Line2dSeg(double x1, double y1, double x2, double y2) { X1 = x1; Y1 = y1; X2 = x2; Y2 = y2; }
         }
 
         // ==================== 更新提示弹窗 ====================
