@@ -128,9 +128,9 @@ namespace TORLERO
             }
 
             // === 颜色 ===
-            style.Dimclrd = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)251); // 尺寸线
-            style.Dimclre = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)251); // 尺寸界线
-            style.Dimclrt = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, (short)4); // 文字
+            style.Dimclrd = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 251); // 尺寸线
+            style.Dimclre = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 251); // 尺寸界线
+            style.Dimclrt = Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 4); // 文字
             style.Dimdli = 3.75;       // 基线间距 (DIMDLI)
             style.Dimexe = 1.0;        // 延伸超出量 (DIMEXE)
             style.Dimexo = 3.0;        // 延伸偏移原点 (DIMEXO)
