@@ -29,7 +29,7 @@ namespace TORLERO
             try
             {
                 // The mode starts from _hsideMode, so each run begins in the style last chosen,
-                // since lines 148 and 192 write the cycled mode back to that field.
+                // since the mode toggles below write the cycled mode back to that field.
                 int mode = _hsideMode;
                 string[] modeNames = { "L型", "C型", "斜切型" };
                 _ed.WriteMessage($"\n免拉手侧视图: 模式={modeNames[mode]}");
@@ -408,8 +408,8 @@ namespace TORLERO
                     case 1:
                         {
                             double totalH = bh + bkt * 2;
-                            // The C case centres on _hsideTopY, so it needs the top line stored at
-                            // line 105.
+                            // The C case centres on _hsideTopY, so it needs the top line stored by
+                            // PlaceHSide.
                             double clT = (_hsideTopY + botY) / 2 - totalH / 2;
                             double clB = clT + bkt;
                             double lshB = clT + bkt + bh;
