@@ -72,16 +72,16 @@ namespace TORLERO
                             // the start point's Y is what gets recorded.
                             if (Math.Abs(line.StartPoint.Y - line.EndPoint.Y) < 1)
                             {
-                                double avgY = line.StartPoint.Y;
+                                double lineY = line.StartPoint.Y;
                                 bool found = false;
                                 foreach (double y in horizontalLinesY)
                                 {
                                     // Y values within 1 of one already recorded are merged, so
                                     // overlapping or stacked selections still leave one entry per
                                     // height.
-                                    if (Math.Abs(y - avgY) < 1) { found = true; break; }
+                                    if (Math.Abs(y - lineY) < 1) { found = true; break; }
                                 }
-                                if (!found) horizontalLinesY.Add(avgY);
+                                if (!found) horizontalLinesY.Add(lineY);
                             }
                         }
                         else if (entity is Polyline poly)
@@ -349,7 +349,7 @@ namespace TORLERO
 
             // 本地副本参数,不修改静态配置
             double hHang = _handleTempHang ?? LXSettings.HandleHang;
-            double theight = _handleTempBottom ?? LXSettings.HandleHeight;
+            double hHeight = _handleTempBottom ?? LXSettings.HandleHeight;
             double backThick = 18;
             int mode = _handleMode;
 
@@ -367,21 +367,21 @@ namespace TORLERO
                 case 0: // L型: 背条 + 正常把手
                     // Preview and output share one layout: the backing strip sits just below the
                     // lower line, from botLineY-hHang-18 up to botLineY-hHang, and the side panel
-                    // starts there and spans theight. With botLineY=100, hHang=10, theight=40:
+                    // starts there and spans hHeight. With botLineY=100, hHang=10, hHeight=40:
                     // back 72~90, side 90~130.
                     double backTop_L = _handleBotY - hHang - backThick;
                     double backBot_L = _handleBotY - hHang;
                     double sideTop_L = backBot_L;
-                    double sideBot_L = sideTop_L + theight;
+                    double sideBot_L = sideTop_L + hHeight;
                     entities.Add(MakeRect(x1, backTop_L, x2, backBot_L, 3));
                     entities.Add(MakeRect(x1, sideTop_L, x2, sideBot_L, 3));
                     break;
 
                 case 1: // U型: L型 → 两侧各加一块
                     // U-type stacks three bands centred between the two lines: a BoardThick band,
-                    // a theight core and another BoardThick band. With lines at 200 and 100,
-                    // theight 40 and BoardThick 18: 74~92, 92~132, 132~150.
-                    double panelH = theight + LXSettings.BoardThick * 2;
+                    // a hHeight core and another BoardThick band. With lines at 200 and 100,
+                    // hHeight 40 and BoardThick 18: 74~92, 92~132, 132~150.
+                    double panelH = hHeight + LXSettings.BoardThick * 2;
                     double panelCenterY = (_handleTopY + _handleBotY) / 2.0;
                     double panelTop = panelCenterY + panelH / 2.0;
                     double panelBot = panelCenterY - panelH / 2.0;
@@ -418,7 +418,7 @@ namespace TORLERO
 
                 // 本地副本参数
                 double hHang = _handleTempHang ?? LXSettings.HandleHang;
-                double theight = _handleTempBottom ?? LXSettings.HandleHeight;
+                double hHeight = _handleTempBottom ?? LXSettings.HandleHeight;
                 double backThick = 18;
                 int mode = _handleMode;
 
@@ -438,13 +438,13 @@ namespace TORLERO
                         double backTop_L = _handleBotY - hHang - backThick;
                         double backBot_L = _handleBotY - hHang;
                         double sideTop_L = backBot_L;
-                        double sideBot_L = sideTop_L + theight;
+                        double sideBot_L = sideTop_L + hHeight;
                         entities.Add(MakeRect(x1, backTop_L, x2, backBot_L, 3));
                         entities.Add(MakeRect(x1, sideTop_L, x2, sideBot_L, 3));
                         break;
 
                     case 1: // U型
-                        double panelH = theight + LXSettings.BoardThick * 2;
+                        double panelH = hHeight + LXSettings.BoardThick * 2;
                         double panelCenterY = (_handleTopY + _handleBotY) / 2.0;
                         double panelTop = panelCenterY + panelH / 2.0;
                         double panelBot = panelCenterY - panelH / 2.0;
@@ -474,7 +474,7 @@ namespace TORLERO
         /// mode: 0=L型, 1=U型, 2=斜切型
         /// </summary>
         private void GenHandleEx(double x1, double x2, double topLineY, double botLineY,
-            double hHang, double hHeight, double hBottom, int mode, bool leftDir, double bevelHeight)
+            double hHang, double hHeight, double backThick, int mode, bool leftDir, double bevelHeight)
         {
             // All bands of one handle are added in a single transaction, so they appear together
             // or not at all.
@@ -498,9 +498,8 @@ namespace TORLERO
             switch (mode)
             {
                 case 0: // L型: 背条 + 正常把手
-                    // hBottom here receives backThick, the 18 passed by the caller, not the handle
-                    // height.
-                    double backTop = botLineY - hHang - hBottom;
+                    // backThick here is the 18 passed by the caller, not the handle height.
+                    double backTop = botLineY - hHang - backThick;
                     double backBot = botLineY - hHang;
                     double sideTop = backBot;
                     double sideBot = sideTop + hHeight;
