@@ -62,8 +62,7 @@ namespace TORLERO
                 {
                     foreach (SelectedObject selectedObj in ss)
                     {
-                        DBObject obj = tr.GetObject(selectedObj.ObjectId, OpenMode.ForRead);
-                        Entity entity = obj as Entity;
+                        Entity entity = tr.GetObject(selectedObj.ObjectId, OpenMode.ForRead) as Entity;
                         if (entity == null) continue;
 
                         if (entity is Line line)
@@ -359,8 +358,7 @@ namespace TORLERO
             double mid = (x1 + x2) / 2.0;
             // The cursor always sits at either x1 or x2, so this is true exactly when the cursor
             // is left of the start point.
-            bool leftDir = (cursor.X < mid);
-            _handleLeftDir = leftDir;
+            _handleLeftDir = cursor.X < mid;
 
             switch (mode)
             {
@@ -426,8 +424,7 @@ namespace TORLERO
                 double x2 = Math.Max(_handleStartPt.X, cursor.X);
 
                 double mid = (x1 + x2) / 2.0;
-                bool leftDir = (cursor.X < mid);
-                _handleLeftDir = leftDir;
+                _handleLeftDir = cursor.X < mid;
 
                 // 生成3种模式的预览实体
                 var entities = new List<Autodesk.AutoCAD.DatabaseServices.Entity>();
