@@ -345,7 +345,7 @@ namespace TORLERO
                 if (_tjgsMarginMode == 0)
                 {
                     fixedMargin = _tjgsLeftMargin;
-                    rightEdge = totalSpan - 0.0;
+                    rightEdge = totalSpan;
                 }
                 else
                 {
