@@ -425,10 +425,10 @@ namespace TORLERO
                     else
                     {
                         // Same formula over the whole span with no margins.
-                        double totalGaps = (totalSpan - count * boardThick) / (count - 1);
-                        if (totalGaps < 0) return positions;
+                        double spacing = (totalSpan - count * boardThick) / (count - 1);
+                        if (spacing < 0) return positions;
                         for (int i = 0; i < count; i++)
-                            positions.Add(i * (boardThick + totalGaps));
+                            positions.Add(i * (boardThick + spacing));
                     }
                 }
 
