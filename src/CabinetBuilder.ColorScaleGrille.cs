@@ -52,8 +52,7 @@ namespace TORLERO
                     {
                         // Every id is opened for write even if it is not an Entity; one failure
                         // aborts the whole transaction and no colour is changed.
-                        DBObject obj = tr.GetObject(id, OpenMode.ForWrite);
-                        var ent = obj as Entity;
+                        var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
                         if (ent != null)
                         {
                             ent.ColorIndex = colorIndex;
@@ -103,8 +102,7 @@ namespace TORLERO
                 {
                     foreach (ObjectId id in sels)
                     {
-                        DBObject obj = tr.GetObject(id, OpenMode.ForRead);
-                        var ent = obj as Entity;
+                        var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                         if (ent == null) continue;
                         
                         var dim = ent as Dimension;
@@ -171,11 +169,7 @@ namespace TORLERO
                 _rayVSegs = null;
 
                 _ed.WriteMessage("\n条格栅: 鼠标移到闭合空间内预览,点击生成");
-                _currentPreviewFn = (cursor, r) =>
-                {
-                    var pv = CalcTjgsPreview(cursor, r);
-                    return pv;
-                };
+                _currentPreviewFn = (cursor, r) => CalcTjgsPreview(cursor, r);
                 var r = PickSpace("鼠标移到闭合空间内预览,点击生成");
                 if (r == null) { ClearPreview(); return; }
 
