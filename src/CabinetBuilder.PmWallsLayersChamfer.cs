@@ -322,7 +322,7 @@ namespace TORLERO
         }
 
         // ========== Helper: add entity to BlockTable and set layer ==========
-        private ObjectId AddEntity(Entity ent, BlockTableRecord btr, Transaction tr, bool unused)
+        private ObjectId AddEntity(Entity ent, BlockTableRecord btr, Transaction tr, bool isDoor)
         {
             ObjectId id = btr.AppendEntity(ent);
             tr.AddNewlyCreatedDBObject(ent, true);
@@ -331,12 +331,12 @@ namespace TORLERO
             if (LXSettings.PmFollowLayer && _currentCommand == "LX_PM")
             {
                 // 跟随当前: 截面/平面折断=LX_SCGM, 遮罩/内门=LX_BJBF
-                string followCmd = unused ? "LX_SCGM" : "LX_BJBF";
+                string followCmd = isDoor ? "LX_SCGM" : "LX_BJBF";
                 SetEntityLayerByCommand(ent, _db, tr, followCmd);
                 return id;
             }
             // 自配图层: 内门/遮罩
-            string autoCmd = unused ? "LX_PM_DOOR" : "LX_PM_CAB";
+            string autoCmd = isDoor ? "LX_PM_DOOR" : "LX_PM_CAB";
             if (LXSettings.LayerConfigs.ContainsKey(autoCmd))
             {
                 SetEntityLayerByCommand(ent, _db, tr, autoCmd);
