@@ -299,9 +299,7 @@ namespace TORLERO
                 if (result.Status == PromptStatus.OK)
                 {
                     var walls = DetectPmWalls(result.Value);
-                    List<Point2d> outer = walls.outer;
-                    List<Point2d> hole = walls.hole;
-                    GenPmWalls(outer, hole, cabX1, cabX2, cabY1, cabY2);
+                    GenPmWalls(walls.outer, walls.hole, cabX1, cabX2, cabY1, cabY2);
                     _ed.WriteMessage("\n墙体已生成");
                 }
             }
@@ -382,7 +380,7 @@ namespace TORLERO
             }
             dim.Rotation = rotation;
             dim.DimensionStyle = db.Dimstyle;
-            dim.ColorIndex = (int)colorIndex;
+            dim.ColorIndex = colorIndex;
             AddEntityWithLayer(dim, btr, tr, "LX_YJBZ");
         }
 
@@ -410,14 +408,12 @@ namespace TORLERO
             // 设置图层名
             if (!string.IsNullOrEmpty(cfg.LayerName))
             {
-                ObjectId layerId = EnsureLayer(cfg.LayerName, db, tr);
-                ent.LayerId = layerId;
+                ent.LayerId = EnsureLayer(cfg.LayerName, db, tr);
             }
             else
             {
                 // 如果图层名为空，使用0层
-                ObjectId layer0Id = EnsureLayer("0", db, tr);
-                ent.LayerId = layer0Id;
+                ent.LayerId = EnsureLayer("0", db, tr);
             }
 
             // 设置颜色
@@ -430,8 +426,7 @@ namespace TORLERO
             if (!string.IsNullOrEmpty(cfg.LineType))
             {
                 EnsureLinetypeLoaded(cfg.LineType, db, tr);
-                DBObject ltObj = tr.GetObject(db.LinetypeTableId, OpenMode.ForRead);
-                LinetypeTable lt = ltObj as LinetypeTable;
+                LinetypeTable lt = tr.GetObject(db.LinetypeTableId, OpenMode.ForRead) as LinetypeTable;
                 if (lt.Has(cfg.LineType))
                 {
                     ent.LinetypeId = lt[cfg.LineType];
