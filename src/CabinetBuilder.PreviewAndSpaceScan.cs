@@ -105,7 +105,7 @@ namespace TORLERO
                 double dy = cursor.Y - _lastPreviewCursor.Y;
                 // Fast path: moves shorter than 2 drawing units are ignored while a preview is
                 // shown. With no preview shown, every move is re-evaluated.
-                if (Math.Sqrt(dx * dx + dy * dy) < 2.0 && _preview.Count > 0) return;
+                if (Math.Sqrt(dx * dx + dy * dy) < _previewMoveThreshold && _preview.Count > 0) return;
 
                 RectInfo ri = FindRectByRaycast(cursor) ?? new RectInfo();
 
