@@ -284,9 +284,9 @@ namespace TORLERO
                                     // An edge counts as horizontal or vertical within 1 unit.
                                     // Sloped edges produce no segment but still widen the overall
                                     // bounding box.
-                                    if (Math.Abs(pt1.Y - pt2.Y) < 1.0)
+                                    if (Math.Abs(pt1.Y - pt2.Y) < TOL)
                                         hSegs.Add(new HSeg { Y = pt1.Y, X1 = Math.Min(pt1.X, pt2.X), X2 = Math.Max(pt1.X, pt2.X), Layer = layer });
-                                    else if (Math.Abs(pt1.X - pt2.X) < 1.0)
+                                    else if (Math.Abs(pt1.X - pt2.X) < TOL)
                                         vSegs.Add(new VSeg { X = pt1.X, Y1 = Math.Min(pt1.Y, pt2.Y), Y2 = Math.Max(pt1.Y, pt2.Y), Layer = layer });
                                     gMinX = Math.Min(gMinX, Math.Min(pt1.X, pt2.X));
                                     gMaxX = Math.Max(gMaxX, Math.Max(pt1.X, pt2.X));
@@ -361,7 +361,7 @@ namespace TORLERO
                     double r1 = hSegs[i].Y, r2 = hSegs[j].Y;
                     // Rows less than 1 unit apart are treated as the same line. Pairs more than
                     // 4000 apart are never considered as a space.
-                    if (Math.Abs(r1 - r2) < 1.0) continue;
+                    if (Math.Abs(r1 - r2) < TOL) continue;
                     if (r1 > r2) { double t = r1; r1 = r2; r2 = t; }
                     double h = r2 - r1;
                     if (h > 4000) continue;
@@ -370,15 +370,15 @@ namespace TORLERO
                     double xmax = Math.Min(hSegs[i].X2, hSegs[j].X2);
                     // Only the X range shared by both rows can hold a rectangle. Less than 1 unit
                     // of overlap means no candidate.
-                    if (xmax - xmin < 1.0) continue;
+                    if (xmax - xmin < TOL) continue;
 
                     var verticalXs = new List<double>();
                     foreach (var vs in vSegs)
                     {
                         // A vertical qualifies only if it spans the full height between the two
                         // rows, within 1 unit, and lies inside the shared range.
-                        if (vs.X >= xmin - 1.0 && vs.X <= xmax + 1.0
-                            && vs.Y1 <= r1 + 1.0 && vs.Y2 >= r2 - 1.0)
+                        if (vs.X >= xmin - TOL && vs.X <= xmax + TOL
+                            && vs.Y1 <= r1 + TOL && vs.Y2 >= r2 - TOL)
                             verticalXs.Add(vs.X);
                     }
 
@@ -409,8 +409,8 @@ namespace TORLERO
                         if (candLayer2.Length > 0) { if (!layerCounts.ContainsKey(candLayer2)) layerCounts[candLayer2] = 0; layerCounts[candLayer2]++; }
                         foreach (var vs in vSegs)
                         {
-                            if ((Math.Abs(vs.X - l1) < 1.0 || Math.Abs(vs.X - l2) < 1.0)
-                                && vs.Y1 <= r1 + 1.0 && vs.Y2 >= r2 - 1.0)
+                            if ((Math.Abs(vs.X - l1) < TOL || Math.Abs(vs.X - l2) < TOL)
+                                && vs.Y1 <= r1 + TOL && vs.Y2 >= r2 - TOL)
                             {
                                 string vsLayer = vs.Layer ?? "";
                                 if (vsLayer.Length > 0) { if (!layerCounts.ContainsKey(vsLayer)) layerCounts[vsLayer] = 0; layerCounts[vsLayer]++; }
@@ -434,7 +434,7 @@ namespace TORLERO
         private bool HCovers(HSeg h, double x1, double x2)
         {
             // Coverage allows 1 unit of slack at each end, matching the tolerance used elsewhere.
-            return h.X1 <= x1 + 1 && h.X2 >= x2 - 1;
+            return h.X1 <= x1 + TOL && h.X2 >= x2 - TOL;
         }
 
         private string RectKey(double x1, double y1, double x2, double y2)
@@ -448,11 +448,11 @@ namespace TORLERO
             string layer = ln.Layer ?? "";
             Point3d p1 = ln.StartPoint;
             Point3d p2 = ln.EndPoint;
-            if (Math.Abs(p1.Y - p2.Y) < 1.0)
+            if (Math.Abs(p1.Y - p2.Y) < TOL)
             {
                 hSegs.Add(new HSeg { Y = p1.Y, X1 = Math.Min(p1.X, p2.X), X2 = Math.Max(p1.X, p2.X), Layer = layer });
             }
-            else if (Math.Abs(p1.X - p2.X) < 1.0)
+            else if (Math.Abs(p1.X - p2.X) < TOL)
             {
                 vSegs.Add(new VSeg { X = p1.X, Y1 = Math.Min(p1.Y, p2.Y), Y2 = Math.Max(p1.Y, p2.Y), Layer = layer });
             }
@@ -487,7 +487,7 @@ namespace TORLERO
                 {
                     // Segments that overlap or leave a gap of at most 1 unit are joined. A merged
                     // run keeps the layer of its first segment.
-                    if (sg[i].X1 <= cur2 + 1.0)
+                    if (sg[i].X1 <= cur2 + TOL)
                         cur2 = Math.Max(cur2, sg[i].X2);
                     else
                     {
@@ -528,7 +528,7 @@ namespace TORLERO
                 {
                     // Same rule as for horizontals: gaps of at most 1 unit join, and the run keeps
                     // its first segment's layer.
-                    if (sg[i].Y1 <= cur2 + 1.0)
+                    if (sg[i].Y1 <= cur2 + TOL)
                         cur2 = Math.Max(cur2, sg[i].Y2);
                     else
                     {
