@@ -238,8 +238,7 @@ namespace TORLERO
             {
                 foreach (SelectedObject so in psr.Value)
                 {
-                    var obj = trans.GetObject(so.ObjectId, OpenMode.ForRead);
-                    var ent = obj as Autodesk.AutoCAD.DatabaseServices.Entity;
+                    var ent = trans.GetObject(so.ObjectId, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
                     if (ent is Line line)
                     {
                         segments.Add(new[] { 
@@ -377,8 +376,7 @@ namespace TORLERO
         {
             using (var trans = _db.TransactionManager.StartTransaction())
             {
-                var obj = trans.GetObject(lineId, OpenMode.ForRead);
-                var ent = obj as Autodesk.AutoCAD.DatabaseServices.Entity;
+                var ent = trans.GetObject(lineId, OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
                 if (ent == null) return null;
                 
                 // 支持Line和Polyline
