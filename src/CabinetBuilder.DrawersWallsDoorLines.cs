@@ -600,7 +600,7 @@ namespace TORLERO
                 int mode = _kmxMode;
                 _ed.WriteMessage("\n开门线: 空格=切换对角线/扇形, 点击生成, ESC退出");
                 
-                var corners = Point3d.Origin;
+                var clickPoint = Point3d.Origin;
                 RectInfo rect = null;
                 
                 while (true)
@@ -627,8 +627,8 @@ namespace TORLERO
                     
                     if (result.Status != PromptStatus.OK) break;
                     
-                    corners = result.Value;
-                    rect = FindRectAtPoint(corners);
+                    clickPoint = result.Value;
+                    rect = FindRectAtPoint(clickPoint);
                     // The loop ends only on a click inside a closed rectangle found by
                     // FindRectAtPoint, or on cancel. A click outside one asks again.
                     if (rect != null) break;
@@ -645,9 +645,9 @@ namespace TORLERO
                     // The click point is passed to the generator, so the cursor position also
                     // shapes the marks.
                     if (mode == 0)
-                        GenKmxDiag(rect, corners);
+                        GenKmxDiag(rect, clickPoint);
                     else
-                        GenKmxFan(rect, corners);
+                        GenKmxFan(rect, clickPoint);
                     _ed.WriteMessage("\n开门线已生成");
                 }
             }
